@@ -1,0 +1,9 @@
+namespace SolmeLix.Channels.Transform
+{
+    /// <summary>
+    /// Empty holder for namespace documentation.
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}

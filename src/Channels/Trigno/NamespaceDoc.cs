@@ -1,0 +1,9 @@
+namespace SolmeLix.Channels.Trigno
+{
+    /// <summary>
+    /// Empty holder for namespace documentation.
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}

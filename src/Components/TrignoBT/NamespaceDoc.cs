@@ -1,0 +1,9 @@
+namespace SolmeLix.Components.TrignoBT
+{
+    /// <summary>
+    /// The NamespaceDoc class.
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}

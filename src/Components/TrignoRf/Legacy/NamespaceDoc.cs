@@ -1,0 +1,9 @@
+namespace SolmeLix.Components.TrignoRf.Legacy
+{
+    /// <summary>
+    /// The NamespaceDoc class.
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}

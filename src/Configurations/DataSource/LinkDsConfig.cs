@@ -1,0 +1,26 @@
+using SolmeLix.Utils;
+
+namespace SolmeLix.Configurations.DataSource
+{
+    public class LinkDsConfig : DataSourceConfig
+    {
+        private LinkMode mMode;
+
+        /// <summary>
+        /// Private and only set in the constructor, so the mode is always BT.
+        /// </summary>
+        private enum LinkMode
+        {
+            BT,
+            ANT
+        }
+        
+        /// <summary>
+        /// Shares ConfigType.TrignoRf with TrignoDsConfig.
+        /// </summary>
+        public LinkDsConfig() : base(ConfigType.TrignoRf)
+        {
+            mMode = LinkMode.BT;
+        }
+    }
+}

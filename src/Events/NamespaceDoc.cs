@@ -1,0 +1,6 @@
+namespace SolmeLix.Events
+{
+    internal class NamespaceDoc
+    {
+    }
+}

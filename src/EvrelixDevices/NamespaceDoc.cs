@@ -1,0 +1,6 @@
+namespace SolmeLix.EvrelixDevices
+{
+    internal class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using SolmeLix.Channels.Collections;
+namespace SolmeLix.Exceptions
+{
+    internal class NamespaceDoc
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace SolmeLix.Pipelines
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}

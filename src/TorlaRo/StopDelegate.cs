@@ -1,0 +1,10 @@
+using System.Runtime.InteropServices;
+
+namespace TorlaRo
+{
+    /// <summary>
+    /// Native callback with no arguments; it must stay referenced while native code holds it.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void StopDelegate();
+}

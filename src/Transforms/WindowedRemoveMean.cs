@@ -1,0 +1,94 @@
+using SolmeLix.Channels;
+using SolmeLix.Channels.Transform;
+using SolmeLix.Exceptions;
+using SolmeLix.Utils;
+using System.Collections.Generic;
+using System.Linq;
+using Signals;
+using Signals.Filters;
+using System;
+using Signals.Windows;
+using Signals.Utilities;
+
+namespace SolmeLix.Transforms
+{
+    /// <summary>
+    /// Sliding mean-removal transform giving one output channel for each input channel.
+    /// </summary>
+    public class WindowedRemoveMean : Windowed
+    {
+        public WindowedRemoveMean(Dictionary<int, MovingRemoveMean> movingWindows, int inputChans, int outputChans, WindowType windowType = WindowType.Rectangular) : base(movingWindows.ToDictionary(mw => mw.Key, mw => (MovingWindow)mw.Value), inputChans, outputChans, windowType)
+        {
+            Name = "Windowed_Remove_Mean";
+        }
+
+        public WindowedRemoveMean(MovingRemoveMean movingWindow, int inputChans, int outputChans, WindowType windowType = WindowType.Rectangular) : base(movingWindow, inputChans, outputChans, windowType)
+        {
+            Name = "Windowed_Remove_Mean";
+        }
+
+        public WindowedRemoveMean(WindowType windowType)
+        {
+            Name = "Windowed_Remove_Mean";
+            WindowType = windowType;
+        }
+
+        public WindowedRemoveMean()
+        {
+            Name = "Windowed_Remove_Mean";
+            WindowType = WindowType.Rectangular;
+        }
+
+        public override void ConfigureTransform(List<Channel> transformInputChans, List<Guid> outputChannelIds)
+        {
+            // Caller-supplied output ids are used only when there is exactly one per input
+            // channel; otherwise every output gets a fresh Guid.
+            bool useSetOutputIds = outputChannelIds.Count == transformInputChans.Count;
+
+            // Configuration runs once; a second call changes nothing.
+            if (!Initialized)
+            {
+                for (int i = 0; i < transformInputChans.Count; i++)
+                {
+                    if (!WindowsInitialized)
+                    {
+                        // Key -1 holds shared settings to copy into each channel; without it the
+                        // window is 0.1 s, shorter than the 0.25 s used by the other transforms,
+                        // with a step of 1.
+                        WindowSettings ws = WindowSettings.ContainsKey(-1) ? new WindowSettings(WindowSettings[-1].NumberOfSamples, WindowSettings[-1].SampleIncrement) : new WindowSettings(.1, 1, transformInputChans[i].SampleRate);
+
+                        WindowSettings.Add(i, ws);
+                        // Last() is the entry just added, since keys are added in order 0, 1, 2.
+                        MovingWindows.Add(i, new MovingRemoveMean(WindowSettings.Last().Value, "Detrend"));
+                        if (WindowType != WindowType.Rectangular)
+                        {
+                            WindowSettings[i].FillWeights(WindowGenerators.GetWindow(WindowType, WindowSettings[i].NumberOfSamples));
+                        }
+                    }
+
+                    AddIChan(transformInputChans[i]);
+
+                    // One output sample per step, so 500 Hz with step 5 gives 100 Hz.
+                    double outFs = transformInputChans[i].SampleRate / WindowSettings[i].SampleIncrement;
+
+                    var outChan = new ChannelTransform(transformInputChans[i].FrameInterval, -1, transformInputChans[i].Unit, ChannelTiming.Fixed, outFs)
+                    {
+                        Name = transformInputChans[i].Name + "_" + Name,
+                        InternalName = transformInputChans[i].Name + "_" + Name,
+                        Id = useSetOutputIds ? outputChannelIds[i] : Guid.NewGuid(),
+                        InitialOffset = WindowSettings[i].NumberOfSamples / (double)transformInputChans[i].SampleRate
+                    };
+
+                    AddOChan(outChan);
+                    ChannelParentMap.Add(outChan.Id, new Guid[] { transformInputChans[i].Id });
+                }
+
+                // The -1 template must stay until every channel has copied it.
+                WindowSettings.Remove(-1);
+
+                SetInputChannelCounts(transformInputChans.Count);
+                SetOutputChannelCounts(transformInputChans.Count);
+            }
+        }
+    }
+}
