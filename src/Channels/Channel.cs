@@ -155,7 +155,7 @@ namespace SolmeLix.Channels
         {
             if(Samples.Count > MaxSampleCount)
             {
-                Plugin.BLE.Abstractions.Trace.Message("Channel Internal Storage Limit, no new samples will be added...");
+                Utils.ApiTrace.Message("Channel Internal Storage Limit, no new samples will be added...");
                 return;
             }
             // A lost frame still adds a 0 placeholder so Samples, LostFrameFlag and

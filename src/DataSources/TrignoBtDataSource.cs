@@ -6,7 +6,6 @@ using SolmeLix.Frames;
 using SolmeLix.Utils;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Extensions;
 using SolmeLix.Configurations;
 using SolmeLix.Configurations.Component;
 using SolmeLix.Utils.TrignoBt;
@@ -52,13 +51,14 @@ namespace SolmeLix.DataSources
             }
         }
 
-        public TrignoBTConfig Configuration { get; set; }
+        public TrignoBTConfig Configuration { get; set; } = new TrignoBTConfig();
         public Dictionary<Guid, System.Diagnostics.Stopwatch> Times = new();
         public Dictionary<Guid, int> ThroughputCounts = new();
         public Dictionary<Guid, byte[]> RequestedIntervals = new();
         public Dictionary<Guid, byte[]> CurrentIntervals = new();
         public Dictionary<Guid, FrameBuilder> FrameProcessors = new();
         private BlockingCollection<Tuple<Guid, byte[]>> mBridge = new();
+        private Dictionary<Guid, EventHandler<CharacteristicUpdatedEventArgs>> mNotifyHandlers = new();
         public Dictionary<Guid, byte[]> BatteryVoltage = new();
         public Dictionary<Guid, byte[]> PowerOnCount = new();
         public Dictionary<Guid, byte[]> AnalogPowerStatus = new();
@@ -937,6 +937,8 @@ namespace SolmeLix.DataSources
             {
                 RegularTimer.Dispose();
             }
+            // Ends the read loop in ReadFrames.
+            _Cts?.Cancel();
             foreach (var errorStatetimer in ErrorStateTimer.Where(x=>x.Value!=null))
             {
                 foreach (var timer in ErrorStateTimer )
@@ -1046,6 +1048,13 @@ namespace SolmeLix.DataSources
             {
                 var stuff = await mAdapter.ConnectedDevices.FirstOrDefault(x => x.Id == component.Id).GetServiceAsync(Guid.Parse(sn));
                 var chara = await stuff.GetCharacteristicAsync(Guid.Parse(cn));
+                // One handler per sensor, so hooking up again for the next collection adds no second one.
+                if (!mNotifyHandlers.ContainsKey(component.Id))
+                {
+                    mNotifyHandlers[component.Id] = (s, a) => mBridge.Add(Tuple.Create(component.Id, a.Characteristic.Value));
+                }
+                chara.ValueUpdated -= mNotifyHandlers[component.Id];
+                chara.ValueUpdated += mNotifyHandlers[component.Id];
             }
             catch (Exception e)
             {

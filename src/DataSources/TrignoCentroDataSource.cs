@@ -13,8 +13,10 @@ using System.Threading.Tasks;
 namespace SolmeLix.DataSources
 {
     using Components;
+    using Components.TrignoRf;
     using Configurations.DataSource;
     using Contracts;
+    using EvrelixDevices;
     using Exceptions;
     using Frames;
     using LocalMemory.BaseMemory;
@@ -22,6 +24,7 @@ namespace SolmeLix.DataSources
     using Utils.Trigno;
     using Utils.TrignoCentro;
     using Tasks = System.Threading.Tasks;
+    using TrignoConfiguration = Utils.TrignoConfiguration;
 
     internal class TrignoCentroDataSource : TrignoRfDataSource, ITrignoRfManager
     {
@@ -38,7 +41,6 @@ namespace SolmeLix.DataSources
             ERROR
         }
 
-        internal Guid RfDiagnosticGuid = new("99999999-9999-9999-9999-999999999999");
         internal Guid[] mWiredAnalogInputGuids;
         internal Guid[] mEventMarkerGuids;
         internal WiredAnalogInputSettings[] mWiredAnalogInputSettings;
@@ -98,7 +100,7 @@ namespace SolmeLix.DataSources
                     byte[] data = new byte[0];
                     // The version string is built only from a 5-byte reply. Otherwise the empty
                     // string goes to the firmware check.
-                    if( mTrignoComms[i].SendCommandWithReplyCentro(PACKET_TYPE.GET_FIRMWARE_VERSION, ref data, 5, out bytesread, false, false, false) != TrignoCentroUtils.CENTRO_STATE.IDLE ) {
+                    if( mTrignoComms[i].SendCommandWithReplyCentro(PACKET_TYPE.GET_FIRMWARE_VERSION, ref data, 5, out bytesread, false, false, false) != ERROR_CODE.SUCCESS ) {
                         ApiTrace.Message("Could not acquire base firmware versions.");
                     }
                     StringWriter versionStr = new();
@@ -116,7 +118,7 @@ namespace SolmeLix.DataSources
                     // Get Serial Number
                     byte[] data2 = new byte[0];
                     string serialLabel = "Centro";
-                    if( mTrignoComms[i].SendCommandWithReplyCentro(PACKET_TYPE.GET_UNIQUE_SERIAL_NUMBER, ref data2, 3, out bytesread, false, false, false) != TrignoCentroUtils.CENTRO_STATE.IDLE ) {
+                    if( mTrignoComms[i].SendCommandWithReplyCentro(PACKET_TYPE.GET_UNIQUE_SERIAL_NUMBER, ref data2, 3, out bytesread, false, false, false) != ERROR_CODE.SUCCESS ) {
                         ApiTrace.Message("Could not acquire base serial address.");
                         // On failure the ID is recorded as an empty string and the master serial
                         // ID is left unchanged.
@@ -213,8 +215,8 @@ namespace SolmeLix.DataSources
             }
 
             // Centro values reset:
-            int latestFrameRF = 0;
-            int latestFrameAnalog = 0;
+            int latestFrameRF = -1;
+            int latestFrameAnalog = -1;
             TrignoTrigger triggerFlags = new TrignoTrigger();
             bool stopPendingAfterTrigger = false;
             // Configured triggers apply only to streaming and monitoring. Information and scan
@@ -247,6 +249,7 @@ namespace SolmeLix.DataSources
                     mRun = true;
                     break;
 
+                case RunMode.ScanOnly:
                 case RunMode.MonitorSingle:
                 case RunMode.MonitorDual:
                     // If first powered on monitor, back to default scan time
@@ -635,7 +638,7 @@ namespace SolmeLix.DataSources
             }
             // A new component is registered only when at least one wired channel is enabled.
             // Otherwise the input is only removed.
-            if (settings.mChannelSettings != WiredAnalogChannelSettings.NO_WIRED_CHANNELS)
+            if (settings.mChannelSettings != WiredAnalogInputSettings.NumberOfChannelsAndSampleRate.DISABLED)
             {
                 AddPhysicalComponent(new WiredAnalogInputComponent(mWiredAnalogInputGuids[deviceIndex], settings));
             }

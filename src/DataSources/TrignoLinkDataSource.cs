@@ -24,7 +24,6 @@ using static SolmeLix.Utils.TrignoLink.LinkUtils;
 using static SolmeLix.Utils.Trigno.BaseComms;
 using static SolmeLix.Utils.Trigno.PACKET_TYPE;
 using static SolmeLix.Utils.Trigno.RfFrameBuilder;
-using static SolmeLix.Utils.TrignoLink.SetFlagUtils;
 using static SolmeLix.Utils.TimeAlignmentUtility;
 
 namespace SolmeLix.DataSources
@@ -170,7 +169,7 @@ namespace SolmeLix.DataSources
                     infoDict.Add("Hardware Name", mLinkComms[i].HardwareDeviceName);
 
                     byte[] buf = new byte[6];
-                    if (mLinkComms[i].SendCommandWithReply(GET_FIRMWARE_VERSION, 0, buf, out int _, false, false, false) != SEND_COMMAND_RESULT.SUCCESS)
+                    if (mLinkComms[i].SendCommandWithReply(GET_FIRMWARE_VERSION, 0, buf, out int _, false, false, false) != ERROR_CODE.SUCCESS)
                     {
                         ApiTrace.Message("Could not acquire base firmware versions.");
                     }
@@ -193,7 +192,7 @@ namespace SolmeLix.DataSources
 
                     byte[] i2cBuf = new byte[10];
 
-                    if (mLinkComms[i].SendCommandWithReply(READ_AVANTI_BOARD_ID, 0, i2cBuf, out int _, false, false, false) != SEND_COMMAND_RESULT.SUCCESS)
+                    if (mLinkComms[i].SendCommandWithReply(READ_AVANTI_BOARD_ID, 0, i2cBuf, out int _, false, false, false) != ERROR_CODE.SUCCESS)
                     {
                         ApiTrace.Message("Could not acquire link serial address.");
                         infoDict.Add("Link ID", "");
@@ -233,7 +232,7 @@ namespace SolmeLix.DataSources
 
                     if (!mDeviceMemory.MEMORY_OFF && mDeviceMemory.PairingOrderMemory[id].ContainsKey(sid))
                     {
-                        ((mDeviceMemory.PairingOrderMemory[id][sid] as LinkSensorMemoryEntry).Update((sensor is SensorTrignoLinkBT), (byte)sensor.Type, sensor.Properties.MemoryLock, sensor.LinkMode));
+                        (mDeviceMemory.PairingOrderMemory[id][sid] as LinkSensorMemoryEntry).Update((sensor is SensorTrignoLinkBT), (byte)sensor.Type, sensor.Properties.MemoryLock, sensor.LinkMode);
                     }
                 }
                 mDeviceMemory.UpdateLinkMode(mLinkComms[j], mLinkModes[j], mANTdevices[j], mBLEdevices[j]);
@@ -949,6 +948,16 @@ namespace SolmeLix.DataSources
             }
         }
 
+        internal override async Task<bool> StreamInformation()
+        {
+            return true;
+        }
+
+        internal override async Task<bool> StopStreamingInformation()
+        {
+            return true;
+        }
+
         internal override async Task StopReadFrames()
         {
             mRun = false;
@@ -1111,7 +1120,7 @@ namespace SolmeLix.DataSources
         {
             byte[] bs = { };
             var result = mLinkComms[linkIndex].SendCommandWithReply(ENTER_DFU_MODE, 0, bs, out int _, true, true, false);
-            if (result != SEND_COMMAND_RESULT.SUCCESS)
+            if (result != ERROR_CODE.SUCCESS)
             {
                 ApiTrace.Message("Failed to enter DFU mode on Trigno Link.");
                 return false;

@@ -1,4 +1,3 @@
-using SolmeLix.Channels.Collections;
 namespace SolmeLix.Exceptions
 {
     internal class NamespaceDoc

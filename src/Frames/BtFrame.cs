@@ -11,7 +11,7 @@ namespace SolmeLix.Frames
         public bool ValidChecksum;
         public byte[] OriginalPacket;
 
-        internal BtFrame(int length, uint frameNumber, Guid id, byte flags, byte[] data, byte[] originalPacket, byte checksum, bool droppedFrame)
+        internal BtFrame(int length, uint frameNumber, Guid id, byte flags, byte[] data, byte[] originalPacket, byte checksum, bool droppedFrame = false)
         {
             Length = length;
             FrameNumber = frameNumber;

@@ -24,7 +24,6 @@ using SolmeLix.Utils.TrignoConfiguration;
 using Plugin.BLE.Abstractions.Contracts;
 using Stateless;
 using SolmeLix.DataSources;
-using SolmeLix.Contracts.API;
 
 namespace SolmeLix.Pipelines
 {
@@ -616,7 +615,7 @@ namespace SolmeLix.Pipelines
                     #endregion
                     #region RF
                     case SourceType.TRIGNO_RF:
-                        var bmls = new LocalMemory.BaseMemory.BaseMemoryLocalStorage(mLocalMemory.TrignoSystemState);
+                        var bmls = mLocalMemory.Settings.Settings.IsBaseMemoryEnabled ? (LocalMemory.BaseMemory.IBaseMemoryLocalStorage)new LocalMemory.BaseMemory.BaseMemoryLocalStorage(mLocalMemory.TrignoSystemState) : new LocalMemory.BaseMemory.DisabledBaseMemoryLocalStorage(false);
                         ApiTrace.Message("Base memory is '" + (mLocalMemory.Settings.Settings.IsBaseMemoryEnabled ? "ENABLED" : "DISABLED") + "'");
                         if (centroNodes.Length != 0)
                         {
@@ -670,7 +669,7 @@ namespace SolmeLix.Pipelines
                             var out1 = new byte[0];
                             // A base that does not answer PING gets a soft reset and a one-second
                             // pause. It is added either way.
-                            if (linkBaseList[linkBaseCount].SendCommandWithReply(PACKET_TYPE.PING, 0, out1, out size) != LinkManagerError.SEND_CMD_NO_ERROR)
+                            if (linkBaseList[linkBaseCount].SendCommandWithReply(PACKET_TYPE.PING, 0, out1, out size) != ERROR_CODE.SUCCESS)
                             {
                                 linkBaseList[linkBaseCount].SendCommandWithReply(PACKET_TYPE.SOFT_RESET, 0, out1, out size);
                                 Thread.Sleep(1000);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SolmeLix.EvrelixDevices;
-using SolmeLix.ExtensionMethods;
 using SolmeLix.Utils;
 using SolmeLix.Exceptions;
 

@@ -241,7 +241,7 @@ namespace SolmeLix.Transforms
                     continue;
                 }
 
-                if (trans.Type == TransformType.Transform) {
+                if (trans.Type == TransformType.TimeSeries) {
                     foreach (var ochan in trans.OutputChannels) {
                         if (ochan.IsBound) {
                             continue;

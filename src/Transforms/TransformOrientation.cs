@@ -42,7 +42,7 @@ namespace SolmeLix.Transforms
                 {
                     var s = new ChannelTransform(InputChannels[i], sEulerNames[i], DEGS)
                     {
-                        Type = UNKNOWN,
+                        Type = SolmeLix.Utils.ChannelTypes.UNKNOWN,
                         InternalName = "ANGLE_" + sEulerNames[i]
                     };
 

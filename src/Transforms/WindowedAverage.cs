@@ -1,6 +1,5 @@
 using SolmeLix.Channels;
 using SolmeLix.Channels.Transform;
-using SolmeLix.Extensions;
 using SolmeLix.Utils;
 using Signals;
 using Signals.Filters;

@@ -1,7 +1,6 @@
 using SolmeLix.Channels;
 using SolmeLix.Channels.Transform;
 using SolmeLix.Exceptions;
-using SolmeLix.Extensions;
 using SolmeLix.Utils;
 using Signals;
 using Signals.Features;

@@ -273,7 +273,7 @@ namespace Aero.TrignoComms
                         // pass data as double
                         else
                         {
-                            _sensorData[id].Add(e.YTData[j][id][i].value);
+                            _sensorData[id].Add(e.YTData[j][id][i].data);
                         }    
                     }
                 }

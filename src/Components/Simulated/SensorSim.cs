@@ -4,10 +4,7 @@ using System.Collections.Generic;
 
 using SolmeLix.Frames;
 using SolmeLix.Utils;
-using SolmeLix.Interface;
 using System.Runtime.CompilerServices;
-using SolmeLix.Configurations.Aero;
-using SolmeLix.Streaming;
 using SolmeLix.Configurations;
 using SolmeLix.Exceptions;
 using SolmeLix.Channels.Trigno;
@@ -46,7 +43,7 @@ namespace SolmeLix.Components.Simulated
         /// </summary>
         internal override void UpdateConfiguration(ComponentConfig config)
         {
-            if (COMPONENTMODE.AERO_SIM != config.Type)
+            if (ConfigType.Simulated != config.Type)
             {
                 throw new ComponentException("Error, incorrect configuration applied to trigno sensor ");
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SolmeLix.Channels;
 using SolmeLix.Channels.Trigno;
+using SolmeLix.Components.Trigno;
 using SolmeLix.Configurations;
 using SolmeLix.Configurations.Component;
 using SolmeLix.Contracts;

@@ -18,7 +18,7 @@ namespace SolmeLix.Configurations.DataSource
         /// <summary>
         /// Shares ConfigType.TrignoRf with TrignoDsConfig.
         /// </summary>
-        public LinkDsConfig() : base(ConfigType.TrignoRf)
+        public LinkDsConfig() : base(ConfigType.TrignoLink)
         {
             mMode = LinkMode.BT;
         }

@@ -53,7 +53,7 @@ namespace SolmeLix.Configurations.DataSource
         public void SetCentroTrigger(InputTrigger inputTrigger, OutputTrigger startOutputTrigger, OutputTrigger stopOutputTrigger, bool marker1, bool marker2, BeaconSync beacons)
         {
             // Any input trigger mode other than the default arms both start and stop.
-            if (inputTrigger.Type != default(Q_InputTriggerModeId))
+            if (inputTrigger.Type != default(InputTrigger.InputTriggerType))
             {
                 // Reset runs first, so each call fully replaces earlier trigger settings.
                 SetLegacyTrigger(true, true);

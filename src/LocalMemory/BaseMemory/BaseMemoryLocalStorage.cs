@@ -3,18 +3,10 @@ using System.Linq;
 using SolmeLix.DataSources;
 using SolmeLix.LocalMemory.Configuration.TrignoSystem;
 using SolmeLix.LocalMemory.Configuration.TrignoSystem.Models;
-using SolmeLix.LocalMemory.Configuration.TrignoSystem.Models.Json;
 using SolmeLix.Utils;
 
 namespace SolmeLix.LocalMemory.BaseMemory
 {
-    public interface IBaseMemoryLocalStorage
-    {
-        bool IsMemoryEnabled { get; }
-        void LoadSystemStateFromStorage(TrignoRfDataSource rfds);
-        void SaveSystemStateToStorage(TrignoRfDataSource rfds);
-    }
-
     internal class BaseMemoryLocalStorage : IBaseMemoryLocalStorage
     {
         private const int DEVICE_INDEX = 0;

@@ -1,7 +1,6 @@
 using SolmeLix.DataSources;
 using SolmeLix.LocalMemory.Configuration.TrignoSystem;
 using SolmeLix.LocalMemory.Configuration.TrignoSystem.Models;
-using SolmeLix.LocalMemory.Configuration.TrignoSystem.Models.Json;
 using SolmeLix.Utils;
 
 namespace SolmeLix.LocalMemory.BaseMemory

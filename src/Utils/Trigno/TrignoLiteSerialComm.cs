@@ -605,8 +605,8 @@ namespace SolmeLix.Utils.Trigno
                 ReadBufferLengths[deviceId] = rxBuffer.Length;
             }
 
-            // When the current packet is exhausted and no new one was read, length is 0. The
-            // caller then gets an empty array, and bytesReturned is left unchanged.
+            // When the current packet is exhausted and no new one was read, length is 0 and the
+            // caller gets an empty array.
             var length = ReadBufferLengths[deviceId] - ReadBufferCurrentIndexes[deviceId];
             if (length > -1)
             {
@@ -617,6 +617,7 @@ namespace SolmeLix.Utils.Trigno
                 rxBuffer = new byte[tmpbytesToRead];
                 Array.Copy(ReadBuffers[deviceId], ReadBufferCurrentIndexes[deviceId], rxBuffer, 0, tmpbytesToRead);
                 ReadBufferCurrentIndexes[deviceId] += tmpbytesToRead;
+                bytesReturned = tmpbytesToRead;
             }
 
             return true;

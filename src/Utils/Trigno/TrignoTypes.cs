@@ -39,7 +39,7 @@ namespace SolmeLix.Utils.Trigno
             {
                 return TorrentPacketLengths[packetType] == length;
             }
-            if (trignoType == TRIGNO_TYPE.AVANTI && TrignoPacketLengths.ContainsKey(packetType))
+            if (trignoType == TRIGNO_TYPE.BASESTATION && TrignoPacketLengths.ContainsKey(packetType))
             {
                 return TrignoPacketLengths[packetType] == length;
             }
@@ -63,7 +63,7 @@ namespace SolmeLix.Utils.Trigno
             {
                 return TorrentPacketLengths[packetType];
             }
-            if (trignoType == TRIGNO_TYPE.AVANTI && TrignoPacketLengths.ContainsKey(packetType))
+            if (trignoType == TRIGNO_TYPE.BASESTATION && TrignoPacketLengths.ContainsKey(packetType))
             {
                 return TrignoPacketLengths[packetType];
             }
@@ -83,7 +83,7 @@ namespace SolmeLix.Utils.Trigno
         /// </summary>
         public static byte GetByteFromType(TRIGNO_TYPE trignoType, PACKET_TYPE packetType)
         {
-            if(trignoType == TRIGNO_TYPE.AVANTI && TrignoPacketTypes.ContainsKey(packetType))
+            if(trignoType == TRIGNO_TYPE.BASESTATION && TrignoPacketTypes.ContainsKey(packetType))
             {
                 return TrignoPacketTypes[packetType];
             }
@@ -120,7 +120,7 @@ namespace SolmeLix.Utils.Trigno
         /// </summary>
         public static PACKET_TYPE GetTypeFromByte(TRIGNO_TYPE trignoType, byte packetType)
         {
-            if (trignoType == TRIGNO_TYPE.AVANTI && TrignoPacketTypes.Values.Contains(packetType))
+            if (trignoType == TRIGNO_TYPE.BASESTATION && TrignoPacketTypes.Values.Contains(packetType))
             {
                 // Dictionary enumeration order is not guaranteed by the contract, so with
                 // duplicate codes the chosen key should not be relied upon.

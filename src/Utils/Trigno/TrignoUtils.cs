@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Diagnostics;
-using SolmeLix.Pipeline;
-using static SolmeLix.AnalogPipeline;
 using System.Runtime.InteropServices;
 using System.Numerics;
 using System.Linq;
-using SolmeLix.PelvicActivity;
 using System.Runtime.ConstrainedExecution;
 
 namespace SolmeLix.Utils.Trigno

@@ -178,7 +178,7 @@ namespace SolmeLix.Utils.TrignoCentro
                     centroComm.SetTimeouts(1000, 1000);
                     return false;
                 }
-                else if (request[0] != (byte)ACKNOWLEDGMENT_CODE.ACK)
+                else if (request[0] != (byte)ACKNOWLEDGMENT_CODE.SUCCESS)
                 {
                     ApiTrace.Message("Reponse Error: " + ((ACKNOWLEDGMENT_CODE)request[0]).ToString() + " | Source: " + packet.ToString());
                     centroComm.SetTimeouts(1000, 1000);
@@ -353,7 +353,7 @@ namespace SolmeLix.Utils.TrignoCentro
                     }
 
                     //  Validate
-                    if (commitResponse[0] != (byte)ACKNOWLEDGMENT_CODE.ACK)
+                    if (commitResponse[0] != (byte)ACKNOWLEDGMENT_CODE.SUCCESS)
                     {
                         ApiTrace.Message("Reponse Error: " + ((ACKNOWLEDGMENT_CODE)commitResponse[0]).ToString() + " | Source: " + packet.ToString());
                         return false;
@@ -370,7 +370,7 @@ namespace SolmeLix.Utils.TrignoCentro
             {
                 centroComm.SetTimeouts(1000, 1000);
 
-                if (response[0] != (byte)ACKNOWLEDGMENT_CODE.ACK)
+                if (response[0] != (byte)ACKNOWLEDGMENT_CODE.SUCCESS)
                 {
                     ApiTrace.Message("Reponse Error: " + ((ACKNOWLEDGMENT_CODE)response[0]).ToString() + " | Source: " + packet.ToString());
                     return false;
@@ -403,7 +403,7 @@ namespace SolmeLix.Utils.TrignoCentro
                 return false;
             }
 
-            if (fileDataStruct[0] != (byte) ACKNOWLEDGMENT_CODE.ACK)
+            if (fileDataStruct[0] != (byte) ACKNOWLEDGMENT_CODE.SUCCESS)
             {
                 ApiTrace.Message("Reponse Error: " + ((ACKNOWLEDGMENT_CODE)fileDataStruct[0]).ToString() + " | Source: " + packet.ToString());
                 return false;
@@ -438,7 +438,7 @@ namespace SolmeLix.Utils.TrignoCentro
                     ApiTrace.Message(TrignoUtils.ErrorMessage[1] + " | Source: " + packet.ToString());
                     return false;
                 }
-                else if (request[0] != (byte)ACKNOWLEDGMENT_CODE.ACK)
+                else if (request[0] != (byte)ACKNOWLEDGMENT_CODE.SUCCESS)
                 {
                     ApiTrace.Message("Reponse Error: " + ((ACKNOWLEDGMENT_CODE)request[0]).ToString() + " | Source: " + packet.ToString());
                     return false;
@@ -542,12 +542,12 @@ namespace SolmeLix.Utils.TrignoCentro
                 }
 
                 command[1] = (byte)triggers.InTrigger.Type;
-                if (triggers.InTrigger.Type != TrignoTrigger.CentroTrigger.TYPE.NONE)
+                if (triggers.InTrigger.Type != InputTrigger.InputTriggerType.DISABLED)
                 {
                     command[2] = triggers.InTrigger.ChannelA.GetTriggerChannelSettings();
-                    // Types ordered before PULSE_STOP_AND_PULSE_START use a second input channel;
+                    // Types ordered before A_START_STOP_FALLING use a second input channel;
                     // the remaining types leave byte 3 at zero.
-                    if (triggers.InTrigger.Type < TrignoTrigger.CentroTrigger.TYPE.PULSE_STOP_AND_PULSE_START)
+                    if (triggers.InTrigger.Type < InputTrigger.InputTriggerType.A_START_STOP_FALLING)
                     {
                         command[3] = triggers.InTrigger.ChannelB.GetTriggerChannelSettings();
                     }
@@ -558,7 +558,7 @@ namespace SolmeLix.Utils.TrignoCentro
                 }
 
                 command[7] = (byte)triggers.StartOutTrigger.Type;
-                if (triggers.StartOutTrigger.Type != TrignoTrigger.CentroTrigger.TYPE.NONE)
+                if (triggers.StartOutTrigger.Type != OutputTrigger.OutputTriggerType.DISABLED)
                 {
                     // Takes the low three bytes of the duration in big-endian order, dropping the
                     // top byte. For example, 0x00012345 is written as 01 23 45.
@@ -568,7 +568,7 @@ namespace SolmeLix.Utils.TrignoCentro
                 }
 
                 command[12] = (byte)triggers.StopOutTrigger.Type;
-                if (triggers.StopOutTrigger.Type != TrignoTrigger.CentroTrigger.TYPE.NONE)
+                if (triggers.StopOutTrigger.Type != OutputTrigger.OutputTriggerType.DISABLED)
                 {
                     Buffer.BlockCopy((BitConverter.GetBytes(triggers.StopOutTrigger.PulseDuration)).Reverse().ToArray(), 1,
                         command, 13, 3);

@@ -46,6 +46,7 @@ namespace SolmeLix.Utils.TrignoCentro
         public enum OutputGain : byte
         {
             V1 = 0,
+            X1 = V1,
             V1_375 = 1,
             V1_25 = 2,
         }

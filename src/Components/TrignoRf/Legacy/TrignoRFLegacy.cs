@@ -9,7 +9,7 @@ using SolmeLix.Configurations.Component;
 using SolmeLix.Utils;
 
 using SolmeLix.Exceptions;
-using SolmeLix.Legacy;
+using SolmeLix.Components.Trigno;
 
 using SolmeLix.Frames;
 
@@ -25,6 +25,25 @@ namespace SolmeLix.Components.TrignoRf.Legacy
     /// </summary>
     public class TrignoRFLegacy : SensorTrignoRf
     {
+        /// <summary>
+        /// Sensor type codes that the base reports for the legacy sensors.
+        /// </summary>
+        public enum LegacySensorType
+        {
+            Standard = 0,
+            Mini = 1,
+            Lead = 2,
+            IMU = 3,
+            ForceFSR = 4,
+            EKG = 5,
+            LoadCell = 6,
+            Goniometer = 7,
+            Spring = 9,
+            Input = 10,
+            DirectionRelative = 12,
+            Trigger = 13
+        }
+
         #region private varibles
 
         /// <summary>

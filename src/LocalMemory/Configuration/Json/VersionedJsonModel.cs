@@ -4,11 +4,6 @@ using System;
 
 namespace SolmeLix.LocalMemory.Configuration.Json
 {
-    internal interface IVersionedModel
-    {
-        int Version { get; }
-    }
-
     internal abstract class VersionedJsonModel<TLatestModel> : IVersionedModel
     {
         internal abstract TLatestModel ConvertToLatestModelVersion();

@@ -396,16 +396,16 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
             // returns if the sensor count has actually changed. (was it a new sensor by DSYSNumber or was it an adjust by SID)
             if (this.AddSensorMemoryEntry(
                 new TrignoSensorMemoryEntry(
-                    sensorSID: sid,
+                    sid: sid,
                     SegmentNumber: SegmentNumber,
                     IndexNumber: IndexNumber,
-                    Sticker: sensor.PairNumber,
-                    SlotNumber: sensor.Slots[0],
-                    BasestationMode: sensor.Configuration.AvailableSampleModes[sensor.DefaultMode],
-                    DIO_0: sensor.Configuration.DigitalOutput0,
-                    DIO_1: sensor.Configuration.DigitalOutput1,
-                    DIO_6: sensor.Configuration.DigitalOutput2,
-                    quarantineFlag: false),
+                    stickerNumber: sensor.PairNumber,
+                    slotNumber: sensor.Slots[0],
+                    mode: sensor.Configuration.AvailableSampleModes[sensor.DefaultMode],
+                    dio_0: sensor.Configuration.DigitalOutput0,
+                    dio_1: sensor.Configuration.DigitalOutput1,
+                    dio_6: sensor.Configuration.DigitalOutput2,
+                    qFlag: false),
                 device))
             {
                 this.MarkedForUpdate = true;
@@ -810,10 +810,10 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
                     if (SID != 0)
                     {
                         memoryEntryList[i] = new LinkSensorMemoryEntry(
-                            SID: SID,
+                            sid: SID,
                             SegmentNumber: SegmentNumber,
                             IndexNumber: i,
-                            LinkData: Options);
+                            fullSensorData: Options);
                     }
                 }
             }
