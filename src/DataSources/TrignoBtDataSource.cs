@@ -88,6 +88,7 @@ namespace SolmeLix.DataSources
             : base("Trigno Bluetooth Device", pipelineId)
         {
             ApiTrace.Message("Adding BLE callbacks . . . ");
+            DSType = EvrelixDevices.SourceType.TRIGNO_BT;
 
             mAdapter = adapter;
             mAdapter.DeviceDiscovered += AdapterOnDeviceDiscovered;
