@@ -130,6 +130,7 @@ namespace SolmeLix.Transforms
 
                 SetInputChannelCounts(inputs.Count);
                 SetOutputChannelCounts(inputs.Count);
+                Initialized = true;
             }
         }
     }

@@ -130,9 +130,8 @@ namespace SolmeLix.Transforms
             // passed in.
             transformManager.FlushTransforms();
 
-			// Inputs of every transform are refilled, including intermediate ones whose ids must
-			// also appear in the data.
-			foreach (var chan in from transform in transformManager.Transforms from chan in transform.InputChannels select chan)
+			// Inputs found in the data are refilled; intermediate ones are filled by the chain.
+			foreach (var chan in from transform in transformManager.Transforms from chan in transform.InputChannels where data.Any(frame => frame.ContainsKey(chan.Id)) select chan)
 			{
 				chan.Samples.Clear();
 				// Each dictionary in the array is one frame; every frame must contain every root
@@ -154,11 +153,9 @@ namespace SolmeLix.Transforms
 			transformManager.FlushTransforms();
 
 			//rip through and load all the samples
-			foreach (var c in transformManager.Transforms.SelectMany(m => m.InputChannels))
+			foreach (var c in transformManager.Transforms.SelectMany(m => m.InputChannels).Where(c => data.ContainsKey(c.Id)))
 			{
                 c.Samples.Clear();
-				// Every input channel id, not just the sources, must be a key in data or this
-				// throws.
 				c.Samples.AddRange(data[c.Id]);
             }
 

@@ -254,10 +254,11 @@ namespace SolmeLix.Transforms
         /// <summary>
         /// Drops all channels and clears Initialized so the next ConfigureTransform rebuilds them.
         /// </summary>
-        internal void Reset()
+        internal virtual void Reset()
         {
             InputChans.Clear();
             OutputChans.Clear();
+            ChannelParentMap.Clear();
 
             Initialized = false;
         }

@@ -299,14 +299,19 @@ namespace SolmeLix.Transforms
         }
 
         /// <summary>
-        /// Adds parent links on every call without clearing the old ones, so calling it twice
-        /// duplicates ChildNodes and ParentNodes entries.
+        /// Rebuilds the parent links of the transforms now in the list.
         /// </summary>
         public void GenerateTopology()
         {
             if(Transforms.Count == 0)
             {
                 throw new TransformChainException("Error, pipeline cannot run without transforms.");
+            }
+
+            foreach (var transform in Transforms)
+            {
+                transform.ParentNodes.Clear();
+                transform.ChildNodes.Clear();
             }
 
             //check Input- Ouput Channel data

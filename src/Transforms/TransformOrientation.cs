@@ -25,9 +25,7 @@ namespace SolmeLix.Transforms
 
         public override void ConfigureTransform(List<Channel> transformInputChans, List<Guid> outputGUIDs)
         {
-            // True for an empty GUID list as well (0 % 3 == 0), in which case outputGUIDs[i]
-            // throws; the list needs at least three ids.
-            var doOutputGUIDsExist = ((outputGUIDs.Count % 3) == 0);
+            var doOutputGUIDsExist = outputGUIDs.Count != 0 && ((outputGUIDs.Count % 3) == 0);
             if(!Initialized)
             {
                 SetInputChannelCounts(4);

@@ -65,6 +65,7 @@ namespace SolmeLix.Transforms
                 }
                 SetInputChannelCounts(transformInputChans.Count);
                 SetOutputChannelCounts(transformInputChans.Count * 2);
+                Initialized = true;
             }
         }
 

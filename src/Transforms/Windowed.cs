@@ -461,13 +461,19 @@ namespace SolmeLix.Transforms
                         // channel i upward.
                         if (noPassesOccured)
                         {
-                            OutputChannels[i].Samples.AddRange(outBufferWindowFrame);
+                            foreach (var sample in outBufferWindowFrame)
+                            {
+                                OutputChannels[i].AddSample(sample);
+                            }
                         }
                         else
                         {
                             for (int j = 0; j < windowedSignal.Count() - 1; j++)
                             {
-                                OutputChannels[i + j].Samples.AddRange(windowedSignal[j]);
+                                foreach (var sample in windowedSignal[j])
+                                {
+                                    OutputChannels[i + j].AddSample(sample);
+                                }
                             }
                         }
 
@@ -639,6 +645,21 @@ namespace SolmeLix.Transforms
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Also drops the buffered frames and the windows that ConfigureTransform made (the -1
+        /// template stays), so the next ConfigureTransform builds them again.
+        /// </summary>
+        internal override void Reset()
+        {
+            base.Reset();
+            Clear();
+            if (!WindowsInitialized)
+            {
+                _movingWindows = _movingWindows.Where(mw => mw.Key == -1).ToDictionary(mw => mw.Key, mw => mw.Value);
+                _windowSettings = Utilities.GetAllWindowSettings(_movingWindows);
+            }
         }
 
         /// <summary>

@@ -89,6 +89,7 @@ namespace SolmeLix.Transforms
                 WindowSettings.Remove(-1);
                 SetInputChannelCounts(transformInputChans.Count);
                 SetOutputChannelCounts(transformInputChans.Count);
+                Initialized = true;
             }
         }
     }

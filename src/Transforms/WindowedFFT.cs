@@ -96,6 +96,7 @@ namespace SolmeLix.Transforms
                 }
 
                 WindowSettings.Remove(-1);
+                Initialized = true;
 
             }
         }
@@ -132,13 +133,14 @@ namespace SolmeLix.Transforms
                 if (IsFirstPass)
                 {
 
-                    // The first pass right-aligns the input in a zero-filled window, so the input
-                    // must not be longer than the window.
+                    // The first pass right-aligns the input (at most its last window) in a
+                    // zero-filled window.
+                    int firstCount = Math.Min(inputSize, signalToWindow.Length);
                     Array.Copy(inputSignal,
-                              0,
+                              inputSize - firstCount,
                               signalToWindow,
-                        signalToWindow.Length - InputChannels[i].Samples.Count,
-                        InputChannels[i].Samples.Count);
+                        signalToWindow.Length - firstCount,
+                        firstCount);
 
                     samplesAdded = inputSize;
 
@@ -200,20 +202,23 @@ namespace SolmeLix.Transforms
                 // arrived since the last one.
                 if (samplesAdded >= WindowSettings[i].SampleIncrement)
                 {
-                    // Weights are applied in place, so the buffered copy is the weighted data; the
-                    // buffer is rebuilt below before the next call.
+                    // Weights are applied to a copy, so the buffered window stays unweighted.
                     if (WindowSettings[i].UseWeights)
                     {
+                        signalToWindow = (double[])signalToWindow.Clone();
                         for (int j = 0; j < signalToWindow.Length; j++)
                         {
                             signalToWindow[j] *= WindowSettings[i].Weights[j];
                         }
                     }
                     (double[] AA, double[] BB) = FrequencyDomain.FFT(signalToWindow,
-                                                       1.0 / InputChannels[i].NativeSampleRate);
+                                                       1.0 / InputChannels[i].SampleRate);
 
-                    OutputChannels[i * 2].Samples.AddRange(AA);
-                    OutputChannels[(i * 2) + 1].Samples.AddRange(BB);
+                    for (int j = 0; j < AA.Length; j++)
+                    {
+                        OutputChannels[i * 2].AddSample(AA[j]);
+                        OutputChannels[(i * 2) + 1].AddSample(BB[j]);
+                    }
 
                     // After emitting, only the leftover samples count toward the next spectrum.
                     samplesAdded = leftoverId;

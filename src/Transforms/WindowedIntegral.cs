@@ -14,29 +14,29 @@ namespace SolmeLix.Transforms
 {
     /// <summary>
     /// Sliding-window transform that maps each input channel to one output channel fed by a
-    /// MovingMAV window, although the constructors take MovingIntegral windows.
+    /// MovingIntegral window.
     /// </summary>
     public class WindowedIntegral : Windowed
     {
         public WindowedIntegral(Dictionary<int, MovingIntegral> movingWindows, int inputChans, int outputChans, WindowType windowType = WindowType.Rectangular) : base(movingWindows.ToDictionary(mw => mw.Key, mw => (MovingWindow)mw.Value), inputChans, outputChans, windowType)
         {
-            Name = "Windowed_MAV";
+            Name = "Windowed_Integral";
         }
 
         public WindowedIntegral(MovingIntegral movingWindow, int inputChans, int outputChans, WindowType windowType = WindowType.Rectangular) : base(movingWindow, inputChans, outputChans, windowType)
         {
-            Name = "Windowed_MAV";
+            Name = "Windowed_Integral";
         }
 
         public WindowedIntegral(WindowType windowType)
         {
-            Name = "Windowed_MAV";
+            Name = "Windowed_Integral";
             WindowType = windowType;
         }
 
         public WindowedIntegral()
         {
-            Name = "Windowed_MAV";
+            Name = "Windowed_Integral";
             WindowType = WindowType.Rectangular;
         }
 
@@ -60,7 +60,7 @@ namespace SolmeLix.Transforms
 
                         WindowSettings.Add(i, ws);
                         // Last() is the entry just added, since keys are added in order 0, 1, 2.
-                        MovingWindows.Add(i, new MovingMAV(WindowSettings.Last().Value, "MAV"));
+                        MovingWindows.Add(i, new MovingIntegral(WindowSettings.Last().Value, "Integral"));
                         if (WindowType != WindowType.Rectangular)
                         {
                             WindowSettings[i].FillWeights(WindowGenerators.GetWindow(WindowType, WindowSettings[i].NumberOfSamples));
@@ -90,6 +90,7 @@ namespace SolmeLix.Transforms
 
                 SetInputChannelCounts(transformInputChans.Count);
                 SetOutputChannelCounts(transformInputChans.Count);
+                Initialized = true;
             }
         }
     }

@@ -87,6 +87,7 @@ namespace SolmeLix.Transforms
 
                 SetInputChannelCounts(transformInputChans.Count);
                 SetOutputChannelCounts(transformInputChans.Count);
+                Initialized = true;
             }
         }
     }

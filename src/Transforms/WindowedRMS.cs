@@ -89,6 +89,7 @@ namespace SolmeLix.Transforms
 
                 SetInputChannelCounts(transformInputChans.Count);
                 SetOutputChannelCounts(transformInputChans.Count);
+                Initialized = true;
             }
         }
     }

@@ -92,6 +92,7 @@ namespace SolmeLix.Transforms
                 SetInputChannelCounts(transformInputChans.Count);
                 // The output count is the sum of windows over all inputs, not the input count.
                 SetOutputChannelCounts(outIdx);
+                Initialized = true;
             }
         }
 

@@ -88,6 +88,7 @@ namespace SolmeLix.Transforms
 
                 SetInputChannelCounts(transformInputChans.Count);
                 SetOutputChannelCounts(transformInputChans.Count);
+                Initialized = true;
             }
         }
     }

@@ -91,6 +91,7 @@ namespace SolmeLix.Transforms
 
                 SetInputChannelCounts(inputs.Count);
                 SetOutputChannelCounts(inputs.Count);
+                Initialized = true;
             }
         }
     }
