@@ -264,7 +264,7 @@ namespace SolmeLix.DataSources
 
                     triggerFlags = new TrignoTrigger();
                     TrignoCentroUtils.SetTriggerConfiguration(ref m_cent, ref triggerFlags);
-                    m_NaturalFlatArray = new int[32];
+                    m_NaturalFlatArray = new int[32 * mTrignoComms.Length];
                     scanTimer = Stopwatch.StartNew();
                     success = m_cent.StartWithNoTriggers();
                     mRun = true;

@@ -117,7 +117,8 @@ namespace SolmeLix.DataSources
             LoadDeviceInfo();
 
             // The memory model of each base must exist before the stored system state is asserted
-            // on it.
+            // on it. Flash memory follows the base memory setting.
+            DeviceMemoryEnable = baseMemoryLocalStorage.IsMemoryEnabled;
             foreach (BaseComms b in mTrignoComms)
             {
                 mDeviceMemory.InitialRead(b, DSType);
@@ -199,7 +200,7 @@ namespace SolmeLix.DataSources
         public bool DeviceMemoryEnable
         {
             get { return !mDeviceMemory.MEMORY_OFF; }
-            set { mDeviceMemory.mMemoryOp = value ? MEMORY_OPERATIONS.On : MEMORY_OPERATIONS.Off; }
+            set { mDeviceMemory.mMemoryOp = value ? MEMORY_OPERATIONS.Hybrid : MEMORY_OPERATIONS.Off; }
         }
 
         /// <summary>
@@ -222,14 +223,22 @@ namespace SolmeLix.DataSources
             get { return ComponentRegistry.Values.Cast<SensorTrignoRf>().ToList(); }
         }
 
+        /// <summary>
+        /// The free slots a pairing can take, as flat indexes (base * 32 + slot), lowest first.
+        /// </summary>
         public List<int> AllocationBandwidthOptions
         {
-            get { throw new NotImplementedException(); }
+            get
+            {
+                return Enumerable.Range(0, mTrignoComms.Length * 32)
+                    .Where(i => mTrignoComms[i / 32].IsTypeValidSlot(i % 32) && !Components.Any(x => x.DeviceIdx == i / 32 && x.Slots.Contains(i % 32)))
+                    .ToList();
+            }
         }
 
         public int[] UnallocatedSensorSIDs
         {
-            get { throw new NotImplementedException(); }
+            get { return Components.Where(x => x.State != SelectionState.Allocated).Select(x => x.Properties.Sid).ToArray(); }
         }
         #endregion
 
@@ -244,6 +253,10 @@ namespace SolmeLix.DataSources
             TRIGGERED_SENSORS = new bool[SENSOR_INDEX_BY_GUID.Count];
             m_waitingForCompletionTask = true;
             mRunCompletionState = new TaskCompletionSource<bool>();
+            // The sensors of the run stay quarantined in the base memory until it ends cleanly, so
+            // that the next session sees an unsafe exit.
+            foreach (BaseComms b in mTrignoComms)
+                mDeviceMemory.UpdateDeviceMemory(b, Components.Where(x => x.State == SelectionState.Allocated).ToList());
             Task[] readers = Enumerable.Range(0, mTrignoComms.Length)
                 .Select(index => Task.Run(() => ReadTrignoFrames(outputQueue, outOfDateSensors, RunMode.RunSingleBase, index).Wait()))
                 .ToArray();
@@ -252,8 +265,11 @@ namespace SolmeLix.DataSources
             {
                 cts.Cancel();
             }
-            foreach (BaseComms b in mTrignoComms)
-                mDeviceMemory.UpdateDeviceMemory(b);
+            if (DeviceMemoryEnable)
+            {
+                foreach (BaseComms b in mTrignoComms)
+                    mDeviceMemory.ResetQuarantineFlags(b);
+            }
             mRunCompletionState.SetResult(true);
             m_waitingForCompletionTask = false;
         }
@@ -401,6 +417,7 @@ namespace SolmeLix.DataSources
             {
                 item.Value.Init();
             }
+            mBaseMemoryLocalStorage.SaveSystemStateToStorage(this);
         }
 
         /// <summary>
@@ -582,12 +599,26 @@ namespace SolmeLix.DataSources
             }
             sensor.DeviceIdx = flatIndex / 32;
             sensor.Slots = new[] { flatIndex % 32 };
-            sensor.PairNumber = pairNumber;
+            sensor.PairNumber = pairNumber < 0 ? RememberedPairNumber(comm, sid) : pairNumber;
             sensor.Properties.mSid = sid;
             sensor.Properties.mType = sensorType;
             sensor.State = SelectionState.Available;
             mDeviceMemory.NewSensor(sensor, comm);
             return sensor;
+        }
+
+        /// <summary>
+        /// The pair number the base memory holds for the sensor, or -1 (a sticker byte of 0xFF is
+        /// erased flash or no number).
+        /// </summary>
+        private int RememberedPairNumber(BaseComms comm, int sid)
+        {
+            if (!mDeviceMemory.PairingOrderMemory.TryGetValue(comm.GetHashCode(), out var memory) || !memory.TryGetValue(sid, out var entry))
+            {
+                return -1;
+            }
+            int sticker = ((TrignoSensorMemoryEntry)entry).StickerNumber;
+            return sticker == 0xFF ? -1 : sticker;
         }
 
         /// <summary>
@@ -865,29 +896,166 @@ namespace SolmeLix.DataSources
         #endregion
 
         #region Pairing
-        public Task<bool> AddTrignoComponent(CancellationToken cancellationToken, int pairNumber = -1, bool RequestToScanManually = false)
+        private static readonly PACKET_TYPE[] GetAssignmentGroups =
         {
-            throw new NotImplementedException();
+            PACKET_TYPE.GET_SENSOR_NUMBER_ASSIGNMENTS_0_7, PACKET_TYPE.GET_SENSOR_NUMBER_ASSIGNMENTS_8_15,
+            PACKET_TYPE.GET_SENSOR_NUMBER_ASSIGNMENTS_16_23, PACKET_TYPE.GET_SENSOR_NUMBER_ASSIGNMENTS_24_31
+        };
+        private static readonly PACKET_TYPE[] SetAssignmentGroups =
+        {
+            PACKET_TYPE.SET_SENSOR_NUMBER_ASSIGNMENTS_0_7, PACKET_TYPE.SET_SENSOR_NUMBER_ASSIGNMENTS_8_15,
+            PACKET_TYPE.SET_SENSOR_NUMBER_ASSIGNMENTS_16_23, PACKET_TYPE.SET_SENSOR_NUMBER_ASSIGNMENTS_24_31
+        };
+        private CancellationTokenSource mPairing;
+
+        /// <summary>
+        /// Pairs the sensor waiting in pairing mode to a slot: slot pairNumber - 1 (flat index)
+        /// when a number is given and PerformDynamicSlotAllocation is off, else the first free
+        /// slot. A slot held by another sensor is taken over only with PairingNumberOverwrite.
+        /// The new sensor is registered (ComponentAdded) and remembered in the base memory; with
+        /// RequestToScanManually its base is then scanned for PostPairScanTime seconds. Cancelling
+        /// the token, or CancelledPairingCleanup, aborts the pairing.
+        /// </summary>
+        public async Task<bool> AddTrignoComponent(CancellationToken cancellationToken, int pairNumber = -1, bool RequestToScanManually = false)
+        {
+            if (DatasourceState != EXCLUSIVE_STATE.NONE)
+            {
+                throw new BaseUSBBusyException("Base is already scanning or streaming.");
+            }
+            int flat = pairNumber > 0 && !PerformDynamicSlotAllocation ? pairNumber - 1 : AllocationBandwidthOptions.DefaultIfEmpty(-1).First();
+            if (flat < 0 || flat >= mTrignoComms.Length * 32 || !mTrignoComms[flat / 32].IsTypeValidSlot(flat % 32))
+            {
+                return false;
+            }
+            int baseIndex = flat / 32;
+            SensorTrignoRf previous = Components.FirstOrDefault(x => x.DeviceIdx == baseIndex && x.Slots.Contains(flat % 32));
+            if (previous != null && !PairingNumberOverwrite)
+            {
+                return false;
+            }
+
+            mHwManager.SlotsInvolvedWithCurrentPairingSession.Add(flat);
+            mPairing = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            string fw = "";
+            int sid = -1;
+            int type = 0;
+            bool paired = await Task.Run(() => TrignoUtils.PairSensor(flat % 32, out fw, out sid, out type, ref mTrignoComms[baseIndex], mPairing.Token));
+            mPairing = null;
+            if (!paired)
+            {
+                CancelledPairingCleanup();
+                return false;
+            }
+
+            // The base has given the slot to the new sensor, and a re-paired sensor has left its
+            // old slot.
+            foreach (var replaced in Components.Where(x => x == previous || x.Properties.Sid == sid))
+            {
+                RemovePhysicalComponent(replaced);
+            }
+            CheckFlatArray(sid);
+            m_NaturalFlatArray[flat] = sid;
+            SensorTrignoRf sensor = CreateComponent(mTrignoComms[baseIndex], (byte)type, sid, sid.ToString(), flat, pairNumber);
+            sensor.Properties.mFw = fw;
+            AddPhysicalComponent(sensor);
+            if (mDeviceMemory.MarkedForUpdate)
+            {
+                mDeviceMemory.UpdateDeviceMemory(mTrignoComms[baseIndex]);
+            }
+            mHwManager.SlotsInvolvedWithCurrentPairingSession.Clear();
+
+            if (RequestToScanManually)
+            {
+                PostPairMonitor = true;
+                SetDataGathering(baseIndex, true);
+                await Task.Run(() => ReadTrignoFrames(null, null, RunMode.ScanOnly, baseIndex).Wait());
+                PostPairMonitor = false;
+            }
+            return true;
         }
 
+        /// <summary>
+        /// Frees the sensor's slots on its base (SID 0 in the sensor number assignments) and
+        /// removes it (ComponentRemoved).
+        /// </summary>
         public bool RemoveTrignoComponent(SensorTrignoRf sensor)
         {
-            throw new NotImplementedException();
+            byte[] table = ComponentRegistry.ContainsKey(sensor.Id) ? ReadAssignments(sensor.DeviceIdx) : null;
+            if (table == null)
+            {
+                return false;
+            }
+            foreach (int slot in sensor.Slots.Where(x => x >= 0 && x < 32))
+            {
+                Array.Clear(table, 3 * slot, 3);
+                m_NaturalFlatArray[sensor.DeviceIdx * 32 + slot] = 0;
+            }
+            return WriteAssignments(sensor.DeviceIdx, table) && RemovePhysicalComponent(sensor);
         }
 
         public int SupportedNumberOfSlots()
         {
-            throw new NotImplementedException();
+            return mTrignoComms.Sum(b => Enumerable.Range(0, 32).Count(b.IsTypeValidSlot));
         }
 
+        /// <summary>
+        /// The SID the base assigns to each slot (flat index base * 32 + slot; 0 = free), or null
+        /// when a base does not answer.
+        /// </summary>
         public int[] GetAssignmentPacket()
         {
-            throw new NotImplementedException();
+            int[] sids = new int[mTrignoComms.Length * 32];
+            for (int i = 0; i < mTrignoComms.Length; i++)
+            {
+                byte[] table = ReadAssignments(i);
+                if (table == null)
+                {
+                    return null;
+                }
+                for (int slot = 0; slot < 32; slot++)
+                {
+                    sids[i * 32 + slot] = (table[3 * slot] << 16) + (table[3 * slot + 1] << 8) + table[3 * slot + 2];
+                }
+            }
+            return sids;
         }
 
+        /// <summary>
+        /// The 96-byte assignment table: three bytes of SID per slot, most significant first. USB
+        /// and Lite bases hand it over in four groups of eight slots.
+        /// </summary>
+        private byte[] ReadAssignments(int baseIndex)
+        {
+            if (mTrignoComms[baseIndex].IsType(TRIGNO_TYPE.CENTRO))
+            {
+                return SendCommand(baseIndex, PACKET_TYPE.GET_SENSOR_NUMBER_ASSIGNMENTS, new byte[0], 96);
+            }
+            var groups = GetAssignmentGroups.Select(type => SendCommand(baseIndex, type, new byte[0], 24)).ToArray();
+            return groups.Contains(null) ? null : groups.SelectMany(g => g.Take(24)).ToArray();
+        }
+
+        private bool WriteAssignments(int baseIndex, byte[] table)
+        {
+            if (mTrignoComms[baseIndex].IsType(TRIGNO_TYPE.CENTRO))
+            {
+                return SendCommand(baseIndex, PACKET_TYPE.SET_SENSOR_NUMBER_ASSIGNMENTS, table.Take(96).ToArray(), 1) != null;
+            }
+            return Enumerable.Range(0, 4).All(g => SendCommand(baseIndex, SetAssignmentGroups[g], table.Skip(24 * g).Take(24).ToArray(), 24) != null);
+        }
+
+        /// <summary>
+        /// A pairing in progress stops waiting and aborts itself; otherwise every base gets
+        /// PAIR_SENSOR_ABORT. The slots stay as they were.
+        /// </summary>
         public override bool CancelledPairingCleanup()
         {
-            throw new NotImplementedException();
+            if (mPairing != null)
+            {
+                mPairing.Cancel();
+                return true;
+            }
+            mHwManager.SlotsInvolvedWithCurrentPairingSession.Clear();
+            return Enumerable.Range(0, mTrignoComms.Length).All(i => SendCommand(i, PACKET_TYPE.PAIR_SENSOR_ABORT, new byte[0], 1) != null);
         }
         #endregion
     }

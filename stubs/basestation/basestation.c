@@ -9,11 +9,15 @@
  *
  * How many bases it reports comes from the environment variable SOLMELIX_BASESTATION_COUNT
  * (libSiUSBXp.so) or SOLMELIX_CENTRO_COUNT (CentroUSB_64.dll); without it there are none.
+ * A sensor waits in pairing mode while SOLMELIX_PAIRING_SENSOR is set to 1: PAIR_SENSOR pairs it
+ * to the requested slot; otherwise the request stays open until PAIR_SENSOR_ABORT. Setting the
+ * sensor number assignments moves or frees slots (a zero SID frees its slot).
  *
  * After a start command it sends one frame per paired slot every 13.5 ms, frame numbers from 1.
  * A base station sends WIRELESS_SENSOR_DATA [fn(2)][0][slot][60]; a Centro sends one
  * WIRELESS_SENSOR_DATA [fn(2)][n] followed by n sensor frames [0][slot][60]. With the global
- * information bit set the 60 bytes describe the sensor (sid, name, type, battery ...); otherwise
+ * information bit set the 60 bytes describe the sensor (sid, name, type, battery ...), and once a
+ * second (every 74 frames) a BATTERY packet [slot][mV(2)] per sensor follows; otherwise
  * they hold 30 big-endian 16-bit words, the same for every mode (each mode is 16-bit words):
  * word k of frame fn is 32768 + 100 * (((fn * 30 + k) % 200) - 100), a sawtooth.
  * Triggers: a base station started with ENABLE_START_INPUT_TRIGGER sends START_TRIGGER_INFO
@@ -175,6 +179,22 @@ static void send_trigger(base_t *b, int kind, uint32_t fn)
 #endif
 }
 
+/* one BATTERY packet per sensor: [slot][mV hi][mV lo], padded to the table's 20 bytes */
+static void send_battery(base_t *b)
+{
+    for (int slot = 0; slot < SLOTS; slot++) {
+        uint8_t battery[20] = {(uint8_t)slot};
+        if (!b->sid[slot])
+            continue;
+        put16(battery + 1, 4000);
+#ifdef CENTRO
+        reply(b, 0x4005, battery, 20);
+#else
+        reply(b, 0x18, battery, 20);
+#endif
+    }
+}
+
 /* queue every frame that is due by now */
 static void produce(base_t *b)
 {
@@ -188,6 +208,8 @@ static void produce(base_t *b)
             send_trigger(b, 0, fn);
         if (fn == STOP_FRAME && b->stop_trigger)
             send_trigger(b, 1, fn);
+        if (fn % 74 == 0 && ((b->global & 1) || b->beacons == 1))
+            send_battery(b);
 #ifdef CENTRO
         int n = 0;
         put16(packet, (int)fn);
@@ -236,17 +258,36 @@ static void stop(base_t *b)
     b->mode = 1;
 }
 
-/* a new sensor in the slot: SENSOR_PAIRED_RESPONSE [slot][sid(3)][fw(2)][type] */
+/* the sensor in pairing mode, if there is one, goes to the slot:
+   SENSOR_PAIRED_RESPONSE [slot][sid(3)][fw(2)][type] */
 static void pair(base_t *b, int code, int response, int slot)
 {
+    const char *waiting = getenv("SOLMELIX_PAIRING_SENSOR");
     uint8_t status = slot < SLOTS ? 0 : 2;
     reply(b, code + 1, &status, 1);
-    if (status)
+    if (status || !waiting || atoi(waiting) != 1)
         return;
     set_sensor(b, slot, 0x020000 + (uint32_t)(b - bases) * 0x100 + slot, 14);
     uint8_t paired[7] = {(uint8_t)slot, (uint8_t)(b->sid[slot] >> 16), (uint8_t)(b->sid[slot] >> 8),
                          (uint8_t)b->sid[slot], b->fw[slot][0], b->fw[slot][1], b->type[slot]};
     reply(b, response, paired, 7);
+}
+
+/* the host's sensor number assignments: each slot takes the sensor of its SID (0 frees it) */
+static void assign(base_t *b)
+{
+    uint32_t sid[SLOTS];
+    uint8_t type[SLOTS];
+    memcpy(sid, b->sid, sizeof sid);
+    memcpy(type, b->type, sizeof type);
+    for (int slot = 0; slot < SLOTS; slot++) {
+        const uint8_t *a = b->assignments + slot * 3;
+        b->sid[slot] = (uint32_t)a[0] << 16 | (uint32_t)a[1] << 8 | a[2];
+        b->type[slot] = 14;
+        for (int k = 0; k < SLOTS; k++)
+            if (b->sid[slot] && sid[k] == b->sid[slot])
+                b->type[slot] = type[k];
+    }
 }
 
 typedef struct {
@@ -286,6 +327,8 @@ static void handle(base_t *b, int code, const uint8_t *p, int len)
         }
         if (code == r->set) {
             memcpy(value, p, (size_t)len < r->len ? (size_t)len : r->len);
+            if (r->offset >= offsetof(base_t, assignments) && r->offset < offsetof(base_t, assignments) + sizeof b->assignments)
+                assign(b);
 #ifdef CENTRO
             uint8_t ok = 0;
             reply(b, code + 1, &ok, 1);

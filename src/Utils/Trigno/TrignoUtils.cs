@@ -14,10 +14,10 @@ namespace SolmeLix.Utils.Trigno
     {
         /// <summary>
         /// Pairs one sensor slot. It opens the link and closes it on every return, and reports the
-        /// sensor's SID, firmware text and type only on success.
+        /// sensor's SID, firmware text and type only on success. A cancelled token ends the wait.
         /// </summary>
         internal static bool PairSensor(int sensor, out string fw, out int sid, out int sensorType,
-                                        ref BaseComms trignoComms)
+                                        ref BaseComms trignoComms, System.Threading.CancellationToken cancellationToken = default)
         {
             // Failure values: sid -1, type 31 and empty firmware text are what callers see when
             // pairing fails.
@@ -56,9 +56,9 @@ namespace SolmeLix.Utils.Trigno
             }
 
             // After the acknowledgement, read failures and unrelated frames are skipped, and the
-            // loop ends only when a paired response arrives.
+            // loop ends when a paired response arrives or the token is cancelled.
             bool waiting = true;
-            while (waiting)
+            while (waiting && !cancellationToken.IsCancellationRequested)
             {
                 if (trignoComms.ReadFrame(out packetType, out packetSize, message, false, false) != 0)
                 {
@@ -90,6 +90,7 @@ namespace SolmeLix.Utils.Trigno
                 }
             }
 
+            trignoComms.Close();
             return false;
         }
 
