@@ -123,6 +123,7 @@ namespace SolmeLix.DataSources
 
             mRawFrames = new Dictionary<Guid, RfFrameBuilder>();
 
+            mDeviceMemory.mMemoryOp = MEMORY_OPERATIONS.Hybrid;
             for( int i = 0; i < mLinkComms.Length; i++)
             {
                 mDeviceMemory.InitialRead(mLinkComms[i], DSType);
@@ -462,6 +463,8 @@ namespace SolmeLix.DataSources
                 uint frameNumber = 0;
                 ushort frameOffset = 0;
 
+                // The readers of several links share the packet cache and the time alignment.
+                lock (IncompletePackets)
                 switch (type)
                 {
                     case PACKET_TYPE.FOUND_ANT_SENSOR_RESPONSE:
@@ -527,7 +530,7 @@ namespace SolmeLix.DataSources
                         s += rdata[3];
                         sid = (uint)(rdata[4] << 8);
                         sid += rdata[5];
-                        Guid sensorGuid = CreateSensorGUID(sid, (int)rdata[6]);
+                        Guid sensorGuid = CreateSensorGUID(sid, rdata[6] == 17 ? 11 : (int)rdata[6]);
 
                         if (AlignFrame(SourceType.TRIGNO_LINK, sensorGuid, m, s, ref frameNumber, ref frameOffset, Components.Where(x => x.Id == sensorGuid).FirstOrDefault().SensorDelay))
                         {
@@ -571,8 +574,8 @@ namespace SolmeLix.DataSources
 
                             if (dataLength - (11 + neededBytes) > 0) {
                                 Array.Copy(rdata, 11 + neededBytes, rdata, 11, dataLength - (11 + neededBytes));
-                                dataLength -= neededBytes;
                             }
+                            dataLength -= neededBytes;
 
                             IncompletePackets.Remove(sensorGuid);
 
@@ -580,7 +583,7 @@ namespace SolmeLix.DataSources
                             {
                                 if (combinedData.Length != 0)
                                 {
-                                    byte[] moticonData = combinedData.Skip(2).ToArray();
+                                    byte[] moticonData = combinedData;
 
                                     int frameTimeStamp = SensorTrignoLinkMoticon.RipTimestamp(moticonData);
                                     if (frameTimeStamp > 0)
@@ -1131,7 +1134,7 @@ namespace SolmeLix.DataSources
 
         public override bool EraseMemory(int linkIndex)
         {
-            return mLinkComms[linkIndex].EraseFlash() == SEND_COMMAND_RESULT.SUCCESS;
+            return mLinkComms[linkIndex].EraseFlash() == SEND_COMMAND_RESULT.READY;
         }
     }
 }

@@ -1,14 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Plugin.BLE.Abstractions;
 using SolmeLix.Components.TrignoBT;
-using SolmeLix.Configurations;
 using SolmeLix.Configurations.DataSource;
 using SolmeLix.EvrelixDevices;
 using SolmeLix.Pipelines;
-using SolmeLix.Transforms;
 using SolmeLix.Utils;
 using Xunit;
 
@@ -68,35 +65,16 @@ namespace SolmeLix.Tests
             Assert.True(await manager.SelectComponentAsync(sensor));
             pipeline.SetActiveDataSources(SourceType.TRIGNO_BT);
             Assert.True(pipeline.ApplyInputConfigurations(new BTDsConfig()));
-            var raw = new TransformRawData();
-            raw.ConfigureTransform(sensor.Chans);
-            pipeline.TransformManager.AddTransform(raw);
-            var output = new OutputConfig();
-            sensor.Chans.ForEach(c => output.MapGuid(c.Id, sensor.Id));
-            Assert.True(pipeline.ApplyOutputConfigurations(output));
-
+            var output = new RawOutput(pipeline, sensor);
+            Assert.True(output.Applied);
             var emg = sensor.Chans.Single(c => c.Name == "EMG 1");
             var accX = sensor.Chans.Single(c => c.Name == "ACC X");
-            var received = new Dictionary<Guid, List<double>> { [emg.Id] = new List<double>(), [accX.Id] = new List<double>() };
             var complete = new TaskCompletionSource<bool>();
-            pipeline.CollectionDataReady += (s, e) =>
-            {
-                lock (received)
-                {
-                    foreach (var channel in e.Data.SelectMany(f => f.SensorData).Where(d => d.Id == sensor.Id).SelectMany(d => d.ChannelData))
-                    {
-                        if (received.ContainsKey(channel.Id))
-                        {
-                            received[channel.Id].AddRange(channel.Data);
-                        }
-                    }
-                }
-            };
             pipeline.CollectionComplete += (s, e) => complete.TrySetResult(true);
             pipeline.RunTime = 60;
 
             Assert.True(await pipeline.Start());
-            for (int i = 0; i < 100 && received[emg.Id].Count < 14 * 40; i++)
+            for (int i = 0; i < 100 && output.Samples(emg).Count < 14 * 40; i++)
             {
                 await Task.Delay(100);
             }
@@ -105,19 +83,12 @@ namespace SolmeLix.Tests
             Assert.Equal(Pipeline.ProcessState.Armed, pipeline.CurrentState);
 
             // The stand-in sends the n-th sample of a channel as 2^15 + n.
-            lock (received)
-            {
-                Assert.True(received[emg.Id].Count >= 14 * 40);
-                for (int n = 0; n < received[emg.Id].Count; n++)
-                {
-                    Assert.Equal(emg.GetScaledSample(32768 + n), received[emg.Id][n], 9);
-                }
-                Assert.True(received[accX.Id].Count >= 40);
-                for (int n = 0; n < received[accX.Id].Count; n++)
-                {
-                    Assert.Equal(accX.GetScaledSample((short)(32768 + n)), received[accX.Id][n], 9);
-                }
-            }
+            var emgSamples = output.Samples(emg);
+            Assert.True(emgSamples.Count >= 14 * 40);
+            Assert.Equal(Enumerable.Range(0, emgSamples.Count).Select(n => emg.GetScaledSample(32768 + n)), emgSamples);
+            var accSamples = output.Samples(accX);
+            Assert.True(accSamples.Count >= 40);
+            Assert.Equal(Enumerable.Range(0, accSamples.Count).Select(n => accX.GetScaledSample((short)(32768 + n))), accSamples);
         }
     }
 }

@@ -38,10 +38,10 @@ namespace SolmeLix.Components.TrignoLink
         public int Sid {
             get
             {
-                // Sensor ID is the first four GUID bytes read big-endian. For example, bytes 00 00
-                // 01 02 give 258.
+                // Sensor ID is the first four GUID bytes read little-endian, as CreateSensorGUID
+                // stores it. For example, bytes 02 01 00 00 give 258.
                 var g = Id.ToByteArray();
-                return (g[0] << 24) + (g[1] << 16) + (g[2] << 8) + g[3];
+                return (g[3] << 24) + (g[2] << 16) + (g[1] << 8) + g[0];
             }
         }
 

@@ -61,6 +61,7 @@ namespace SolmeLix.Components.TrignoLink
         {
             Mode = AvantiMode.SR_40;
             ((TrignoLinkCompConfig)InternalConfiguration).BT_ConnectionInterval = 24;
+            LoadConfiguration();
         }
 
         internal override void LoadConfiguration()

@@ -122,7 +122,6 @@ namespace SolmeLix.Components.TrignoLink
             Pressure_Count = 0;
             ACC_Count = 0;
             GYRO_Count = 0;
-            GRF_Count = 0;
             COP_Count = 0;
         }
 

@@ -447,9 +447,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     {
                         if (buff[0] == 0)
                         {
-                            // Success on the first step returns right away, so the later VO2 steps
-                            // run only after a failed result.
-                            return true;
+                            loopConnectionAttempt = false;
                         }
                         else
                         {
@@ -487,7 +485,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     {
                         if (buff[0] == 0)
                         {
-                            return true;
+                            loopConnectionAttempt = false;
                         }
                         else
                         {
@@ -524,7 +522,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     {
                         if (buff[0] == 0)
                         {
-                            return true;
+                            loopConnectionAttempt = false;
                         }
                         else
                         {
