@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using SolmeLix.EvrelixDevices;
 using SolmeLix.Exceptions;
 using SolmeLix.Utils.TrignoConfiguration;
@@ -12,29 +11,15 @@ namespace SolmeLix.Tests
     /// </summary>
     public class BaseStationTests : IDisposable
     {
-        // The stand-in reads its settings with getenv, which Environment.SetEnvironmentVariable does not reach on Linux.
-        [DllImport("libc")]
-        private static extern int setenv(string name, string value, int overwrite);
-
-        [DllImport("libc")]
-        private static extern int unsetenv(string name);
-
-        internal static void StandInBases(int baseStations, int centros)
-        {
-            setenv("SOLMELIX_BASESTATION_COUNT", baseStations.ToString(), 1);
-            setenv("SOLMELIX_CENTRO_COUNT", centros.ToString(), 1);
-        }
-
         public BaseStationTests()
         {
-            StandInBases(0, 0);
+            BaseStationStandIn.Set(0, 0);
         }
 
         public void Dispose()
         {
             TestPipelines.RemoveAll();
-            unsetenv("SOLMELIX_BASESTATION_COUNT");
-            unsetenv("SOLMELIX_CENTRO_COUNT");
+            BaseStationStandIn.Set(0, 0);
         }
 
         [Theory]
@@ -42,7 +27,7 @@ namespace SolmeLix.Tests
         [InlineData(0, 1, "Trigno Centro", "06-00-00 | 04-00", "Centro ID", "7973")]
         public void ABaseIsListedWithItsIdAndFirmware(int baseStations, int centros, string name, string firmware, string idKey, string id)
         {
-            StandInBases(baseStations, centros);
+            BaseStationStandIn.Set(baseStations, centros);
             var pipeline = TestPipelines.Create("rf-info", SourceType.TRIGNO_RF);
 
             var info = Assert.Single(pipeline.DataSourceInfo[SourceType.TRIGNO_RF]);
@@ -54,7 +39,7 @@ namespace SolmeLix.Tests
         [Fact]
         public void TheFrequencySetIsChangedAndReadBack()
         {
-            StandInBases(1, 0);
+            BaseStationStandIn.Set(1, 0);
             var pipeline = TestPipelines.Create("rf-frequency", SourceType.TRIGNO_RF);
 
             Assert.True(pipeline.ChangeFrequencySet(FREQUENCY_SETS.C));

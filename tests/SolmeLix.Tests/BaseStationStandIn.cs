@@ -1,0 +1,20 @@
+using System.Runtime.InteropServices;
+
+namespace SolmeLix.Tests
+{
+    /// <summary>
+    /// The setting of the base-station stand-in (stubs/basestation): how many bases it reports. It reads the
+    /// environment with getenv, which Environment.SetEnvironmentVariable does not reach on Linux.
+    /// </summary>
+    internal static class BaseStationStandIn
+    {
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
+
+        public static void Set(int baseStations, int centros)
+        {
+            setenv("SOLMELIX_BASESTATION_COUNT", baseStations.ToString(), 1);
+            setenv("SOLMELIX_CENTRO_COUNT", centros.ToString(), 1);
+        }
+    }
+}
