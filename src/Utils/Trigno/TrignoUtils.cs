@@ -515,8 +515,9 @@ namespace SolmeLix.Utils.Trigno
                 }
                 else if (packetType == PACKET_TYPE.WIRELESS_SENSOR_DATA)
                 {
-                    // Only the low four bits select the slot, so the index is always 0 to 15.
-                    int sensorID = (buffer1[4] & 15);
+                    // The slot follows the frame number and a zero byte ([fn hi][fn lo][0][slot]); only
+                    // the low four bits select it, so the index is always 0 to 15.
+                    int sensorID = (buffer1[3] & 15);
                     sensorReporting[sensorID] = true;
                 }
 
