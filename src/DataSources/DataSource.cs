@@ -341,11 +341,10 @@ namespace SolmeLix.DataSources
                         }
                         RadioData[FrameQ.Q[frameIdx][idx].FrameNumber].Add(((RFDiagnosticFrame)FrameQ.Q[frameIdx][idx]).Slot, ((RFDiagnosticFrame)FrameQ.Q[frameIdx][idx]).RadioData);
                     }
-                    else
+                    // A frame of a unit removed during the run is dropped.
+                    else if (ComponentRegistry.TryGetValue(FrameQ.Q[frameIdx][idx].ComponentId, out Component component))
                     {
-                        // Every other frame must belong to a registered unit, or the indexer
-                        // throws KeyNotFoundException.
-                        ComponentRegistry[FrameQ.Q[frameIdx][idx].ComponentId].ParseFrames(FrameQ.Q[frameIdx][idx]);
+                        component.ParseFrames(FrameQ.Q[frameIdx][idx]);
                     }
                 }
             }

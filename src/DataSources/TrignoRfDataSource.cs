@@ -116,15 +116,9 @@ namespace SolmeLix.DataSources
 
             LoadDeviceInfo();
 
-            // The memory model of each base must exist before the stored system state is asserted
-            // on it.
             foreach (BaseComms b in mTrignoComms)
             {
                 mDeviceMemory.InitialRead(b, DSType);
-            }
-            if (DeviceCount > 0)
-            {
-                mBaseMemoryLocalStorage.LoadSystemStateFromStorage(this);
             }
         }
 
