@@ -27,7 +27,7 @@ namespace SolmeLix.Tests
 
         public RfPairingTests()
         {
-            BaseStationTests.StandInBases(1, 0);
+            BaseStationStandIn.Set(1, 0);
             SensorInPairingMode(false);
         }
 
@@ -35,7 +35,7 @@ namespace SolmeLix.Tests
         {
             TestPipelines.RemoveAll();
             SensorInPairingMode(false);
-            BaseStationTests.StandInBases(0, 0);
+            BaseStationStandIn.Set(0, 0);
         }
 
         private static void SensorInPairingMode(bool waiting)
