@@ -192,6 +192,9 @@ namespace SolmeLix {
                                 if (FrameQ.Q[i][j].DSType == SourceType.TRIGNO_LINK && !sensorUpdates[i].ContainsKey(FrameQ.Q[i][j].ComponentId)) {
                                     sensorUpdates[i].Add(FrameQ.Q[i][j].ComponentId, (ushort)(FrameQ.Q[i][j] as TrignoFrame).StartTime);
                                 }
+                                if (FrameQ.Q[i][j] is SimFrame simFrame && !sensorUpdates[i].ContainsKey(simFrame.ComponentId)) {
+                                    sensorUpdates[i].Add(simFrame.ComponentId, simFrame.OffsetTime);
+                                }
                             }
                             // Flush, then process, then update must run in this order for every
                             // slot, so the transforms only see data from one frame number.
@@ -349,6 +352,10 @@ namespace SolmeLix {
                         if (FrameQ.Q[i][j].DSType == SourceType.TRIGNO_LINK && !sensorUpdates[i].ContainsKey(FrameQ.Q[i][j].ComponentId))
                         {
                             sensorUpdates[i].Add(FrameQ.Q[i][j].ComponentId, (ushort)(FrameQ.Q[i][j] as TrignoFrame).StartTime);
+                        }
+                        if (FrameQ.Q[i][j] is SimFrame simFrame && !sensorUpdates[i].ContainsKey(simFrame.ComponentId))
+                        {
+                            sensorUpdates[i].Add(simFrame.ComponentId, simFrame.OffsetTime);
                         }
                     }
                     transformModule.FlushTransforms();

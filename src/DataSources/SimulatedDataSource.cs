@@ -87,11 +87,10 @@ namespace SolmeLix.DataSources
 
                     if (sChan.SignalType == SignalType.SHPF)
                     {
-                        // SHPF channels replay stored frames, wrapping with the modulo;
-                        // mTotalFrames of zero makes this throw.
-                        Data.AddRange(sChan.DataFrames[mElapsedFrames % mTotalFrames].Item2);
+                        // SHPF channels replay stored frames, wrapping with the modulo.
+                        Data.AddRange(sChan.DataFrames[mElapsedFrames % sChan.DataFrames.Length].Item2);
                         // Only the last SHPF channel's offset survives for the frame.
-                        offset = sChan.DataFrames[mElapsedFrames % mTotalFrames].Item1;
+                        offset = sChan.DataFrames[mElapsedFrames % sChan.DataFrames.Length].Item1;
                     }
                     else
                     {
@@ -128,6 +127,7 @@ namespace SolmeLix.DataSources
             // The run length is read from the configuration at start, so it must be a SimDsConfig
             // set before reading.
             mSimulationTime = ((Configurations.DataSource.SimDsConfig)DsConfig).SimulationTime;
+            mElapsedFrames = 0;
             foreach (KeyValuePair<Guid, Component> kvpComponent in ComponentRegistry.Where(c => c.Value.State == SelectionState.Allocated))
             {
                 // Units allocated later in the run have no builder, so their frames would throw on

@@ -470,12 +470,10 @@ namespace SolmeLix.Pipelines
                     return false;
                 }
                 mConfigurations[stype] = dsConfig;
-                // With no explicit selection, RF alone becomes active, even when the configured
-                // source is a different type. The loop below then applies only the configs of
-                // active sources that exist.
+                // With no explicit selection, the configured source alone becomes active.
                 if (mActiveSources.Count == 0)
                 {
-                    mActiveSources = new List<SourceType>() { SourceType.TRIGNO_RF };
+                    mActiveSources = new List<SourceType>() { stype };
                 }
                 foreach (var dsType in mActiveSources)
                 {

@@ -146,10 +146,6 @@ namespace SolmeLix.Channels.Simulated
             set { pData = value; }
         }
 
-        /// <summary>
-        /// Only the second constructor assigns this. Channels built with the first constructor
-        /// report a sample rate of 0.
-        /// </summary>
         public override double SampleRate { get; }
         public int SensorId { get; }
 
@@ -175,6 +171,7 @@ namespace SolmeLix.Channels.Simulated
             // The frame interval comes from the simulated data source's interval, converted to
             // seconds by dividing by 1000. For example, an interval of 50 gives 0.05 s.
             FrameInterval = DataSources.SimulatedDataSource.mInterval / 1000.0;
+            SampleRate = SamplesPerFrame / FrameInterval;
             this.Unit = Unit;
 
 

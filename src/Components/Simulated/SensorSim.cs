@@ -57,7 +57,7 @@ namespace SolmeLix.Components.Simulated
         /// </summary>
         internal override void LoadConfiguration()
         {
-
+            Chans.Clear();
             foreach(var ch in SimChannels)
             {
                 Chans.Add(ch);
@@ -84,7 +84,7 @@ namespace SolmeLix.Components.Simulated
                 // A SamplesPerFrame of -1 means the count varies, so it is read from this frame's
                 // entry in DataFrames.
                 if (SimChannels[chanIndex].SamplesPerFrame == -1)
-                    samples = SimChannels[chanIndex].DataFrames[(int)sf.FrameNumber].Item2.Count;
+                    samples = SimChannels[chanIndex].DataFrames[(int)sf.FrameNumber % SimChannels[chanIndex].DataFrames.Length].Item2.Count;
                 else
                     samples = SimChannels[chanIndex].SamplesPerFrame;
 
