@@ -65,7 +65,7 @@ namespace SolmeLix.Tests
             Assert.True(await manager.SelectComponentAsync(sensor));
             pipeline.SetActiveDataSources(SourceType.TRIGNO_BT);
             Assert.True(pipeline.ApplyInputConfigurations(new BTDsConfig()));
-            var output = new RawOutput(pipeline, sensor);
+            var output = new RawOutput(pipeline);
             Assert.True(output.Applied);
             var emg = sensor.Chans.Single(c => c.Name == "EMG 1");
             var accX = sensor.Chans.Single(c => c.Name == "ACC X");

@@ -35,6 +35,40 @@ namespace SolmeLix.Tests
         }
 
         [Fact]
+        public async Task LiteBaseStreamsASensorThroughTheRfSource()
+        {
+            mBases.Add(new SerialBaseStandIn("lite"));
+            SerialBaseStandIn.Use(mBases.ToArray());
+            var pipeline = TestPipelines.Create("lite", SourceType.TRIGNO_RF);
+            var rf = pipeline.TrignoRfManager;
+            Assert.Equal("Trigno Lite", pipeline.DataSourceInfo[SourceType.TRIGNO_RF].Single()["Hardware Name"]);
+            rf.InformationScanTime = 1;
+            Assert.True(await pipeline.Scan());
+            Assert.Equal(2, rf.Components.Count);
+            var sensor = rf.Components.Single(x => x.Slots[0] == 0);
+            sensor.SelectSampleMode("EMG_IM_2G_250DPS");
+            Assert.True(await rf.SelectComponentAsync(sensor));
+            Assert.True(pipeline.ApplyInputConfigurations());
+            var output = new RawOutput(pipeline);
+            Assert.True(output.Applied);
+            var complete = new TaskCompletionSource<bool>();
+            pipeline.CollectionComplete += (s, e) => complete.TrySetResult(true);
+            pipeline.RunTime = 30;
+
+            Assert.True(await pipeline.Start());
+            await Task.Delay(1000);
+            Assert.True(await pipeline.Stop());
+            Assert.Same(complete.Task, await Task.WhenAny(complete.Task, Task.Delay(10000)));
+            Assert.Equal(Pipeline.ProcessState.Armed, pipeline.CurrentState);
+
+            // Word k of frame fn (from 1) is 32768 + 100 * (((fn * 30 + k) % 200) - 100); 24 EMG words a frame.
+            var emg = output.Samples(sensor.TrignoChannels[0]);
+            Assert.True(emg.Count > 10 * 24, emg.Count.ToString());
+            var sent = Enumerable.Range(0, emg.Count).Select(n => (short)(100 * (((1 + n / 24) * 30 + n % 24) % 200 - 100)) * 3.3 / 65535.0 / 150 * 1000);
+            Assert.Equal(sent.Select(v => Math.Round(v, 9)), emg.Select(v => Math.Round(v, 9)));
+        }
+
+        [Fact]
         public void LinkOnlyPipelineListsTheLink()
         {
             var pipeline = LinkPipeline("link-info", 1);
@@ -53,23 +87,25 @@ namespace SolmeLix.Tests
             var pipeline = LinkPipeline("link-stream", 2);
             var manager = pipeline.TrignoLinkManager;
             ((TrignoLinkDataSource)manager).AdaptiveScanTime = 1;
-            Assert.True(manager.SetANTDevices(0, new[] { SensorTrignoLinkANT.ANT_DEVICE_TYPE.HEART_RATE_STRAP }));
+            Assert.True(manager.SetANTDevices(0, new[] { SensorTrignoLinkANT.ANT_DEVICE_TYPE.HEART_RATE_STRAP, SensorTrignoLinkANT.ANT_DEVICE_TYPE.BIKE_POWER }));
             Assert.True(manager.SetBTDevices(1, new[] { SensorTrignoLinkBT.BT_DEVICE_TYPE.SPEED_AND_CADENCE_SENSOR, SensorTrignoLinkBT.BT_DEVICE_TYPE.INSOLE_LEFT_SENSOR }));
             var scanned = new TaskCompletionSource<bool>();
             manager.ComponentScanComplete += (s, e) => scanned.TrySetResult(true);
             Assert.True(await pipeline.Scan());
             Assert.Same(scanned.Task, await Task.WhenAny(scanned.Task, Task.Delay(60000)));
 
-            var heartRate = manager.Components.OfType<SensorTrignoLinkANT>().Single();
+            var heartRate = manager.Components.OfType<SensorTrignoLinkANT>().Single(c => c.SensorNumber == 0x1234);
+            // The Link reports the bike power meter as type 17, found and streamed as BIKE_POWER.
+            var power = manager.Components.OfType<SensorTrignoLinkANT>().Single(c => c.DeviceType == SensorTrignoLinkANT.ANT_DEVICE_TYPE.BIKE_POWER);
             var cadence = manager.Components.Single(c => c is SensorTrignoLinkBT bt && bt.DeviceType == SensorTrignoLinkBT.BT_DEVICE_TYPE.SPEED_AND_CADENCE_SENSOR);
             var insole = manager.Components.OfType<SensorTrignoLinkMoticon>().Single();
-            Assert.Equal(0x1234u, ((SensorTrignoLinkANT)heartRate).SensorNumber);
             Assert.True(await manager.SelectComponentAsync(heartRate));
+            Assert.True(await manager.SelectComponentAsync(power));
             Assert.All(manager.Components, c => Assert.Equal(SelectionState.Allocated, c.State));
 
             pipeline.SetActiveDataSources(SourceType.TRIGNO_LINK);
             Assert.True(pipeline.ApplyInputConfigurations(new LinkDsConfig()));
-            var output = new RawOutput(pipeline, heartRate, cadence, insole);
+            var output = new RawOutput(pipeline);
             Assert.True(output.Applied);
             var complete = new TaskCompletionSource<bool>();
             pipeline.CollectionComplete += (s, e) => complete.TrySetResult(true);
@@ -93,6 +129,7 @@ namespace SolmeLix.Tests
                 Assert.Equal(Enumerable.Range(0, samples.Count).Select(value), samples);
             }
             Sent(heartRate, "Heart Rate", n => 60 + n % 100);
+            Sent(power, "Power", n => 40 * Math.PI);
             Sent(cadence, "Cumulative Wheel Revolutions", n => n);
             Sent(cadence, "Cumulative Crank Revolutions", n => 2 * n);
             // Every insole frame is split over two packets.

@@ -2,43 +2,36 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SolmeLix.Channels;
-using SolmeLix.Components;
-using SolmeLix.Configurations;
 using SolmeLix.Pipelines;
 using SolmeLix.Transforms;
 
 namespace SolmeLix.Tests
 {
     /// <summary>
-    /// The output side of a test pipeline: one raw-data transform over the sensors' channels, each mapped to its
-    /// sensor, and the samples each channel delivers through CollectionDataReady.
+    /// The output side of a test pipeline: the raw-data output configuration (TransformConnector.SetUpRawData) and
+    /// the samples each channel delivers through CollectionDataReady.
     /// </summary>
     internal sealed class RawOutput
     {
-        private readonly Dictionary<Guid, List<double>> mReceived;
+        private readonly Dictionary<Guid, List<double>> mReceived = new Dictionary<Guid, List<double>>();
 
-        public RawOutput(Pipeline pipeline, params Component[] sensors)
+        public RawOutput(Pipeline pipeline)
         {
-            var raw = new TransformRawData();
-            raw.ConfigureTransform(sensors.SelectMany(s => s.Chans).ToList());
-            pipeline.TransformManager.AddTransform(raw);
-            var output = new OutputConfig();
-            foreach (var sensor in sensors)
-            {
-                sensor.Chans.ForEach(c => output.MapGuid(c.Id, sensor.Id));
-            }
-            mReceived = sensors.SelectMany(s => s.Chans).ToDictionary(c => c.Id, c => new List<double>());
             pipeline.CollectionDataReady += (s, e) =>
             {
                 lock (mReceived)
                 {
-                    foreach (var channel in e.Data.SelectMany(f => f.SensorData).SelectMany(d => d.ChannelData).Where(c => mReceived.ContainsKey(c.Id)))
+                    foreach (var channel in e.Data.Where(f => f != null).SelectMany(f => f.SensorData).SelectMany(d => d.ChannelData))
                     {
+                        if (!mReceived.ContainsKey(channel.Id))
+                        {
+                            mReceived[channel.Id] = new List<double>();
+                        }
                         mReceived[channel.Id].AddRange(channel.Data);
                     }
                 }
             };
-            Applied = pipeline.ApplyOutputConfigurations(output);
+            Applied = pipeline.ApplyOutputConfigurations(new TransformConnector(pipeline).SetUpRawData());
         }
 
         public bool Applied { get; }
@@ -47,7 +40,7 @@ namespace SolmeLix.Tests
         {
             lock (mReceived)
             {
-                return mReceived[channel.Id].ToList();
+                return mReceived.TryGetValue(channel.Id, out var samples) ? samples.ToList() : new List<double>();
             }
         }
     }
