@@ -47,7 +47,7 @@ namespace SolmeLix.Tests
             BaseStationStandIn.Set(kind == "usb" ? 1 : 0, kind == "centro" ? 1 : 0);
             var pipeline = TestPipelines.Create("rf-" + kind, SourceType.TRIGNO_RF);
             var rf = pipeline.TrignoRfManager;
-            rf.InformationScanTime = 1;
+            rf.InformationScanTime = 3;
             bool scanComplete = false;
             rf.ComponentScanComplete += (s, e) => scanComplete = true;
 
