@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Signals.Utilities;
 using SolmeLix.Channels;
 using SolmeLix.Channels.Transform;
+using SolmeLix.Configurations.Component;
+using SolmeLix.Configurations.DataSource;
+using SolmeLix.EvrelixDevices;
 using SolmeLix.Transforms;
 using SolmeLix.Utils;
 using SolmeLix.Utils.Functions;
+using SolmeLix.Utils.Simulated;
 using Xunit;
 
 namespace SolmeLix.Tests
@@ -189,6 +194,46 @@ namespace SolmeLix.Tests
             var run = chain.ProcessStaticTransforms(new Dictionary<Guid, List<double>> { { input.Id, Enumerable.Repeat(3.0, 400).ToList() } });
             Assert.True(run.Wait(TimeSpan.FromSeconds(20)));
             Assert.Equal(6.0, run.Result.Single().Data.Last(), 3);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task LiveRmsChainOnASimulatedPipeline()
+        {
+            var pipeline = TestPipelines.Create("dsp-live", SourceType.SIMULATED);
+            try
+            {
+                // A 20 Hz sine at 2000 Hz: 0.25 s RMS windows hold whole cycles, RMS = 1/sqrt(2).
+                pipeline.TrignoSimulatedManager.AddSimulatedChannel(new SimChanConfig
+                {
+                    SamplesPerFrame = 27, Unit = Units.VOLTS, ChannelTiming = ChannelTiming.Fixed,
+                    Signal = SignalType.Sine, SignalFrequency = 20, Amplitude = 1
+                });
+                await pipeline.Scan();
+                pipeline.ApplyInputConfigurations(new SimDsConfig { SimulationTime = 1.0, SHPFTimeOut = true });
+                var sine = pipeline.TrignoSimulatedManager.Components[0].Chans[0];
+                var scale = new TransformScale(2);
+                var chain = new TransformSet(sine, new List<Transform> { new WindowedRMS(), scale });
+                pipeline.ApplyOutputConfigurations(new TransformConnector(pipeline).SetupTransforms(new List<TransformSet> { chain }));
+                pipeline.RunTime = 1.0;
+                var values = new List<double>();
+                var done = new ManualResetEventSlim();
+                pipeline.CollectionDataReady += (s, e) =>
+                {
+                    lock (values)
+                    {
+                        values.AddRange(e.Data.SelectMany(frame => frame.TransformData).Where(t => t.Id == scale.OutputChannels[0].Id).SelectMany(t => t.Data));
+                    }
+                };
+                pipeline.CollectionComplete += (s, e) => done.Set();
+                await pipeline.Start();
+                Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
+                Assert.True(values.Count > 100);
+                Assert.All(values, v => Assert.Equal(Math.Sqrt(2), v, 0.03));
+            }
+            finally
+            {
+                TestPipelines.RemoveAll();
+            }
         }
     }
 }
