@@ -113,7 +113,7 @@ namespace SolmeLix.Tests
             List<double> Samples(SensorTrignoLink sensor, string name) => output.Samples(sensor.Chans.Single(c => c.Name == name));
 
             Assert.True(await pipeline.Start());
-            for (int i = 0; i < 100 && Samples(insole, "COP X").Count < 10; i++)
+            for (int i = 0; i < 100 && (Samples(insole, "COP X").Count < 10 || Samples(power, "Power").Count < 10); i++)
             {
                 await Task.Delay(100);
             }
