@@ -26,7 +26,7 @@ namespace SolmeLix.Tests
             PipelineController.Instance.SetFrameThroughput(2);
         }
 
-        private static Pipeline SinePipeline(string id, double seconds)
+        internal static Pipeline SinePipeline(string id, double seconds)
         {
             var p = TestPipelines.Create(id, SourceType.SIMULATED);
             p.TrignoSimulatedManager.AddSimulatedChannel(new SimChanConfig
@@ -42,7 +42,7 @@ namespace SolmeLix.Tests
         }
 
         /// <summary>Starts the pipeline and collects every frame until CollectionComplete.</summary>
-        private static List<FrameData> Run(Pipeline p, Action<Pipeline> onFirstData = null)
+        internal static List<FrameData> Run(Pipeline p, Action<Pipeline> onFirstData = null)
         {
             var frames = new List<FrameData>();
             var done = new ManualResetEventSlim();

@@ -31,9 +31,8 @@ namespace SolmeLix.LocalMemory.Configuration.Json {
                 using (var fs = new FileStream(_filePath, FileMode.Open, FileAccess.Read))
                 using (var sr = new StreamReader(fs))
                 using (var jr = new JsonTextReader(sr)) {
-                    // An empty file deserializes to null, which is returned as it is rather than
-                    // replaced by a new T.
-                    return jsonSerializer.Deserialize<T>(jr);
+                    // An empty file deserializes to null, which is replaced by a new T.
+                    return jsonSerializer.Deserialize<T>(jr) ?? new T();
                 }
             } catch (Exception ex) {
                 ApiTrace.Message($"Could not read JSON file '{_filePath}'\n{ex}");

@@ -22,6 +22,7 @@ namespace SolmeLix.LocalMemory.Configuration.Json
 
         public override TLatestModel ReadJson(JsonReader reader, Type objectType, TLatestModel existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
+            if (reader.TokenType == JsonToken.Null) return default;
             var jObject = JObject.Load(reader);
             var modelVersion = (int)jObject["Version"];
             var versionModel = GetVersionedModel(modelVersion);
