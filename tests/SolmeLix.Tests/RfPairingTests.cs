@@ -66,7 +66,7 @@ namespace SolmeLix.Tests
             SensorInPairingMode(true);
             Assert.True(await rf.AddTrignoComponent(CancellationToken.None, pairNumber));
             SensorInPairingMode(false);
-            return rf.Components.Single(x => x.Slots[0] == 2);
+            return rf.Components.Single(x => x.Slots[0] == (pairNumber > 0 ? pairNumber - 1 : 2));
         }
 
         /// <summary>
@@ -103,6 +103,25 @@ namespace SolmeLix.Tests
             Assert.Equal(3, rf.Components.Count);
             Assert.Equal(0x020002, rf.GetAssignmentPacket()[2]);
             Assert.True(rf.RemoveTrignoComponent(added));
+        }
+
+        [Fact]
+        public async Task AnOccupiedSlotIsTakenOverOnlyWithPairingNumberOverwrite()
+        {
+            var (pipeline, rf, _) = await Scanned("rf-pair-number");
+            var first = await Pair(rf, 3);
+            SensorInPairingMode(true);
+            Assert.False(await rf.AddTrignoComponent(CancellationToken.None, 3));
+            rf.PerformDynamicSlotAllocation = true;
+            Assert.True(await rf.AddTrignoComponent(CancellationToken.None, 3));
+            Assert.Equal(3, rf.Components.Single(x => x.Slots[0] == 3).PairNumber);
+
+            rf.PerformDynamicSlotAllocation = false;
+            rf.PairingNumberOverwrite = true;
+            Assert.True(await rf.AddTrignoComponent(CancellationToken.None, 3));
+            Assert.DoesNotContain(first, rf.Components);
+            foreach (var paired in rf.Components.Where(x => x.Slots[0] >= 2))
+                Assert.True(rf.RemoveTrignoComponent(paired));
         }
 
         [Fact]
@@ -173,17 +192,22 @@ namespace SolmeLix.Tests
             Assert.Contains(new TrignoSystemStateStorage(state).Read().Sensors, x => x.SensorId == 0x020002);
             TestPipelines.RemoveAll();
 
-            // A new pipeline with an empty local memory reads the pair number from the flash.
+            // A new pipeline with an empty local memory reads the pair numbers from the flash,
+            // also of a sensor paired after such a read.
             var (second, rf2, _) = await Scanned("rf-memory-b");
             Assert.Equal(3, rf2.Components.Single(x => x.Slots[0] == 2).PairNumber);
-
-            Assert.True(second.EraseAllFlashMemory());
+            await Pair(rf2, 4);
             TestPipelines.RemoveAll();
             var (third, rf3, _) = await Scanned("rf-memory-c");
-            var forgotten = rf3.Components.Single(x => x.Slots[0] == 2);
-            Assert.Equal(-1, forgotten.PairNumber);
-            Assert.True(rf3.RemoveTrignoComponent(forgotten));
+            Assert.Equal(new[] { 3, 4 }, rf3.Components.Where(x => x.Slots[0] >= 2).OrderBy(x => x.Slots[0]).Select(x => x.PairNumber));
+
             Assert.True(third.EraseAllFlashMemory());
+            TestPipelines.RemoveAll();
+            var (fourth, rf4, _) = await Scanned("rf-memory-d");
+            Assert.All(rf4.Components, x => Assert.Equal(-1, x.PairNumber));
+            foreach (var paired in rf4.Components.Where(x => x.Slots[0] >= 2))
+                Assert.True(rf4.RemoveTrignoComponent(paired));
+            Assert.True(fourth.EraseAllFlashMemory());
         }
 
         [Fact]

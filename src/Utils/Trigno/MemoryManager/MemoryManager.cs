@@ -328,7 +328,7 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
         /// <summary>
         /// The return value means that the caller should mark memory for update. It is true for a
         /// null entry, for an overwrite of a known SID, or for a new SID outside initialization. It
-        /// is false for SID 0xffffff and for new SIDs added during initialization, where the count
+        /// is false for SID 0xffffff or 0 and for new SIDs added during initialization, where the count
         /// was already read from segment 1.
         /// </summary>
         private bool AddSensorMemoryEntry(MemoryEntry entry, BaseComms device, bool initialization_dontUpdateSensorCount = false)
@@ -341,8 +341,8 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
             }
 
             int sid = entry.SID;
-            // An SID of 0xffffff is never stored.
-            if (sid == 0xffffff)
+            // An SID of 0xffffff, or 0 (an empty entry), is never stored.
+            if (sid == 0xffffff || sid == 0)
             {
                 return false;
             }
