@@ -214,10 +214,14 @@ namespace SolmeLix.Transforms
                     (double[] AA, double[] BB) = FrequencyDomain.FFT(signalToWindow,
                                                        1.0 / InputChannels[i].SampleRate);
 
-                    for (int j = 0; j < AA.Length; j++)
+                    OutputChannels[i * 2].Samples.AddRange(AA);
+                    OutputChannels[(i * 2) + 1].Samples.AddRange(BB);
+                    // A spectrum may be longer than a channel's per-frame cap, so its flags are
+                    // added beside it rather than through AddSample.
+                    foreach (var output in new[] { OutputChannels[i * 2], OutputChannels[(i * 2) + 1] })
                     {
-                        OutputChannels[i * 2].AddSample(AA[j]);
-                        OutputChannels[(i * 2) + 1].AddSample(BB[j]);
+                        output.LostFrameFlag.AddRange(new bool[AA.Length]);
+                        output.TriggeredSampleFlags.AddRange(Enumerable.Repeat(true, AA.Length));
                     }
 
                     // After emitting, only the leftover samples count toward the next spectrum.
