@@ -259,9 +259,8 @@ namespace Aero
             // base receives no transforms.
             if (!(newTransform is TransformRawData))
             {
-                // The channels come from sensorList, which is only filled through the obsolete
-                // AddSensortoList; when that list is empty the transform set holds no channels.
-                selectedTransforms.Add(new TransformSet(sensorList.SelectMany(c => c.Chans).ToList(), newTransform));
+                // The channels are those of the sensors at the given indexes.
+                selectedTransforms.Add(new TransformSet(index.SelectMany(i => GetSensorObject(i).Chans).ToList(), newTransform));
             }
             baseClass.Configure(index, selectedTransforms, frameThroughput, startTrigger, stopTrigger);
         }

@@ -188,21 +188,9 @@ namespace Aero.TrignoComms
         }
 
 
-        /// <summary>
-        /// The first data after a start trigger clears the wait, and only then does waiting for a
-        /// stop trigger begin.
-        /// </summary>
         private void CollectionDataReady(object sender, ComponentDataReadyEventArgs e)
         {
-            if (startTriggerEnabled & waitingForStartTrigger)
-            {
-                waitingForStartTrigger = false;
-                Console.WriteLine("Start Trigger Occured");
-                if (stopTriggerEnabled)
-                {
-                    waitingForStopTrigger = true;
-                }
-            }
+            DataArrived();
 
             for (var j = 0; j < e.Data.Count(); j++)
             {
@@ -241,12 +229,30 @@ namespace Aero.TrignoComms
         }
 
         /// <summary>
+        /// The first data after a start trigger clears the wait, and only then does waiting for a
+        /// stop trigger begin.
+        /// </summary>
+        private void DataArrived()
+        {
+            if (startTriggerEnabled & waitingForStartTrigger)
+            {
+                waitingForStartTrigger = false;
+                Console.WriteLine("Start Trigger Occured");
+                if (stopTriggerEnabled)
+                {
+                    waitingForStopTrigger = true;
+                }
+            }
+        }
+
+        /// <summary>
         /// The getytdata flag decides the buffer: with it set, each sample is kept as a (time,
         /// value) pair in _sensorYTData; without it, only the value goes to _sensorData. Changing
         /// the flag during streaming splits a channel across both buffers.
         /// </summary>
         internal void CollectionDataReadyYT(object sender, YTDataReadyEventArgs e)
         {
+            DataArrived();
             for (var j = 0; j < e.YTData.Count(); j++)
             {
                 var ytChannels = e.YTData[j].Keys;
@@ -289,7 +295,7 @@ namespace Aero.TrignoComms
             {
                 DataReady = true;
             }
-
+            totPackets ++;
         }
 
         /// <summary>
