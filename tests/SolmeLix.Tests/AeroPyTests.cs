@@ -80,6 +80,33 @@ namespace SolmeLix.Tests
             Assert.Contains("EMG_IM_2G_250DPS", mAero.AvailibleSensorModes(0));
         }
 
+        [Fact]
+        public async Task PairThenCancelAPairing()
+        {
+            await mAero.ScanSensors();
+            BaseStationStandIn.SensorInPairingMode(true);
+            try
+            {
+                Assert.True(await mAero.PairSensor(5));
+            }
+            finally
+            {
+                BaseStationStandIn.SensorInPairingMode(false);
+            }
+            await WaitFor(() => mAero.GetSensorNames().Length == 3);
+            Assert.Contains(mAero.GetSensorNames(), name => name.StartsWith("(5) "));
+
+            // No sensor is in pairing mode now: the pairing waits until it is cancelled.
+            var pairing = mAero.PairSensor();
+            await WaitFor(() => mAero.CheckPairStatus());
+            mAero.CancelPair();
+            Assert.False(await pairing);
+            Assert.False(mAero.CheckPairStatus());
+            Assert.Equal(3, mAero.GetSensorNames().Length);
+            var rf = PipelineController.Instance.PipelineIds[0].TrignoRfManager;
+            Assert.True(rf.RemoveTrignoComponent(rf.Components.Single(x => x.PairNumber == 5)));
+        }
+
         /// <summary>The stand-in's sawtooth, word k of frame fn, as an EMG channel scales it (mV).</summary>
         private static double Expected(int fn, int k)
         {

@@ -16,5 +16,11 @@ namespace SolmeLix.Tests
             setenv("SOLMELIX_BASESTATION_COUNT", baseStations.ToString(), 1);
             setenv("SOLMELIX_CENTRO_COUNT", centros.ToString(), 1);
         }
+
+        /// <summary>Whether the stand-in has a sensor in pairing mode to offer.</summary>
+        public static void SensorInPairingMode(bool waiting)
+        {
+            setenv("SOLMELIX_PAIRING_SENSOR", waiting ? "1" : "0", 1);
+        }
     }
 }
