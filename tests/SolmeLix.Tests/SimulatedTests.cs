@@ -37,7 +37,8 @@ namespace SolmeLix.Tests
             p.Scan().Wait();
             Assert.True(p.ApplyInputConfigurations(new SimDsConfig { SimulationTime = seconds, SHPFTimeOut = true }));
             Assert.True(p.ApplyOutputConfigurations(new TransformConnector(p).SetupTransforms()));
-            p.RunTime = seconds;
+            // The run ends with the simulation; the run time only bounds it (the cut-off is twice this).
+            p.RunTime = seconds + 10;
             return p;
         }
 
@@ -182,7 +183,7 @@ namespace SolmeLix.Tests
             p.Scan().Wait();
             Assert.True(p.ApplyInputConfigurations(new SimDsConfig { SimulationTime = 0.14, SHPFTimeOut = true }));
             Assert.True(p.ApplyOutputConfigurations(new TransformConnector(p).SetupTransforms()));
-            p.RunTime = 0.14;
+            p.RunTime = 10;
 
             var frames = Run(p);
             Assert.Equal(10, frames.Count);

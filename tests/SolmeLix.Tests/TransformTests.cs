@@ -214,7 +214,7 @@ namespace SolmeLix.Tests
                 var scale = new TransformScale(2);
                 var chain = new TransformSet(sine, new List<Transform> { new WindowedRMS(), scale });
                 pipeline.ApplyOutputConfigurations(new TransformConnector(pipeline).SetupTransforms(new List<TransformSet> { chain }));
-                pipeline.RunTime = 1.0;
+                pipeline.RunTime = 10;
                 var values = new List<double>();
                 var done = new ManualResetEventSlim();
                 pipeline.CollectionDataReady += (s, e) =>
