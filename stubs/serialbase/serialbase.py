@@ -17,8 +17,7 @@ while bit 0 of the global sensor configuration (0x86) is set, otherwise 30 big-e
 being 32768 + 100 * (((fn * 30 + k) % 200) - 100).
 
 Link: while a search is on it reports its sensors of the searched types every 100 ms (ANT: heart-rate strap 0x1234,
-bike power 0x3456 reported as type 17; BLE: speed and cadence and a left insole). A new link configuration (0x82)
-drops the selected sensors. After a start (0xC0) it counts frames of 13.5 ms from 0 and sends, every 4th
+bike power 0x3456 reported as type 17; BLE: speed and cadence and a left insole). After a start (0xC0) it counts frames of 13.5 ms from 0 and sends, every 4th
 frame, one data packet per selected sensor, the n-th (n from 0) holding:
 - ANT heart rate: page [0x04, 0, 0, 0, 0, 0, 0, 60 + n % 100];
 - ANT bike power: page [0x12, events n, n, 120, crank period 1024n (16-bit LE), torque 320n (16-bit LE)], so from the
@@ -145,8 +144,6 @@ class SerialBase:
         if code == 0xA6:
             self.send(reply, [self.link_config])
         elif code == 0x82:
-            if p[0] != self.link_config:
-                self.ant, self.ble = set(), set()
             self.link_config = p[0]
             self.send(reply, p)
         elif code == 0x24:
