@@ -26,7 +26,7 @@ namespace SolmeLix.Tests
             PipelineController.Instance.SetFrameThroughput(2);
         }
 
-        private static Pipeline SinePipeline(string id, double seconds)
+        internal static Pipeline SinePipeline(string id, double seconds)
         {
             var p = TestPipelines.Create(id, SourceType.SIMULATED);
             p.TrignoSimulatedManager.AddSimulatedChannel(new SimChanConfig
@@ -37,12 +37,13 @@ namespace SolmeLix.Tests
             p.Scan().Wait();
             Assert.True(p.ApplyInputConfigurations(new SimDsConfig { SimulationTime = seconds, SHPFTimeOut = true }));
             Assert.True(p.ApplyOutputConfigurations(new TransformConnector(p).SetupTransforms()));
-            p.RunTime = seconds;
+            // The run ends with the simulation; the run time only bounds it (the cut-off is twice this).
+            p.RunTime = seconds + 10;
             return p;
         }
 
         /// <summary>Starts the pipeline and collects every frame until CollectionComplete.</summary>
-        private static List<FrameData> Run(Pipeline p, Action<Pipeline> onFirstData = null)
+        internal static List<FrameData> Run(Pipeline p, Action<Pipeline> onFirstData = null)
         {
             var frames = new List<FrameData>();
             var done = new ManualResetEventSlim();
@@ -182,7 +183,7 @@ namespace SolmeLix.Tests
             p.Scan().Wait();
             Assert.True(p.ApplyInputConfigurations(new SimDsConfig { SimulationTime = 0.14, SHPFTimeOut = true }));
             Assert.True(p.ApplyOutputConfigurations(new TransformConnector(p).SetupTransforms()));
-            p.RunTime = 0.14;
+            p.RunTime = 10;
 
             var frames = Run(p);
             Assert.Equal(10, frames.Count);
