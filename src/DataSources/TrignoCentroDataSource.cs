@@ -512,6 +512,7 @@ namespace SolmeLix.DataSources
                                         sen.Properties.mPowerOnCount = (packet[13] << 16) + (packet[14] << 8) + packet[15];
                                         sen.Properties.mPowerOnTimeSeconds = (packet[16] << 24) + (packet[17] << 16) + (packet[18] << 8) + packet[19];
                                         sen.Properties.mImuSelfTest = new byte[] { packet[20], packet[21], packet[22], packet[23], packet[24], packet[25] };
+                                        sen.Properties.mFw = string.Format("{0:x2}-{1:x2}", packet[26], packet[27]);
                                         sen.Properties.mActivationCount = (packet[28] << 16) + (packet[29] << 8) + packet[30];
                                         // The 24-bit value in packet[31..33] is scaled by 256. A
                                         // raw 10 gives 2560.
@@ -540,6 +541,7 @@ namespace SolmeLix.DataSources
                                         sensor.Properties.mPowerOnCount = (packet[13] << 16) + (packet[14] << 8) + packet[15];
                                         sensor.Properties.mPowerOnTimeSeconds = (packet[16] << 24) + (packet[17] << 16) + (packet[18] << 8) + packet[19];
                                         sensor.Properties.mImuSelfTest = new byte[] { packet[20], packet[21], packet[22], packet[23], packet[24], packet[25] };
+                                        sensor.Properties.mFw = string.Format("{0:x2}-{1:x2}", packet[26], packet[27]);
                                     }
                                 }
                             }

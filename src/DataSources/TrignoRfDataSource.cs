@@ -100,6 +100,18 @@ namespace SolmeLix.DataSources
         private readonly Dictionary<Guid, RfFrameBuilder> mRawFrames = new Dictionary<Guid, RfFrameBuilder>();
         private readonly IBaseMemoryLocalStorage mBaseMemoryLocalStorage;
         private Task[] mInformationReaders = new Task[0];
+        private int mIdentifyingBase;
+
+        /// <summary>
+        /// The get and set command of each of the four DAC channel configuration groups.
+        /// </summary>
+        private static readonly PACKET_TYPE[,] DacGroups =
+        {
+            { PACKET_TYPE.GET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_A, PACKET_TYPE.SET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_A },
+            { PACKET_TYPE.GET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_B, PACKET_TYPE.SET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_B },
+            { PACKET_TYPE.GET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_C, PACKET_TYPE.SET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_C },
+            { PACKET_TYPE.GET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_D, PACKET_TYPE.SET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_D }
+        };
 
         public TrignoRfDataSource(BaseComms[] bs, string pipelineId, IBaseMemoryLocalStorage baseMemoryLocalStorage)
             : base("Trigno RF", pipelineId)
@@ -351,7 +363,7 @@ namespace SolmeLix.DataSources
         /// <summary>
         /// A sensor-information frame: sid [4..6], name [7..8], type [9], battery [10..11],
         /// self-test [12], power-on count [13..15], power-on time [16..19], IMU self-test
-        /// [20..25], activations [28..30], charge time [31..33]. An unknown sensor is created
+        /// [20..25], firmware [26..27], activations [28..30], charge time [31..33]. An unknown sensor is created
         /// and registered.
         /// </summary>
         private void ProcessSensorInformation(BaseComms comm, int baseOffset, byte[] packet, Stopwatch scanTimer)
@@ -382,6 +394,7 @@ namespace SolmeLix.DataSources
             sensor.Properties.mPowerOnCount = (packet[13] << 16) + (packet[14] << 8) + packet[15];
             sensor.Properties.mPowerOnTimeSeconds = (packet[16] << 24) + (packet[17] << 16) + (packet[18] << 8) + packet[19];
             sensor.Properties.mImuSelfTest = packet.Skip(20).Take(6).ToArray();
+            sensor.Properties.mFw = string.Format("{0:x2}-{1:x2}", packet[26], packet[27]);
             sensor.Properties.mActivationCount = (packet[28] << 16) + (packet[29] << 8) + packet[30];
             sensor.Properties.mCumulativeChargeTime = ((packet[31] << 16) + (packet[32] << 8) + packet[33]) * 256;
             if (!ComponentRegistry.ContainsKey(sensor.Id))
@@ -493,7 +506,7 @@ namespace SolmeLix.DataSources
                 if (mDeviceMemory.MarkedForUpdate)
                     mDeviceMemory.UpdateDeviceMemory(b);
             }
-            ProcessComponentEvent(ComponentEvent.ScanComplete, null, null, mDeviceMemory.mUnsafeExitDetected, m_RepairSensorsFlag);
+            ProcessComponentEvent(ComponentEvent.ScanComplete, null, OutOfDateSensors(), mDeviceMemory.mUnsafeExitDetected, m_RepairSensorsFlag);
             return true;
         }
 
@@ -774,8 +787,17 @@ namespace SolmeLix.DataSources
             ble2 = 2400 + channels[3];
         }
 
+        /// <summary>
+        /// Double time (the doubled timing of video sync mode) is on while a base drives its
+        /// video sync output.
+        /// </summary>
         public bool DoubleTimeActive()
         {
+            for (int i = 0; i < mTrignoComms.Length; i++)
+            {
+                if (GetVideoSyncOutputControl(i, out VIDEO_SYNC_FREQUENCY frequency) && frequency != VIDEO_SYNC_FREQUENCY.DISABLED)
+                    return true;
+            }
             return false;
         }
 
@@ -786,6 +808,10 @@ namespace SolmeLix.DataSources
 
         public bool TurnOffAllSensors(int baseIndex = 0)
         {
+            if (DatasourceState != EXCLUSIVE_STATE.NONE)
+            {
+                throw new BaseUSBBusyException("Base is already scanning or streaming.");
+            }
             return SendCommand(baseIndex, PACKET_TYPE.TURN_OFF_ALL_SENSORS, new byte[0], 0) != null;
         }
 
@@ -799,37 +825,159 @@ namespace SolmeLix.DataSources
 
         public void ChangeChannelName(int sid, Guid chanId, string name)
         {
-            throw new NotImplementedException();
+            foreach (var channel in Components.Where(x => x.Properties.Sid == sid).SelectMany(x => x.Chans).Where(x => x.Id == chanId))
+            {
+                channel.Name = name;
+            }
         }
 
+        /// <summary>
+        /// The base of the sensor identifies it (by slot) until StopSensorIdentification, and is
+        /// held in the IDENTIFY state meanwhile.
+        /// </summary>
         public bool SensorIdentification(int sid)
         {
-            throw new NotImplementedException();
+            SensorTrignoRf sensor = Components.FirstOrDefault(x => x.Properties.Sid == sid && x.Slots[0] >= 0);
+            if (sensor == null)
+            {
+                return false;
+            }
+            if (DatasourceState != EXCLUSIVE_STATE.NONE)
+            {
+                throw new BaseUSBBusyException("Base is already scanning or streaming.");
+            }
+            if (SendCommand(sensor.DeviceIdx, PACKET_TYPE.SENSOR_IDENTIFICATION, new[] { (byte)sensor.Slots[0] }, 1) == null)
+            {
+                return false;
+            }
+            mIdentifyingBase = sensor.DeviceIdx;
+            DatasourceState = EXCLUSIVE_STATE.IDENTIFY;
+            return true;
         }
 
         public void StopSensorIdentification()
         {
-            throw new NotImplementedException();
+            if (DatasourceState != EXCLUSIVE_STATE.IDENTIFY)
+            {
+                return;
+            }
+            SendCommand(mIdentifyingBase, PACKET_TYPE.STOP_SENSOR_IDENTIFICATION, new byte[0], 1);
+            DatasourceState = EXCLUSIVE_STATE.NONE;
         }
 
+        /// <summary>
+        /// The 32 DAC output channels of a USB base, 8 per group of 40 bytes, 5 bytes each in the
+        /// order of DAC_CHANNEL_CONFIGURATION_CONTROL: slot, sample offset, signed, skip, sample size.
+        /// </summary>
         public bool GetDacChannelConfigurationControl(int baseIndex, out DAC_CHANNEL_CONFIGURATION_CONTROL[] channelConfiguraitons)
         {
-            throw new NotImplementedException();
+            channelConfiguraitons = new DAC_CHANNEL_CONFIGURATION_CONTROL[32];
+            for (int group = 0; group < 4; group++)
+            {
+                byte[] data = SendCommand(baseIndex, DacGroups[group, 0], new byte[0], 40);
+                if (data == null)
+                {
+                    return false;
+                }
+                for (int i = 0; i < 8; i++)
+                {
+                    channelConfiguraitons[group * 8 + i] = new DAC_CHANNEL_CONFIGURATION_CONTROL
+                    {
+                        slot = data[5 * i],
+                        offset = data[5 * i + 1],
+                        signedSamples = data[5 * i + 2] != 0,
+                        sampleSkip = data[5 * i + 3] != 0,
+                        sampleSize = data[5 * i + 4]
+                    };
+                }
+            }
+            return true;
         }
 
+        /// <summary>
+        /// Puts the first channel of each allocated sensor on the DAC output channel of its slot,
+        /// on every USB base whose firmware has analog output.
+        /// </summary>
         public bool SetDacChannelConfigurationControl()
         {
-            throw new NotImplementedException();
+            bool success = true;
+            for (int b = 0; b < mTrignoComms.Length; b++)
+            {
+                if (!mTrignoComms[b].IsType(TRIGNO_TYPE.BASESTATION))
+                {
+                    continue;
+                }
+                if (!LatestFirmware.CheckAnalogOutCompatible(Info[b]["Firmware Version"]))
+                {
+                    success = false;
+                    continue;
+                }
+                byte[] dac = new byte[160];
+                foreach (var sensor in Components.Where(x => x.State == SelectionState.Allocated && x.DeviceIdx == b && x.Slots[0] >= 0 && x.TrignoChannels.Count > 0))
+                {
+                    int slot = sensor.Slots[0];
+                    dac[5 * slot] = (byte)slot;
+                    dac[5 * slot + 2] = 1;
+                    dac[5 * slot + 4] = (byte)sensor.TrignoChannels[0].SampleSize;
+                }
+                for (int group = 0; group < 4; group++)
+                {
+                    success &= SendCommand(b, DacGroups[group, 1], dac.Skip(40 * group).Take(40).ToArray(), 0) != null;
+                }
+            }
+            return success;
         }
 
         public bool GetVideoSyncOutputControl(int baseIndex, out VIDEO_SYNC_FREQUENCY currentFrequency)
         {
-            throw new NotImplementedException();
+            byte[] data = SendCommand(baseIndex, PACKET_TYPE.GET_VIDEO_SYNC_OUTPUT, new byte[0], 1);
+            currentFrequency = data == null ? VIDEO_SYNC_FREQUENCY.ERROR : (VIDEO_SYNC_FREQUENCY)data[0];
+            return data != null;
         }
 
         public bool SetVideoSyncOutputControl(int baseIndex, VIDEO_SYNC_FREQUENCY currentFrequency)
         {
-            throw new NotImplementedException();
+            return SendCommand(baseIndex, PACKET_TYPE.SET_VIDEO_SYNC_OUTPUT, new[] { (byte)currentFrequency }, 0) != null;
+        }
+
+        /// <summary>
+        /// The sensors whose firmware is older than LatestFirmware for their type, by sid, with
+        /// their firmware and the latest; none when firmware requirements are ignored.
+        /// </summary>
+        internal Dictionary<string, (string, string)> OutOfDateSensors()
+        {
+            var outOfDate = new Dictionary<string, (string, string)>();
+            foreach (var sensor in Components.Where(x => x.Properties.Type < 237 && !string.IsNullOrEmpty(x.Properties.Fw)))
+            {
+                string latest = LatestSensorFirmware(sensor.Properties.Type);
+                if (!IgnoreFirmwareRequirements && !LatestFirmware.CheckFirmware(latest, sensor.Properties.Fw))
+                {
+                    outOfDate[sensor.Properties.Sid.ToString()] = (sensor.Properties.Fw, latest);
+                }
+            }
+            return outOfDate;
+        }
+
+        /// <summary>
+        /// Throws SensorFirmwareOutOfDateException for a sensor whose firmware is older than
+        /// LatestFirmware for its type, unless firmware requirements are ignored.
+        /// </summary>
+        internal void CheckSensorFirmware(SensorTrignoRf sensor)
+        {
+            string latest = LatestSensorFirmware(sensor.Properties.Type);
+            if (!IgnoreFirmwareRequirements && !LatestFirmware.CheckFirmware(latest, sensor.Properties.Fw))
+            {
+                throw new SensorFirmwareOutOfDateException("Sensor " + sensor.Properties.Sid.ToString() + " has out of date firmware " + sensor.Properties.Fw + " (latest " + latest + ")!");
+            }
+        }
+
+        private static string LatestSensorFirmware(int sensorType)
+        {
+            if (sensorType >= 14)
+            {
+                return LatestFirmware.Avanti;
+            }
+            return sensorType == (int)TrignoRFLegacy.LegacySensorType.IMU ? LatestFirmware.LegacyIM : LatestFirmware.Legacy;
         }
 
         /// <summary>

@@ -35,6 +35,8 @@
 #define FRAME_NS 13500000LL
 #define START_FRAME 20
 #define STOP_FRAME 60
+#define MARKER_FRAME 30
+#define FILE_BLOCK 256
 
 #ifdef CENTRO
 #define COUNT_VARIABLE "SOLMELIX_CENTRO_COUNT"
@@ -59,6 +61,8 @@ typedef struct {
     /* registers */
     uint8_t frequency[4], gathering[2], gadget[4], global, individual[64], assignments[96];
     uint8_t dac[160], dac_output[8], video_sync, wired[19], trigger[22];
+    /* the file being sent to the Centro's memory: announced length, bytes and blocks received */
+    long file_length, file_received, file_block, file_error, file_stored;
     uint8_t flash[512 * 32];
     /* paired sensors */
     uint32_t sid[SLOTS];
@@ -158,6 +162,8 @@ static void sensor_frame(base_t *b, int slot, uint32_t fn, uint8_t *data)
         put16(data + 6, 4000);
         data[11] = 7;
         data[15] = 60;
+        data[22] = b->fw[slot][0];
+        data[23] = b->fw[slot][1];
         return;
     }
     for (int k = 0; k < 30; k++)
@@ -175,13 +181,34 @@ static void send_trigger(base_t *b, int kind, uint32_t fn)
 #endif
 }
 
+#ifdef CENTRO
+/* WIRED_ANALOG_DATA [fn(2)], then channel after channel the frame's 24-bit samples: sample j of
+ * channel c is 1000 * ((fn * per_frame + j) % 4096) + c */
+static void wired_frame(base_t *b, uint32_t fn)
+{
+    int channels = b->wired[0], per_frame = channels == 6 ? 81 : channels ? 648 / channels : 0;
+    uint8_t data[2 + 3 * 648], *p = data + 2;
+    if (channels > 6)
+        return;
+    put16(data, (int)fn);
+    for (int c = 0; c < channels; c++)
+        for (int j = 0; j < per_frame; j++, p += 3) {
+            uint32_t v = 1000 * ((fn * (uint32_t)per_frame + (uint32_t)j) % 4096) + (uint32_t)c;
+            p[0] = (uint8_t)(v >> 16);
+            p[1] = (uint8_t)(v >> 8);
+            p[2] = (uint8_t)v;
+        }
+    reply(b, 0x4007, data, (int)(p - data));
+}
+#endif
+
 /* queue every frame that is due by now */
 static void produce(base_t *b)
 {
     if (!b->streaming || b->beacons == 2)
         return;
     uint32_t due = (uint32_t)((now_ns() - b->start_ns) / FRAME_NS) + 1;
-    while (b->frames_sent < due && b->out_len + 2048 < QUEUE) {
+    while (b->frames_sent < due && b->out_len + 4096 < QUEUE) {
         uint32_t fn = ++b->frames_sent;
         uint8_t packet[3 + 62 * SLOTS];
         if (fn == START_FRAME && b->start_trigger)
@@ -201,6 +228,18 @@ static void produce(base_t *b)
         }
         packet[2] = (uint8_t)n;
         reply(b, 0x4001, packet, 3 + 62 * n);
+        if ((b->global & 1) || b->beacons)
+            continue;
+        /* an enabled event button (trigger configuration byte 0) is pressed once: a rising-edge
+         * marker [2][button][fn(2)][us(2)] */
+        for (int button = 0; button < 2 && fn == MARKER_FRAME; button++) {
+            uint8_t marker[6] = {2, (uint8_t)button, (uint8_t)(fn >> 8), (uint8_t)fn, 0x01, 0xF4};
+            if (b->trigger[0] & (1 << button))
+                reply(b, 0x4008, marker, 6);
+        }
+        /* the analog stream starts at frame 4 */
+        if (b->wired[0] && fn >= 4)
+            wired_frame(b, fn);
 #else
         for (int slot = 0; slot < SLOTS; slot++) {
             if (!b->sid[slot])
@@ -308,7 +347,20 @@ static void handle(base_t *b, int code, const uint8_t *p, int len)
     case 0x0004: reply(b, 0x0005, firmware, 5); return;
     case 0x0002: reply(b, 0x0003, serial, 3); return;
     case 0x0008: reply(b, 0x0009, ok, 1); return;
-    case 0x000a: reply(b, 0x000b, ok, 1); return;
+    case 0x000a: {
+        /* GET_CONNECTED_DEVICE_ATTRIBUTES: [count], then [role][serial(16)][app(2)][boot(2)][state][aux] */
+        static const uint8_t roles[2] = {0x00, 0x08};
+        uint8_t list[1 + 2 * 23] = {2};
+        for (int i = 0; i < 2; i++) {
+            uint8_t *d = list + 1 + 23 * i;
+            d[0] = roles[i];
+            memcpy(d + 1, serial, 3);
+            d[17] = 0x06;
+            d[21] = 1;
+        }
+        reply(b, 0x000b, list, sizeof list);
+        return;
+    }
     case 0x2002: start(b, 0, 0); reply(b, 0x2003, ok, 1); return;
     case 0x2004: stop(b); b->out_len = 0; reply(b, 0x2005, ok, 1); return;
     case 0x2006:
@@ -321,6 +373,50 @@ static void handle(base_t *b, int code, const uint8_t *p, int len)
     case 0x2008: stop(b); b->out_len = 0; reply(b, 0x2009, ok, 1); return;
     case 0x200a: stop(b); reply(b, 0x200b, ok, 1); return;
     case 0x200c: reply(b, 0x200d, p, len < 4 ? len : 4); return;
+    case 0x2010: reply(b, 0x2011, ok, 1); return;
+    case 0x2012: reply(b, 0x2013, ok, 1); return;
+    case 0x2020: b->mode = 6; reply(b, 0x2021, ok, 1); return;
+    case 0x5005:
+        /* INITIALIZE_SEND_FILE [path(384)][md5(32)][length(4)]: 4 blocks per commit of FILE_BLOCK bytes */
+        b->file_length = len >= 420 ? (long)((uint32_t)p[416] << 24 | (uint32_t)p[417] << 16 | p[418] << 8 | p[419]) : -1;
+        b->file_received = b->file_block = b->file_error = b->file_stored = 0;
+        {
+            uint8_t init[5] = {0, 0, 4, FILE_BLOCK >> 8, FILE_BLOCK & 0xFF};
+            reply(b, 0x5006, init, 5);
+        }
+        return;
+    case 0x5007:
+        /* SEND_FILE_BLOCK [index(4)][size(2)][data], unanswered; the index FFFFFFFF commits */
+        if (len >= 4 && ((uint32_t)p[0] << 24 | (uint32_t)p[1] << 16 | p[2] << 8 | p[3]) == 0xFFFFFFFFu) {
+            ok[0] = b->file_error ? 14 : 0;
+            reply(b, 0x5008, ok, 1);
+        } else if (len < 6 || ((uint32_t)p[0] << 24 | (uint32_t)p[1] << 16 | p[2] << 8 | p[3]) != (uint32_t)b->file_block ||
+                   (p[4] << 8 | p[5]) != len - 6 || len - 6 > FILE_BLOCK) {
+            b->file_error = 1;
+        } else {
+            b->file_block++;
+            b->file_received += len - 6;
+        }
+        return;
+    case 0x500b:
+        /* FINALIZE_SEND_FILE: the file is kept when all its bytes came in order */
+        b->file_stored = !b->file_error && b->file_received == b->file_length;
+        ok[0] = b->file_stored ? 0 : 11;
+        reply(b, 0x500c, ok, 1);
+        return;
+    case 0x5201: ok[0] = b->file_stored ? 0 : 10; b->file_stored = 0; reply(b, 0x5202, ok, 1); return;
+    case 0x6001:
+        /* START_FIRMWARE_UPDATE [type][serial(16)][name]: in the bootloader with a file, ack and then
+         * ASYNC_FW_UPDATE_STATUS [type][serial(16)][1 = done] */
+        ok[0] = b->mode == 6 && b->file_stored && len >= 17 ? 0 : 3;
+        reply(b, 0x6002, ok, 1);
+        if (!ok[0]) {
+            uint8_t status[18];
+            memcpy(status, p, 17);
+            status[17] = 1;
+            reply(b, 0x6003, status, 18);
+        }
+        return;
     case 0x3002: pair(b, code, 0x3007, len > 0 ? p[0] : SLOTS); return;
     case 0x3004: reply(b, 0x3005, ok, 1); return;
     default: ok[0] = 1; reply(b, code + 1, ok, 1); return;
@@ -340,6 +436,7 @@ static void handle(base_t *b, int code, const uint8_t *p, int len)
     case 0xf2: stop(b); b->out_len = 0; reply(b, 0xf3, ok, 2); return;
     case 0xe8: reply(b, 0xe9, ok, 2); return;
     case 0xf8: case 0xfa: case 0xfc: case 0xea: reply(b, code + 1, ok, 0); return;
+    case 0x70: case 0x72: reply(b, code + 1, ok, 0); return;
     case 0xa0: pair(b, code, 0xa7, len > 0 ? p[0] : SLOTS); return;
     case 0xa4: reply(b, 0xa5, ok, 0); return;
     case 0x50:

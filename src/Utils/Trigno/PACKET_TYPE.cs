@@ -436,6 +436,14 @@ namespace SolmeLix.Utils.Trigno
         ERROR = 0xFE,
 
         /// <summary>
+        /// Identification of one sensor (by slot) until it is stopped.
+        /// </summary>
+        SENSOR_IDENTIFICATION = 0x100,
+        SENSOR_IDENTIFICATION_ACK,
+        STOP_SENSOR_IDENTIFICATION,
+        STOP_SENSOR_IDENTIFICATION_ACK,
+
+        /// <summary>
         /// Names the callers use for entries above.
         /// </summary>
         GET_BASE_STATION_INFO = GET_DATA_GATHERING_CONFIGURATION,

@@ -442,6 +442,14 @@ namespace SolmeLix.Utils.Trigno
             AddTrignoEntry(PACKET_TYPE.GET_DAC_CHANNEL_CONFIGURATION_CONTROL_GROUP_D_ACK, 0xe1, 40);
             AddTrignoEntry(PACKET_TYPE.GET_VIDEO_SYNC_OUTPUT, 0x30, 0);
             AddTrignoEntry(PACKET_TYPE.GET_VIDEO_SYNC_OUTPUT_ACK, 0x31, 1);
+            AddTrignoEntry(PACKET_TYPE.SENSOR_IDENTIFICATION, 0x70, 1);
+            AddTrignoEntry(PACKET_TYPE.SENSOR_IDENTIFICATION_ACK, 0x71, 0);
+            AddTrignoEntry(PACKET_TYPE.STOP_SENSOR_IDENTIFICATION, 0x72, 0);
+            AddTrignoEntry(PACKET_TYPE.STOP_SENSOR_IDENTIFICATION_ACK, 0x73, 0);
+            AddCentroEntry(PACKET_TYPE.SENSOR_IDENTIFICATION, new byte[] { 0x20, 0x10 }, 1);
+            AddCentroEntry(PACKET_TYPE.SENSOR_IDENTIFICATION_ACK, new byte[] { 0x20, 0x11 }, 1);
+            AddCentroEntry(PACKET_TYPE.STOP_SENSOR_IDENTIFICATION, new byte[] { 0x20, 0x12 }, 0);
+            AddCentroEntry(PACKET_TYPE.STOP_SENSOR_IDENTIFICATION_ACK, new byte[] { 0x20, 0x13 }, 1);
 
             AddCentroEntry(PACKET_TYPE.GET_UNIQUE_SERIAL_NUMBER, new byte[] { 0x00, 0x02 }, 0);
             AddCentroEntry(PACKET_TYPE.GET_UNIQUE_SERIAL_NUMBER_ACK, new byte[] { 0x00, 0x03 }, 3);

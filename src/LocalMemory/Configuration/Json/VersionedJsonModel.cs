@@ -22,6 +22,9 @@ namespace SolmeLix.LocalMemory.Configuration.Json
 
         public override TLatestModel ReadJson(JsonReader reader, Type objectType, TLatestModel existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
+            // A part the writer left out is written as null.
+            if (reader.TokenType == JsonToken.Null)
+                return default;
             var jObject = JObject.Load(reader);
             var modelVersion = (int)jObject["Version"];
             var versionModel = GetVersionedModel(modelVersion);
