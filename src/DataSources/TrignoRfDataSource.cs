@@ -357,8 +357,8 @@ namespace SolmeLix.DataSources
         /// <summary>
         /// A sensor-information frame: sid [4..6], name [7..8], type [9], battery [10..11],
         /// self-test [12], power-on count [13..15], power-on time [16..19], IMU self-test
-        /// [20..25], firmware [26..27], activations [28..30], charge time [31..33]. An unknown sensor is created
-        /// and registered.
+        /// [20..25], firmware [26..27], activations [28..30], charge time [31..33]. An unknown
+        /// sensor is created and registered.
         /// </summary>
         private void ProcessSensorInformation(BaseComms comm, int baseOffset, byte[] packet, Stopwatch scanTimer)
         {

@@ -38,8 +38,6 @@ namespace SolmeLix.Tests
 
         private static async Task<(Pipeline, ITrignoRfManager, ComponentScanCompletedEventArgs)> Scan(string kind)
         {
-            ApiTrace.TraceImplementation = (f, a) => { lock (typeof(RfSettingsTests)) File.AppendAllText("/tmp/rfs/trace.txt", (a.Length > 0 ? string.Format(f, a) : f) + "\n"); };
-            AppDomain.CurrentDomain.FirstChanceException += (s, e) => { lock (typeof(RfSettingsTests)) File.AppendAllText("/tmp/rfs/trace.txt", "EXC " + e.Exception.GetType().Name + " " + e.Exception.Message + "\n" + e.Exception.StackTrace + "\n"); };
             BaseStationStandIn.Set(kind == "usb" ? 1 : 0, kind == "centro" ? 1 : 0);
             var pipeline = TestPipelines.Create("rfsettings-" + kind, SourceType.TRIGNO_RF);
             var rf = pipeline.TrignoRfManager;
@@ -137,6 +135,7 @@ namespace SolmeLix.Tests
                 Assert.Equal(("40-44", "40-45"), scan.OutOfDateSensors.Values.First());
 
                 rf.IgnoreFirmwareRequirements = true;
+                rf.ComponentScanComplete += (s, e) => scan = e;
                 Assert.True(await pipeline.Scan());
                 Assert.Empty(scan.OutOfDateSensors);
             }
