@@ -22,9 +22,7 @@ namespace SolmeLix.LocalMemory.Configuration.Json
 
         public override TLatestModel ReadJson(JsonReader reader, Type objectType, TLatestModel existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
-            // A part the writer left out is written as null.
-            if (reader.TokenType == JsonToken.Null)
-                return default;
+            if (reader.TokenType == JsonToken.Null) return default;
             var jObject = JObject.Load(reader);
             var modelVersion = (int)jObject["Version"];
             var versionModel = GetVersionedModel(modelVersion);
