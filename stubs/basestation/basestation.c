@@ -185,7 +185,6 @@ static void send_trigger(base_t *b, int kind, uint32_t fn)
 #endif
 }
 
-<<<<<<< HEAD
 #ifdef CENTRO
 /* WIRED_ANALOG_DATA [fn(2)], then channel after channel the frame's 24-bit samples: sample j of
  * channel c is 1000 * ((fn * per_frame + j) % 4096) + c */
@@ -206,7 +205,7 @@ static void wired_frame(base_t *b, uint32_t fn)
     reply(b, 0x4007, data, (int)(p - data));
 }
 #endif
-=======
+
 /* one BATTERY packet per sensor: [slot][mV hi][mV lo], padded to the table's 20 bytes */
 static void send_battery(base_t *b)
 {
@@ -222,7 +221,6 @@ static void send_battery(base_t *b)
 #endif
     }
 }
->>>>>>> main
 
 /* queue every frame that is due by now */
 static void produce(base_t *b)
