@@ -145,6 +145,27 @@ namespace SolmeLix.Tests
             }
         }
 
+        [Theory]
+        [InlineData("usb")]
+        [InlineData("centro")]
+        public void BaseWithOutOfDateFirmwareIsRefused(string kind)
+        {
+            string latestBase = LatestFirmware.Base, latestCentro = LatestFirmware.Centro;
+            try
+            {
+                // The stand-in's bases run 29-19 | 15-06 | 08-06 | 20-08 and 06-00-00 | 04-00.
+                LatestFirmware.Base = "29-19 | 15-07 | 08-06 | 20-08";
+                LatestFirmware.Centro = "06-00-00 | 04-01";
+                BaseStationStandIn.Set(kind == "usb" ? 1 : 0, kind == "centro" ? 1 : 0);
+                Assert.Throws<BaseFirmwareOutOfDateException>(() => TestPipelines.Create("rfsettings-old-" + kind, SourceType.TRIGNO_RF));
+            }
+            finally
+            {
+                LatestFirmware.Base = latestBase;
+                LatestFirmware.Centro = latestCentro;
+            }
+        }
+
         [Fact]
         public async Task WiredAnalogChannelsStreamTheirSamples()
         {
