@@ -17,7 +17,7 @@ namespace SolmeLix.Tests
 {
     /// <summary>
     /// Pairing, information mode and the base memory on the USB base-station stand-in
-    /// (stubs/basestation), which holds sensors in slots 0 and 1. Each test leaves the stand-in's
+    /// (stubs/basestation; pairing on the Centro too), which holds sensors in slots 0 and 1. Each test leaves the stand-in's
     /// slots and flash as it found them.
     /// </summary>
     public class RfPairingTests : IDisposable
@@ -86,9 +86,12 @@ namespace SolmeLix.Tests
             Assert.True(await Task.WhenAny(complete.Task, Task.Delay(10000)) == complete.Task);
         }
 
-        [Fact]
-        public async Task PairingPutsTheNewSensorInTheNextFreeSlot()
+        [Theory]
+        [InlineData(1, 0)]
+        [InlineData(0, 1)]
+        public async Task PairingPutsTheNewSensorInTheNextFreeSlot(int baseStations, int centros)
         {
+            BaseStationStandIn.Set(baseStations, centros);
             var (pipeline, rf, _) = await Scanned("rf-pair");
             Assert.Equal(new[] { 0, 1 }, rf.Components.Select(x => x.Slots[0]).OrderBy(x => x));
             SensorTrignoRf added = null;
