@@ -1111,6 +1111,7 @@ namespace SolmeLix.DataSources
                 mDeviceMemory.UpdateDeviceMemory(mTrignoComms[baseIndex]);
             }
             mHwManager.SlotsInvolvedWithCurrentPairingSession.Clear();
+            CheckSensorFirmware(sensor);
 
             if (RequestToScanManually)
             {
@@ -1182,11 +1183,21 @@ namespace SolmeLix.DataSources
             return groups.Contains(null) ? null : groups.SelectMany(g => g.Take(24)).ToArray();
         }
 
+        /// <summary>
+        /// A Centro then hands the assignments to the sensors with its wireless beacons for
+        /// SlotAllocationTime ms; each sensor heard must report the slot the table gives it.
+        /// </summary>
         private bool WriteAssignments(int baseIndex, byte[] table)
         {
             if (mTrignoComms[baseIndex].IsType(TRIGNO_TYPE.CENTRO))
             {
-                return SendCommand(baseIndex, PACKET_TYPE.SET_SENSOR_NUMBER_ASSIGNMENTS, table.Take(96).ToArray(), 1) != null;
+                if (SendCommand(baseIndex, PACKET_TYPE.SET_SENSOR_NUMBER_ASSIGNMENTS, table.Take(96).ToArray(), 1) == null)
+                {
+                    return false;
+                }
+                m_internalSensorNumberVerification.Clear();
+                ReadTrignoFrames(null, null, RunMode.SensorAssignment, baseIndex).Wait();
+                return m_internalSensorNumberVerification.All(x => (table[3 * x.Value] << 16) + (table[3 * x.Value + 1] << 8) + table[3 * x.Value + 2] == x.Key);
             }
             return Enumerable.Range(0, 4).All(g => SendCommand(baseIndex, SetAssignmentGroups[g], table.Skip(24 * g).Take(24).ToArray(), 24) != null);
         }

@@ -97,6 +97,7 @@ namespace SolmeLix.Tests
             SensorTrignoRf added = null;
             rf.ComponentAdded += (s, e) => added = (SensorTrignoRf)e.Component;
             rf.PostPairScanTime = 1;
+            rf.SlotAllocationTime = 500;
 
             SensorInPairingMode(true);
             Assert.True(await rf.AddTrignoComponent(CancellationToken.None, -1, true));
