@@ -990,13 +990,13 @@ namespace SolmeLix.DataSources
         }
 
         /// <summary>
-        /// Throws SensorFirmwareOutOfDateException for a sensor whose firmware is older than
+        /// Throws SensorFirmwareOutOfDateException for a sensor whose known firmware is older than
         /// LatestFirmware for its type, unless firmware requirements are ignored.
         /// </summary>
         internal void CheckSensorFirmware(SensorTrignoRf sensor)
         {
             string latest = LatestSensorFirmware(sensor.Properties.Type);
-            if (!IgnoreFirmwareRequirements && !LatestFirmware.CheckFirmware(latest, sensor.Properties.Fw))
+            if (!IgnoreFirmwareRequirements && !string.IsNullOrEmpty(sensor.Properties.Fw) && !LatestFirmware.CheckFirmware(latest, sensor.Properties.Fw))
             {
                 throw new SensorFirmwareOutOfDateException("Sensor " + sensor.Properties.Sid.ToString() + " has out of date firmware " + sensor.Properties.Fw + " (latest " + latest + ")!");
             }

@@ -24,6 +24,10 @@
  * [fn(2)][0][0] just before frame START_FRAME; started with ENABLE_ALL_TRIGGERS it also sends
  * STOP_TRIGGER_INFO before frame STOP_FRAME. A Centro whose trigger configuration has an input
  * trigger (byte 1) sends TRIGGER_DATA [0][0][fn(2)][0][0] (start) and [1][0][fn(2)][0][0] (stop).
+ * Centro extras while streaming data: each event button enabled in trigger byte 0 is pressed once
+ * (a marker at frame MARKER_FRAME), and a wired analog configuration with channels streams
+ * WIRED_ANALOG_DATA from frame 4 (see wired_frame). It takes a file block by block into its memory,
+ * enters the bootloader, and runs a firmware update from that file.
  */
 #include <pthread.h>
 #include <stddef.h>
