@@ -17,8 +17,8 @@ namespace SolmeLix.Tests
 {
     /// <summary>
     /// Pairing, information mode and the base memory on the USB base-station stand-in
-    /// (stubs/basestation; pairing on the Centro too), which holds sensors in slots 0 and 1. Each test leaves the stand-in's
-    /// slots and flash as it found them.
+    /// (stubs/basestation; pairing on the Centro too), which holds sensors in slots 0 and 1.
+    /// Each test leaves the stand-in's slots and flash as it found them.
     /// </summary>
     public class RfPairingTests : IDisposable
     {
