@@ -112,8 +112,14 @@ namespace SolmeLix.Tests
             pipeline.RunTime = 60;
             List<double> Samples(SensorTrignoLink sensor, string name) => output.Samples(sensor.Chans.Single(c => c.Name == name));
 
+            var checkedChannels = new (SensorTrignoLink, string)[]
+            {
+                (heartRate, "Heart Rate"), (power, "Power"), (cadence, "Cumulative Wheel Revolutions"), (cadence, "Cumulative Crank Revolutions"),
+                (insole, "Pressure A"), (insole, "Ground Reaction Force"), (insole, "COP X"), (insole, "COP Y")
+            };
+
             Assert.True(await pipeline.Start());
-            for (int i = 0; i < 100 && (Samples(insole, "COP X").Count < 10 || Samples(power, "Power").Count < 10); i++)
+            for (int i = 0; i < 300 && checkedChannels.Any(c => Samples(c.Item1, c.Item2).Count < 10); i++)
             {
                 await Task.Delay(100);
             }
