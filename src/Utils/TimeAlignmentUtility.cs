@@ -272,10 +272,7 @@ namespace SolmeLix.Utils {
                 }
                 // The first frame records the current rollover count and the raw offset, without
                 // sensor skew.
-                var firstframe = new TimeAlignmentUtility.EvrelixTimestamp(Instance.Rollovers[sourceType], (uint)FrameNumber, (ushort)FrameOffset);
-                if (isAnalog) {
-                    firstframe = new TimeAlignmentUtility.EvrelixTimestamp(Instance.AnalogRollovers[sourceType], (uint)FrameNumber, (ushort)FrameOffset);
-                }
+                var firstframe = new TimeAlignmentUtility.EvrelixTimestamp((isAnalog ? Instance.AnalogRollovers : Instance.Rollovers)[sourceType], (uint)FrameNumber, (ushort)FrameOffset);
                 Instance.StartTrigger.AddFirstFrame(sourceType, firstframe);
             }
 

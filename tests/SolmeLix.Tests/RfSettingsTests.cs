@@ -177,8 +177,8 @@ namespace SolmeLix.Tests
             Assert.True(rf.SetWiredAnalogInputConfiguration(0, settings));
             Assert.True(rf.GetWiredAnalogInputConfigurations(0, out var readBack));
             Assert.Same(settings, readBack);
+            // No RF sensor is selected, so the run's first frames are analog ones.
             var wired = rf.Components.OfType<WiredAnalogInputComponent>().Single();
-            await Select(rf, 0);
 
             var (frames, complete) = await Start(pipeline, new TrignoDsConfig());
             await Task.Delay(1000);
