@@ -31,38 +31,35 @@ namespace RJCP.IO.Ports
         public string Description { get; }
     }
 
-    public class SerialPortStream : IDisposable
+    public class SerialPortStream
     {
         public const string PortsVariable = "SOLMELIX_SERIAL_PORTS";
 
         private readonly System.IO.Ports.SerialPort mPort = new System.IO.Ports.SerialPort();
         private bool mRts, mDtr;
-
         public string PortName { get => mPort.PortName; set => mPort.PortName = value; }
-        public int BaudRate { get => mPort.BaudRate; set => mPort.BaudRate = value; }
-        public int DataBits { get => mPort.DataBits; set => mPort.DataBits = value; }
-        public Parity Parity { get => (Parity)mPort.Parity; set => mPort.Parity = (System.IO.Ports.Parity)value; }
+        public int BaudRate { set => mPort.BaudRate = value; }
+        public int DataBits { set => mPort.DataBits = value; }
+        public Parity Parity { set => mPort.Parity = (System.IO.Ports.Parity)value; }
         public StopBits StopBits
         {
-            get => mPort.StopBits == System.IO.Ports.StopBits.OnePointFive ? StopBits.One5 : (StopBits)mPort.StopBits;
             set => mPort.StopBits = value == StopBits.One5 ? System.IO.Ports.StopBits.OnePointFive : (System.IO.Ports.StopBits)value;
         }
         public Handshake Handshake
         {
-            get => (Handshake)mPort.Handshake;
             set => mPort.Handshake = value == Handshake.XOn ? System.IO.Ports.Handshake.XOnXOff
                 : value == Handshake.Rts ? System.IO.Ports.Handshake.RequestToSend
                 : value == Handshake.RtsXOn ? System.IO.Ports.Handshake.RequestToSendXOnXOff : System.IO.Ports.Handshake.None;
         }
-        public int ReadTimeout { get => mPort.ReadTimeout; set => mPort.ReadTimeout = value; }
-        public int WriteTimeout { get => mPort.WriteTimeout; set => mPort.WriteTimeout = value; }
-        public Encoding Encoding { get => mPort.Encoding; set => mPort.Encoding = value; }
+        public int ReadTimeout { set => mPort.ReadTimeout = value; }
+        public int WriteTimeout { set => mPort.WriteTimeout = value; }
+        public Encoding Encoding { set => mPort.Encoding = value; }
         public bool IsOpen => mPort.IsOpen;
         public int BytesToRead => mPort.BytesToRead;
 
         // Modem lines are applied after Open; a pseudo-terminal has none and refuses them.
-        public bool RtsEnable { get => mRts; set { mRts = value; ApplyLines(); } }
-        public bool DtrEnable { get => mDtr; set { mDtr = value; ApplyLines(); } }
+        public bool RtsEnable { set { mRts = value; ApplyLines(); } }
+        public bool DtrEnable { set { mDtr = value; ApplyLines(); } }
 
         public void Open()
         {
@@ -71,8 +68,6 @@ namespace RJCP.IO.Ports
         }
 
         public void Close() => mPort.Close();
-
-        public void Dispose() => mPort.Dispose();
 
         public void Write(byte[] buffer, int offset, int count) => mPort.Write(buffer, offset, count);
 

@@ -12,12 +12,10 @@ namespace Signals.Filters
     public abstract class MovingWindow
     {
         public WindowSettings WindowSettings { get; }
-        public string Name { get; }
 
         protected MovingWindow(WindowSettings windowSettings, string name)
         {
             WindowSettings = windowSettings;
-            Name = name;
         }
 
         /// <summary>
