@@ -65,7 +65,7 @@ typedef struct {
     size_t out_len;
     uint8_t in[4096 + HEADER];
     size_t in_len;
-    int read_timeout, write_timeout;
+    int read_timeout;
     /* registers */
     uint8_t frequency[4], gathering[2], gadget[4], global, individual[64], assignments[96];
     uint8_t dac[160], dac_output[8], video_sync, wired[19], trigger[22];
@@ -121,7 +121,7 @@ static void init(void)
         base_t *b = &bases[i];
         memset(b, 0, sizeof *b);
         b->mode = 1;
-        b->read_timeout = b->write_timeout = 1000;
+        b->read_timeout = 1000;
         memcpy(b->frequency, frequency_a, 4);
         memset(b->flash, 0xFF, sizeof b->flash);
         for (int slot = 0; slot < PAIRED; slot++)
@@ -642,10 +642,9 @@ int SetTimeouts(int index, int read_ms, int write_ms)
 {
     pthread_mutex_lock(&lock);
     base_t *b = device(index);
-    if (b) {
+    (void)write_ms;
+    if (b)
         b->read_timeout = read_ms;
-        b->write_timeout = write_ms;
-    }
     pthread_mutex_unlock(&lock);
     return b ? 0 : 1;
 }
@@ -657,7 +656,7 @@ int SetTimeouts(int index, int read_ms, int write_ms)
 #define SI_INVALID_HANDLE 0x01
 #define SI_READ_TIMED_OUT 0x0D
 
-static int si_read_timeout = 1000, si_write_timeout = 1000;
+static int si_read_timeout = 1000;
 
 int SI_GetNumDevices(int *n)
 {
@@ -723,15 +722,8 @@ int SI_Write(uint64_t handle, const uint8_t *buf, uint32_t n, uint32_t *wrote, u
 
 int SI_SetTimeouts(int read_ms, int write_ms)
 {
+    (void)write_ms;
     si_read_timeout = read_ms;
-    si_write_timeout = write_ms;
-    return SI_SUCCESS;
-}
-
-int SI_GetTimeouts(int *read_ms, int *write_ms)
-{
-    *read_ms = si_read_timeout;
-    *write_ms = si_write_timeout;
     return SI_SUCCESS;
 }
 
@@ -757,12 +749,6 @@ int SI_FlushBuffers(uint64_t handle, uint8_t transmit, uint8_t receive)
         b->in_len = 0;
     pthread_mutex_unlock(&lock);
     return b ? SI_SUCCESS : SI_INVALID_HANDLE;
-}
-
-int SI_Cancello(uint64_t handle)
-{
-    (void)handle;
-    return SI_SUCCESS;
 }
 
 #endif
