@@ -57,9 +57,7 @@ namespace SolmeLix.Tests
 
         private static async Task WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
-                await Task.Delay(100);
-            Assert.True(condition());
+            Assert.True(await TestPipelines.WaitFor(condition));
         }
 
         private async Task ScanSelectConfigure(string transform)
@@ -107,12 +105,6 @@ namespace SolmeLix.Tests
             Assert.True(rf.RemoveTrignoComponent(rf.Components.Single(x => x.PairNumber == 5)));
         }
 
-        /// <summary>The stand-in's sawtooth, word k of frame fn, as an EMG channel scales it (mV).</summary>
-        private static double Expected(int fn, int k)
-        {
-            return (short)(100 * (((fn * 30 + k) % 200) - 100)) * 3.3 / 65535.0 / 150 * 1000;
-        }
-
         [Fact]
         public async Task ConfigureStartPollStopReset()
         {
@@ -127,7 +119,7 @@ namespace SolmeLix.Tests
             var emg = mAero.GetSensorObject(0).TrignoChannels[0];
             Assert.True(data[emg.Id].Count > 24);
             for (int n = 0; n < data[emg.Id].Count; n++)
-                Assert.Equal(Expected(1 + n / 24, n % 24), data[emg.Id][n], 9);
+                Assert.Equal(BaseStationStandIn.EmgSample(1 + n / 24, n % 24), data[emg.Id][n], 9);
             Assert.True(mAero.GetTotalPackets() > 0);
             mAero.Stop();
             await WaitFor(() => mAero.GetPipelineState() == "Armed");
@@ -148,7 +140,7 @@ namespace SolmeLix.Tests
             for (int n = 0; n < data.Count; n++)
             {
                 Assert.Equal(n / emg.SampleRate, data[n].Item1, 1e-8);
-                Assert.Equal(Expected(1 + n / 24, n % 24), data[n].Item2, 9);
+                Assert.Equal(BaseStationStandIn.EmgSample(1 + n / 24, n % 24), data[n].Item2, 9);
             }
             mAero.Stop();
             await WaitFor(() => mAero.GetPipelineState() == "Armed");

@@ -22,5 +22,14 @@ namespace SolmeLix.Tests
         {
             setenv("SOLMELIX_PAIRING_SENSOR", waiting ? "1" : "0", 1);
         }
+
+        /// <summary>
+        /// Word k of frame fn (from 1) of the sawtooth that the base stand-ins send on an EMG channel
+        /// (also the Lite in stubs/serialbase), scaled as an EMG channel scales it (mV).
+        /// </summary>
+        public static double EmgSample(int fn, int k)
+        {
+            return (short)(100 * (((fn * 30 + k) % 200) - 100)) * 3.3 / 65535.0 / 150 * 1000;
+        }
     }
 }

@@ -74,10 +74,7 @@ namespace SolmeLix.Tests
             pipeline.RunTime = 60;
 
             Assert.True(await pipeline.Start());
-            for (int i = 0; i < 100 && output.Samples(emg).Count < 14 * 40; i++)
-            {
-                await Task.Delay(100);
-            }
+            await TestPipelines.WaitFor(() => output.Samples(emg).Count >= 14 * 40);
             Assert.True(await pipeline.Stop());
             Assert.Same(complete.Task, await Task.WhenAny(complete.Task, Task.Delay(10000)));
             Assert.Equal(Pipeline.ProcessState.Armed, pipeline.CurrentState);

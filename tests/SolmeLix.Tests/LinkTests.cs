@@ -56,15 +56,15 @@ namespace SolmeLix.Tests
             pipeline.RunTime = 30;
 
             Assert.True(await pipeline.Start());
-            await Task.Delay(1000);
+            await TestPipelines.WaitFor(() => output.Samples(sensor.TrignoChannels[0]).Count > 10 * 24);
             Assert.True(await pipeline.Stop());
             Assert.Same(complete.Task, await Task.WhenAny(complete.Task, Task.Delay(10000)));
             Assert.Equal(Pipeline.ProcessState.Armed, pipeline.CurrentState);
 
-            // Word k of frame fn (from 1) is 32768 + 100 * (((fn * 30 + k) % 200) - 100); 24 EMG words a frame.
+            // The stand-in's sawtooth from its first frame on; 24 EMG words a frame.
             var emg = output.Samples(sensor.TrignoChannels[0]);
             Assert.True(emg.Count > 10 * 24, emg.Count.ToString());
-            var sent = Enumerable.Range(0, emg.Count).Select(n => (short)(100 * (((1 + n / 24) * 30 + n % 24) % 200 - 100)) * 3.3 / 65535.0 / 150 * 1000);
+            var sent = Enumerable.Range(0, emg.Count).Select(n => BaseStationStandIn.EmgSample(1 + n / 24, n % 24));
             Assert.Equal(sent.Select(v => Math.Round(v, 9)), emg.Select(v => Math.Round(v, 9)));
         }
 
@@ -119,10 +119,7 @@ namespace SolmeLix.Tests
             };
 
             Assert.True(await pipeline.Start());
-            for (int i = 0; i < 300 && checkedChannels.Any(c => Samples(c.Item1, c.Item2).Count < 10); i++)
-            {
-                await Task.Delay(100);
-            }
+            await TestPipelines.WaitFor(() => checkedChannels.All(c => Samples(c.Item1, c.Item2).Count >= 10), 30000);
             Assert.True(await pipeline.Stop());
             Assert.Same(complete.Task, await Task.WhenAny(complete.Task, Task.Delay(10000)));
             Assert.Equal(Pipeline.ProcessState.Armed, pipeline.CurrentState);

@@ -28,15 +28,6 @@ namespace SolmeLix.Tests
         }
 
         /// <summary>
-        /// The stand-in's sawtooth, word k of frame fn, scaled as an EMG channel scales it (mV).
-        /// </summary>
-        private static double Expected(int fn, int k)
-        {
-            int raw = 100 * (((fn * 30 + k) % 200) - 100);
-            return (short)raw * 3.3 / 65535.0 / 150 * 1000;
-        }
-
-        /// <summary>
         /// Scans the stand-in, selects the sensor on slot 0 in EMG_IM_2G_250DPS (the one on slot 1
         /// is selected and deselected again), configures (with the default configuration when
         /// config is null) and starts; returns the pipeline, the sensor and the EMG samples
@@ -92,7 +83,7 @@ namespace SolmeLix.Tests
         public async Task ScanSelectConfigureStreamAndStop(string kind)
         {
             var (pipeline, sensor, emg, complete) = await StartCollection(kind, null, 30);
-            await Task.Delay(1000);
+            await TestPipelines.WaitFor(() => { lock (emg) return emg.Count > 10 * EmgPerFrame; });
             Assert.True(await pipeline.Stop());
             Assert.True(await Task.WhenAny(complete.Task, Task.Delay(10000)) == complete.Task);
             Assert.Equal(Pipeline.ProcessState.Armed, pipeline.CurrentState);
@@ -100,7 +91,7 @@ namespace SolmeLix.Tests
             // The samples follow the stand-in's waveform from its first frame on.
             Assert.True(emg.Count > 10 * EmgPerFrame, emg.Count.ToString());
             for (int n = 0; n < emg.Count; n++)
-                Assert.Equal(Expected(1 + n / EmgPerFrame, n % EmgPerFrame), emg[n], 9);
+                Assert.Equal(BaseStationStandIn.EmgSample(1 + n / EmgPerFrame, n % EmgPerFrame), emg[n], 9);
         }
 
         [Theory]
@@ -117,7 +108,7 @@ namespace SolmeLix.Tests
             var (pipeline, sensor, emg, complete) = await StartCollection(kind, config, 30);
             if (kind == "usb")
             {
-                await Task.Delay(1000);
+                await TestPipelines.WaitFor(() => { lock (emg) return emg.Count > 10 * EmgPerFrame; });
                 Assert.True(await pipeline.Stop());
             }
             // The Centro stand-in also sends a stop trigger at frame 60, which ends the collection.
@@ -126,7 +117,7 @@ namespace SolmeLix.Tests
             // The stand-in sends the start trigger at frame 20: nothing before it is delivered.
             Assert.True(emg.Count > 10 * EmgPerFrame, emg.Count.ToString());
             for (int n = 0; n < emg.Count; n++)
-                Assert.Equal(Expected(20 + n / EmgPerFrame, n % EmgPerFrame), emg[n], 9);
+                Assert.Equal(BaseStationStandIn.EmgSample(20 + n / EmgPerFrame, n % EmgPerFrame), emg[n], 9);
             if (kind == "centro")
                 Assert.True(emg.Count <= 41 * EmgPerFrame, emg.Count.ToString());
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using SolmeLix.Components.TrignoRf;
@@ -22,25 +21,17 @@ namespace SolmeLix.Tests
     /// </summary>
     public class RfPairingTests : IDisposable
     {
-        [DllImport("libc")]
-        private static extern int setenv(string name, string value, int overwrite);
-
         public RfPairingTests()
         {
             BaseStationStandIn.Set(1, 0);
-            SensorInPairingMode(false);
+            BaseStationStandIn.SensorInPairingMode(false);
         }
 
         public void Dispose()
         {
             TestPipelines.RemoveAll();
-            SensorInPairingMode(false);
+            BaseStationStandIn.SensorInPairingMode(false);
             BaseStationStandIn.Set(0, 0);
-        }
-
-        private static void SensorInPairingMode(bool waiting)
-        {
-            setenv("SOLMELIX_PAIRING_SENSOR", waiting ? "1" : "0", 1);
         }
 
         /// <summary>
@@ -63,9 +54,9 @@ namespace SolmeLix.Tests
 
         private static async Task<SensorTrignoRf> Pair(ITrignoRfManager rf, int pairNumber = -1)
         {
-            SensorInPairingMode(true);
+            BaseStationStandIn.SensorInPairingMode(true);
             Assert.True(await rf.AddTrignoComponent(CancellationToken.None, pairNumber));
-            SensorInPairingMode(false);
+            BaseStationStandIn.SensorInPairingMode(false);
             return rf.Components.Single(x => x.Slots[0] == (pairNumber > 0 ? pairNumber - 1 : 2));
         }
 
@@ -99,7 +90,7 @@ namespace SolmeLix.Tests
             rf.PostPairScanTime = 1;
             rf.SlotAllocationTime = 500;
 
-            SensorInPairingMode(true);
+            BaseStationStandIn.SensorInPairingMode(true);
             Assert.True(await rf.AddTrignoComponent(CancellationToken.None, -1, true));
             Assert.NotNull(added);
             Assert.Equal(new[] { 2 }, added.Slots);
@@ -114,7 +105,7 @@ namespace SolmeLix.Tests
         {
             var (pipeline, rf, _) = await Scanned("rf-pair-number");
             var first = await Pair(rf, 3);
-            SensorInPairingMode(true);
+            BaseStationStandIn.SensorInPairingMode(true);
             Assert.False(await rf.AddTrignoComponent(CancellationToken.None, 3));
             rf.PerformDynamicSlotAllocation = true;
             Assert.True(await rf.AddTrignoComponent(CancellationToken.None, 3));
@@ -179,7 +170,7 @@ namespace SolmeLix.Tests
 
             pipeline.SetActiveDataSources(SourceType.TRIGNO_RF);
             Assert.True(await pipeline.StartInformationStream());
-            await Task.Delay(1500);
+            await TestPipelines.WaitFor(() => rf.Components.All(sensor => sensor.Properties.BatteryVoltage == 4.0f && sensor.Properties.BatteryPercent > 0));
             Assert.True(await pipeline.StopInformationStream());
 
             Assert.All(rf.Components, sensor => Assert.Equal(4.0f, sensor.Properties.BatteryVoltage));

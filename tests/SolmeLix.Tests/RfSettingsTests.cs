@@ -181,14 +181,19 @@ namespace SolmeLix.Tests
             var wired = rf.Components.OfType<WiredAnalogInputComponent>().Single();
 
             var (frames, complete) = await Start(pipeline, new TrignoDsConfig());
-            await Task.Delay(1000);
+            List<double> Samples(int c)
+            {
+                lock (frames)
+                    return frames.SelectMany(f => f.SensorData.Where(d => d.Id == wired.Id)).SelectMany(d => d.ChannelData[c].Data).ToList();
+            }
+            await TestPipelines.WaitFor(() => Samples(0).Count > 20 * 324 && Samples(1).Count > 20 * 324);
             await Stop(pipeline, complete);
 
             // The stand-in's analog stream starts at frame 4; sample j of channel c in frame fn is
             // 1000 * ((fn * 324 + j) % 4096) + c, 24 bits scaled by 4.096 V / 2^23 and the input gain 2.
             for (int c = 0; c < 2; c++)
             {
-                var samples = frames.SelectMany(f => f.SensorData.Where(d => d.Id == wired.Id)).SelectMany(d => d.ChannelData[c].Data).ToList();
+                var samples = Samples(c);
                 Assert.True(samples.Count > 20 * 324, samples.Count.ToString());
                 for (int n = 3 * 324; n < samples.Count; n++)
                 {
@@ -208,7 +213,7 @@ namespace SolmeLix.Tests
             await Select(rf, 0);
 
             var (frames, complete) = await Start(pipeline, null);
-            await Task.Delay(1000);
+            await TestPipelines.WaitFor(() => { lock (frames) return frames.Any(f => f.EventMarkers.Any()); });
             await Stop(pipeline, complete);
 
             // The stand-in presses button 1 once, 500 us into frame 30 (the time is in seconds).
