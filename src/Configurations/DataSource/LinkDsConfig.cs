@@ -15,9 +15,6 @@ namespace SolmeLix.Configurations.DataSource
             ANT
         }
         
-        /// <summary>
-        /// Shares ConfigType.TrignoRf with TrignoDsConfig.
-        /// </summary>
         public LinkDsConfig() : base(ConfigType.TrignoLink)
         {
             mMode = LinkMode.BT;
