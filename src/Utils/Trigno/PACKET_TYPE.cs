@@ -431,7 +431,7 @@ namespace SolmeLix.Utils.Trigno
         BLE_NOTIFY_CHARACTERISTIC_CHANGE = 0xFD,
 
         /// <summary>
-        /// Highest code used; 0xFF is left unassigned.
+        /// Highest one-byte code used; 0xFF is left unassigned.
         /// </summary>
         ERROR = 0xFE,
 
