@@ -187,8 +187,8 @@ namespace SolmeLix {
                             sensorUpdates[i] = new Dictionary<Guid, ushort>();
                             for (int j = 0; j < FrameQ.Q[i].Count; j++)
                             {
-                                // Only the first TRIGNO_LINK frame per component in a slot
-                                // contributes its StartTime. Later duplicates are ignored.
+                                // Only the first TRIGNO_LINK or simulated frame per component in a
+                                // slot contributes its start time. Later duplicates are ignored.
                                 if (FrameQ.Q[i][j].DSType == SourceType.TRIGNO_LINK && !sensorUpdates[i].ContainsKey(FrameQ.Q[i][j].ComponentId)) {
                                     sensorUpdates[i].Add(FrameQ.Q[i][j].ComponentId, (ushort)(FrameQ.Q[i][j] as TrignoFrame).StartTime);
                                 }
