@@ -16,17 +16,10 @@ namespace SolmeLix.Tests
             TestPipelines.RemoveAll();
         }
 
-        private static string Folder(string id)
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "solmelix-tests", id);
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-            return folder;
-        }
-
         [Fact]
         public void TriggerConfigurationReadsBackAsWrittenWithNullChannels()
         {
-            Folder("lm-triggers");
+            TestPipelines.MemoryFolder("lm-triggers", true);
             var p = TestPipelines.Create("lm-triggers", SourceType.SIMULATED);
             var written = new CentroTriggerConfiguration
             {
@@ -49,7 +42,7 @@ namespace SolmeLix.Tests
         [Fact]
         public void SettingsFileIsCreatedWithDefaultsAndReadBack()
         {
-            var folder = Folder("lm-settings");
+            var folder = TestPipelines.MemoryFolder("lm-settings", true);
             var p = TestPipelines.Create("lm-settings", SourceType.SIMULATED);
             var file = Path.Combine(folder, "settings.json");
 

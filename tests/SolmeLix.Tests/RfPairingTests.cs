@@ -40,9 +40,7 @@ namespace SolmeLix.Tests
         /// </summary>
         private static async Task<(Pipeline, ITrignoRfManager, string)> Scanned(string id, bool baseMemory = true)
         {
-            var folder = Path.Combine(Path.GetTempPath(), "solmelix-tests", id);
-            if (Directory.Exists(folder))
-                Directory.Delete(folder, true);
+            var folder = TestPipelines.MemoryFolder(id, true);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "settings.json"), "{\"Version\":1,\"IsBaseMemoryEnabled\":" + (baseMemory ? "true" : "false") + "}");
             var pipeline = TestPipelines.Create(id, SourceType.TRIGNO_RF);
