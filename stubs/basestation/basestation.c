@@ -68,7 +68,7 @@ typedef struct {
     int read_timeout;
     /* registers */
     uint8_t frequency[4], gathering[2], gadget[4], global, individual[64], assignments[96];
-    uint8_t dac[160], dac_output[8], video_sync, wired[19], trigger[22];
+    uint8_t dac[160], video_sync, wired[19], trigger[22];
     /* the file being sent to the Centro's memory: announced length, bytes and blocks received */
     long file_length, file_received, file_block, file_error, file_stored;
     uint8_t flash[512 * 32];
@@ -348,8 +348,8 @@ static const reg_t registers[] = {
 };
 #else
 static const reg_t registers[] = {
-    {0xc4, 0xb2, R(frequency)},        {0xd4, 0xbe, R(gathering)},       {0xd0, 0xba, R(dac_output)},
-    {0x30, 0x6c, R(video_sync)},       {0xd6, 0x60, offsetof(base_t, individual), 32},
+    {0xc4, 0xb2, R(frequency)},        {0xd4, 0xbe, R(gathering)},       {0x30, 0x6c, R(video_sync)},
+    {0xd6, 0x60, offsetof(base_t, individual), 32},
     {0xd8, 0x62, offsetof(base_t, individual) + 32, 32},
     {0xac, 0xa8, offsetof(base_t, assignments), 24}, {0xae, 0xaa, offsetof(base_t, assignments) + 24, 24},
     {0x44, 0x40, offsetof(base_t, assignments) + 48, 24}, {0x46, 0x42, offsetof(base_t, assignments) + 72, 24},
@@ -393,7 +393,6 @@ static void handle(base_t *b, int code, const uint8_t *p, int len)
     case 0x0006: reply(b, 0x0007, mode, 2); return;
     case 0x0004: reply(b, 0x0005, firmware, 5); return;
     case 0x0002: reply(b, 0x0003, serial, 3); return;
-    case 0x0008: reply(b, 0x0009, ok, 1); return;
     case 0x000a: {
         /* GET_CONNECTED_DEVICE_ATTRIBUTES: [count], then [role][serial(16)][app(2)][boot(2)][state][aux] */
         static const uint8_t roles[2] = {0x00, 0x08};
@@ -474,15 +473,13 @@ static void handle(base_t *b, int code, const uint8_t *p, int len)
     uint8_t segment[34];
     int seg = len >= 2 ? (p[0] << 8 | p[1]) % 512 : 0;
     switch (code) {
-    case 0xc0: reply(b, 0xc1, &b->mode, 1); return;
     case 0xc6: reply(b, 0xc7, firmware, 10); return;
     case 0xc8: reply(b, 0xc9, serial, 3); return;
     case 0xf6: start(b, 0, 0); reply(b, 0xf7, ok, 2); return;
     case 0xf4: start(b, 1, 1); reply(b, 0xf5, ok, 2); return;
     case 0xec: start(b, 1, 0); reply(b, 0xed, ok, 2); return;
     case 0xf2: stop(b); b->out_len = 0; reply(b, 0xf3, ok, 2); return;
-    case 0xe8: reply(b, 0xe9, ok, 2); return;
-    case 0xf8: case 0xfa: case 0xfc: case 0xea: reply(b, code + 1, ok, 0); return;
+    case 0xf8: case 0xfa: case 0xfc: reply(b, code + 1, ok, 0); return;
     case 0x70: case 0x72: reply(b, code + 1, ok, 0); return;
     case 0xa0: pair(b, code, 0xa7, len > 0 ? p[0] : SLOTS); return;
     case 0xa4: reply(b, 0xa5, ok, 0); return;

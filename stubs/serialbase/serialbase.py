@@ -104,7 +104,7 @@ class SerialBase:
 
     def handle(self, code, p):
         reply = code + 1
-        if code in (0xCC, 0xCA, 0xD2) or (self.kind == "lite" and code in (0xC6, 0xC8, 0x22)):
+        if code in (0xCC, 0xCA, 0xD2) or (self.kind == "lite" and code in (0xC8, 0x22)):
             self.send(reply)
         elif code == 0xC0 or code == 0xC4:
             self.start, self.frames, self.counts, self.held = (time.monotonic() if code == 0xC0 else None), 0, {}, {}
@@ -122,14 +122,10 @@ class SerialBase:
                     self.regs[name][first:first + length] = p[:length]
                 self.send(code + 1, self.regs[name][first:first + length])
                 return
-        if code == 0xA0:
-            self.send(0xA1, [3 if self.start else 1])
-        elif code == 0xA4:
+        if code == 0xA4:
             self.send(0xA5, [1, 0])
         elif code == 0xA6:
             self.send(0xA7, [0xF1, 0x00, 0x05])
-        elif code == 0xC2:
-            self.send(0xC3, [0, 0])
         elif code == 0x20:
             slot = p[0] if p else 32
             self.send(0x21, [0 if slot < 32 else 2])
