@@ -107,10 +107,6 @@ namespace Plugin.BLE.Abstractions
 
         public Task DisconnectDeviceAsync(IDevice device)
         {
-            if (device == null)
-            {
-                return Task.FromException(new ArgumentNullException(nameof(device)));
-            }
             lock (mLock)
             {
                 if (!mConnected.Remove(device))
