@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using RJCP.IO.Ports;
 using SolmeLix.Components.TrignoLink;
 using SolmeLix.Configurations.DataSource;
 using SolmeLix.DataSources;
@@ -20,7 +19,7 @@ namespace SolmeLix.Tests
         public void Dispose()
         {
             TestPipelines.RemoveAll();
-            Environment.SetEnvironmentVariable(SerialPortStream.PortsVariable, null);
+            SerialBaseStandIn.Use();
             mBases.ForEach(b => b.Dispose());
         }
 
