@@ -6,6 +6,7 @@ using SolmeLix.Components.TrignoLink;
 using SolmeLix.Configurations.DataSource;
 using SolmeLix.DataSources;
 using SolmeLix.EvrelixDevices;
+using SolmeLix.Frames;
 using SolmeLix.Pipelines;
 using SolmeLix.Utils;
 using Xunit;
@@ -139,6 +140,23 @@ namespace SolmeLix.Tests
             Sent(insole, "Ground Reaction Force", n => 500 + n);
             Sent(insole, "COP X", n => n / 2.0);
             Sent(insole, "COP Y", n => -n / 4.0);
+        }
+
+        [Fact]
+        public void AntSpeedAcrossTheCounterWrapsAndAtStandstill()
+        {
+            var wheel = new SensorTrignoLinkANT(Guid.NewGuid(), (byte)SensorTrignoLinkANT.ANT_DEVICE_TYPE.SPEED_SENSOR, 1, 0, 0);
+            wheel.UserDefinedFields["Circumference"] = 2.0;
+            wheel.LoadConfiguration();
+            // Event time in 1/1024 s and revolution count, both 16 bits: one turn a second over the
+            // wrap of each counter, then a repeated event while the wheel stands.
+            foreach (var (time, revolutions) in new[] { (65000, 65535), (488, 0), (1512, 1), (1512, 1) })
+            {
+                var data = new byte[] { 0, 0, 0, 0, (byte)time, (byte)(time >> 8), (byte)revolutions, (byte)(revolutions >> 8) };
+                wheel.ParseFrames(new TrignoFrame(wheel.Id, 0, 0, 0, 0, 0, false, SourceType.TRIGNO_LINK, data));
+            }
+            Assert.Equal(new List<double> { 2, 2, 0 }, wheel.Chans[0].Samples);
+            Assert.Equal(new List<double> { 2, 4, 4 }, wheel.Chans[1].Samples);
         }
     }
 }

@@ -285,13 +285,16 @@ namespace SolmeLix.Components.TrignoLink
                         // Rollover 1024 * 64
                         if (measTime < (double)InternalFields["measTime"])
                         {
-                            measTime = measTime + (((int)InternalFields["timeRolloverCount"]) * 1024 * 64);
+                            InternalFields["timeRolloverCount"] = (int)InternalFields["timeRolloverCount"] + 1;
+                            measTime = measTime + (1024 * 64);
                         }
 
                         if (UserDefinedFields.ContainsKey("Circumference"))
                         {
                             // Speed
-                            val = ((double)UserDefinedFields["Circumference"] * 1024) * (revCount - (int)InternalFields["revCount"] + ((int)InternalFields["revolutionRolloverCount"] * ((int)Math.Pow(2, 16)))) / (measTime - (double)InternalFields["measTime"] + (int)InternalFields["timeRolloverCount"]);
+                            double timeDelta = measTime - (double)InternalFields["measTime"];
+                            int revDelta = revCount - (int)InternalFields["revCount"] + (revCount < (int)InternalFields["revCount"] ? (int)Math.Pow(2, 16) : 0);
+                            val = timeDelta > 0 ? ((double)UserDefinedFields["Circumference"] * 1024) * revDelta / timeDelta : 0;
                             Chans[0].AddSample(val);
 
                             // Distance
@@ -308,7 +311,7 @@ namespace SolmeLix.Components.TrignoLink
                     // Count and time are stored after every frame, including the first, to serve
                     // as the previous values next time.
                     InternalFields["revCount"] = revCount;
-                    InternalFields["measTime"] = measTime;
+                    InternalFields["measTime"] = measTime % (1024 * 64);
                     break;
             }
 
