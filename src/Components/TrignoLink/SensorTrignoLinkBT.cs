@@ -2,6 +2,7 @@ using SolmeLix.Channels;
 using SolmeLix.Utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using SolmeLix.Frames;
@@ -130,13 +131,13 @@ namespace SolmeLix.Components.TrignoLink
                     {
                         // Values tagged "val 0" are pounds and are converted to kilograms at
                         // 0.45359237 kg/lb, then rounded to two places; 10 lb gives 4.54.
-                        lbs = (float)Math.Round(double.Parse(new string(strArray[1].Where(x => Char.IsDigit(x) || x == '.').ToArray())) * 0.45359237, 2);
+                        lbs = (float)Math.Round(double.Parse(new string(strArray[1].Where(x => Char.IsDigit(x) || x == '.').ToArray()), CultureInfo.InvariantCulture) * 0.45359237, 2);
                         Chans[0].AddSample(lbs);
                     }
                     else if (strArray[0].ToLower().Contains("val 1")) //sensor always transmits in lbs (Platform always converts based on user settings)
                     {
                         // Values tagged "val 1" are recorded as sent, rounded to two places.
-                        float number = float.Parse(new string(strArray[1].Where(x => Char.IsDigit(x) || x == '.').ToArray()));
+                        float number = float.Parse(new string(strArray[1].Where(x => Char.IsDigit(x) || x == '.').ToArray()), CultureInfo.InvariantCulture);
                         Chans[0].AddSample((float)Math.Round((double)number, 2));
                     }
                     break;
