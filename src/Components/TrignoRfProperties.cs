@@ -176,16 +176,20 @@ namespace SolmeLix.Components
         {
             TrignoProperties n = new TrignoProperties();
 
-            // Only these fields are copied; BatteryVoltage, ImuSelfTest, ActivationCount,
-            // CumulativeChargeTime and DroppedFrames stay at their defaults in the snapshot.
+            // All fields are copied into the snapshot.
             n.mOutOfRangeOrOff = this.OutOfRangeOrOff;
             n.mType = this.Type;
             n.mFw = this.Fw;
             n.mSid = this.Sid;
             n.mBatteryPercent = this.BatteryPercent;
+            n.mBatteryVoltage = this.BatteryVoltage;
             n.mSelfTestPassed = this.SelfTestPassed;
             n.mPowerOnCount = this.PowerOnCount;
             n.mPowerOnTimeSeconds = this.PowerOnTimeSeconds;
+            n.mImuSelfTest = this.ImuSelfTest;
+            n.mActivationCount = this.ActivationCount;
+            n.mCumulativeChargeTime = this.CumulativeChargeTime;
+            n.mDroppedFrames = this.DroppedFrames;
 
             Update(n);
         }
