@@ -83,9 +83,9 @@ namespace SolmeLix.Components
                         // Start time in µs scaled by samples per second. For example, 500 µs with
                         // 648 samples and a 1 ms interval gives sample 324.
                         startSample = (int)(1e-6 * tf.StartTime * (samps_per_frame / frameInterval));
-                        // Uses the total samples stored so far, not j, to decide whether the start
+                        // Uses the sample index within this frame, j, to decide whether the start
                         // point has been reached.
-                        triggered = TrignoChannels[i].Samples.Count >= startSample;
+                        triggered = j >= startSample;
                     }
                     else if (TimeAlignmentUtility.Instance.START_TRIGGER_ENABLE &&
                              TimeAlignmentUtility.Instance.AWAIT_START_TRIGGER)
@@ -109,7 +109,7 @@ namespace SolmeLix.Components
                         stopSample = (int)(1e-6 * tf.StopTime * (samps_per_frame / frameInterval));
                         // Samples before the stop point inside the stop frame are kept as
                         // triggered.
-                        triggered = TrignoChannels[i].Samples.Count < stopSample;
+                        triggered = j < stopSample;
                     }
                     else if (TimeAlignmentUtility.Instance.STOP_TRIGGER_ENABLE &&
                              TimeAlignmentUtility.Instance.AWAIT_STOP_TRIGGER &&
