@@ -1482,8 +1482,8 @@ namespace SolmeLix.Configurations.Component
                 // Rule2. Check estimated byte number per frame
                 int bytesInSample = ((mChanSamplingSizes[i] * operatedSample * mChanMultiplex[i]) + 8 - 1) / 8; // CELING CALCULATION
 
-                // The total byte count is summed here but never compared with MAX_SAMPLE_BYTE, so
-                // it does not make the method return false.
+                // The total byte count is summed here and compared with MAX_SAMPLE_BYTE once the
+                // sensor bytes are added.
                 maxNumBytesinInterval = maxNumBytesinInterval + bytesInSample;
             }
 
@@ -1558,6 +1558,12 @@ namespace SolmeLix.Configurations.Component
 
             // BOSCH EXCLUSIVE CASE
             if (IsOrientationEnabled && (IsAccEnabled || IsGyroEnabled || IsMagEnabled))
+            {
+                return false;
+            }
+
+            // Rule2. Analog and sensor bytes per frame must fit in a block
+            if (maxNumBytesinInterval > MAX_SAMPLE_BYTE)
             {
                 return false;
             }
