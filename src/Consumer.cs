@@ -73,8 +73,7 @@ namespace SolmeLix {
             var transformModule = PortableIoc.Instance.Resolve<Pipeline>(mId).mTransformManager;
 
             // IdleCounter and IdleFlag are keyed by the Ids of sensors that were Allocated at
-            // start. A sensor allocated later has no entry, so indexing IdleCounter with its id
-            // would throw KeyNotFoundException.
+            // start. A sensor allocated later gets its IdleCounter entry with its first frame.
             Dictionary<Guid, int> IdleCounter = new Dictionary<Guid, int>();
             Dictionary<Guid, SelectionState> IdleFlag = new Dictionary<Guid, SelectionState>();
             // mFrameThroughput is the number of frame slots emitted per pop. The FrameQueue and
@@ -153,9 +152,10 @@ namespace SolmeLix {
 
                     if (frame.DSType == SourceType.TRIGNO_BT)
                     {
-                        // This throws if a TRIGNO_BT frame comes from a component that was not
-                        // Allocated at start.
-                        IdleCounter[frame.ComponentId]++;
+                        // A TRIGNO_BT frame from a component that was not Allocated at start
+                        // gets a new counter entry.
+                        IdleCounter.TryGetValue(frame.ComponentId, out int idleCount);
+                        IdleCounter[frame.ComponentId] = idleCount + 1;
                     }
 
                     if (FrameQ.Pop)
@@ -253,11 +253,12 @@ namespace SolmeLix {
                         if (PortableIoc.Instance.Resolve<Pipeline>(mId).GetActiveDataSources().Contains(SourceType.TRIGNO_RF)) {
                             if (PortableIoc.Instance.Resolve<Pipeline>(mId).mDataSources[SourceType.TRIGNO_RF].ComponentRegistry.Where(x=>x.Value.State == SelectionState.Allocated).Count() > 0) {
                                 // A MaxSampleRate of about zero is taken to mean every RF sensor
-                                // has disconnected. The method returns without CleanUp and without
-                                // raising ConsumerComplete, and it also avoids the division below.
+                                // has disconnected. The method runs CleanUp and returns, which
+                                // also avoids the division below.
                                 if (Math.Abs(PortableIoc.Instance.Resolve<Pipeline>(mId).mDataSources[SourceType.TRIGNO_RF].MaxSampleRate) < 0.001)
                                 {
                                     ApiTrace.Message("All Sensor Disconnect. Stop Task Now.Collection time is :{0}", mCollectionTime);
+                                    CleanUp(FrameQ, transformModule);
                                     return mCollectionTime;
                                 }
                                 // Time advances by the count of present sensor samples divided by
