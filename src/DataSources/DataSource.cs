@@ -172,7 +172,9 @@ namespace SolmeLix.DataSources
 
             // Replaces the stored instance but raises Added again rather than a separate update
             // event, so subscribers must tolerate repeated Added for the same unit.
+            ComponentRegistry[component.Id].PropertiesAvailable -= Component_PropertiesAvailable;
             ComponentRegistry[component.Id] = component;
+            component.PropertiesAvailable += Component_PropertiesAvailable;
             ProcessComponentEvent(ComponentEvent.Added, component);
             return true;
         }
