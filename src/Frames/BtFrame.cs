@@ -43,9 +43,9 @@ namespace SolmeLix.Frames
                 sum += data[i++];
                 numBytes--;
             }
-            sum = (byte) ((sum >> 8) + (sum & 255));
-            sum = (byte) ((sum >> 8) + (sum & 255));
-            sum = (byte) ((sum >> 8) + (sum & 255));
+            sum = (sum >> 8) + (sum & 255);
+            sum = (sum >> 8) + (sum & 255);
+            sum = (sum >> 8) + (sum & 255);
             sum ^= 0xFF;
             return (byte) sum;
         }

@@ -251,9 +251,9 @@ namespace Plugin.BLE.Abstractions
             {
                 sum += packet[i];
             }
-            sum = (byte)((sum >> 8) + (sum & 255));
-            sum = (byte)((sum >> 8) + (sum & 255));
-            sum = (byte)((sum >> 8) + (sum & 255));
+            sum = (sum >> 8) + (sum & 255);
+            sum = (sum >> 8) + (sum & 255);
+            sum = (sum >> 8) + (sum & 255);
             packet[packet.Length - 1] = (byte)(sum ^ 0xFF);
             return packet;
         }
