@@ -17,9 +17,9 @@ namespace SolmeLix.LocalMemory.Settings {
                 fileStorage.TryInitialize();
                 Settings = fileStorage.ReadSettings();
             } catch (Exception ex) {
-                // Closing braces in the exception text are doubled before it is passed to the
+                // Opening and closing braces in the exception text are doubled before it is passed to the
                 // trace message.
-                ApiTrace.Message(ex.ToString().Replace("}", "}}") + $"\r\nCould not read settings");
+                ApiTrace.Message(ex.ToString().Replace("{", "{{").Replace("}", "}}") + $"\r\nCould not read settings");
                 Settings = SettingsJsonModel.Default;
             }
         }
