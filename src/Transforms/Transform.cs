@@ -89,7 +89,7 @@ namespace SolmeLix.Transforms
             // always zero.
             var min = 1;
             var max = 100000000; // arbitrary limit to avoid negative values
-            Random rand = new Random();
+            Random rand = new Random(Guid.NewGuid().GetHashCode());
             NodeId = new Guid(rand.Next(min, max),
                                   (short)rand.Next(min, max),
                                   (short)rand.Next(min, max),
