@@ -121,7 +121,7 @@ namespace SolmeLix.Transforms
                 task.Start();
                 // Any exception from Process is only traced, not rethrown, so a failing frame
                 // leaves outputs partly filled and the caller is not told.
-                task.Wait();
+                task.GetAwaiter().GetResult();
             }
             catch (Exception e)
             {
