@@ -16,7 +16,7 @@ namespace SolmeLix.Transforms
         private float mFrequency;
         private float mAmplitude;
         /// <summary>
-        /// A float counter: above 2^24 it stops increasing by 1, so the phase freezes on long runs.
+        /// A float counter that wraps once per sine period, so it stays small on long runs.
         /// </summary>
         private float mIndex;
 
@@ -62,7 +62,7 @@ namespace SolmeLix.Transforms
                 // Phase continues across frames, e.g. 10 Hz at 1000 Hz advances 2*pi/100 per
                 // sample.
                 var sine = mAmplitude * Math.Sin(2 * Math.PI * mIndex * mFrequency / InputChannels[0].SampleRate);
-                mIndex++;
+                mIndex = (float)((mIndex + 1) % (InputChannels[0].SampleRate / mFrequency));
                 OutputChannels[0].AddSample(sine, false, true);
             }
         }
