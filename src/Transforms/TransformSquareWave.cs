@@ -15,7 +15,7 @@ namespace SolmeLix.Transforms
     {
         private float mFrequency;
         /// <summary>
-        /// Float counter: past 2^24, increments are lost and the output stops changing.
+        /// A float counter that wraps once per period of the wave, so it stays small on long runs.
         /// </summary>
         private float mIndex;
 
@@ -59,7 +59,7 @@ namespace SolmeLix.Transforms
                 // Zero counts as positive, so the first sample is +1; 10 Hz at 1000 Hz gives 50
                 // samples of +1 then 50 of -1.
                 var square = Math.Sin(2 * Math.PI * mIndex * mFrequency / InputChannels[0].SampleRate) >= 0 ? 1 : -1;
-                mIndex++;
+                mIndex = (float)((mIndex + 1) % (InputChannels[0].SampleRate / mFrequency));
                 OutputChannels[0].AddSample(square, false, true);
             }
         }
