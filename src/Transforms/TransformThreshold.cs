@@ -273,11 +273,10 @@ namespace SolmeLix.Transforms
                         else
                         {
                             // With Both, events alternate between rising and falling, so
-                            // odd-numbered events in this block get the offset subtracted instead
+                            // falling crossings get the offset subtracted instead
                             // of added.
                             var reverseOffset = _directions[i] == ThresholdDirection.Both &&
-                                                tempoutput.Count > 0 &&
-                                                tempoutput.Count % 2 == 1; // odd counts are reverse offsets
+                                                InputChannels[i].Samples[j] < _thresholds[i]; // falling crossings are reverse offsets
 
                             switch (_bufferInputChannels[i].SearchDirection)
                             {

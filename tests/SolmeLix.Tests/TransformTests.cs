@@ -144,6 +144,11 @@ namespace SolmeLix.Tests
         {
             var data = new List<double> { 0, 0, 0, 1, 1, 0, 0, 1, 0 };
             Assert.Equal(new List<double> { 0.3, 0.7 }, Run(new TransformThreshold(0.5), 10, data).Select(t => Math.Round(t, 9)).ToList());
+            // Both directions: a falling crossing takes the offset off, a rising one adds it, also
+            // when the first crossing falls.
+            var falling = new List<double> { 1, 1, 1, 0, 0, 1, 1, 1, 1, 1 };
+            var both = new TransformThreshold(0.5, 0, TransformThreshold.ThresholdDirection.Both, 0.05);
+            Assert.Equal(new List<double> { 0.25, 0.55 }, Run(both, 10, falling).Select(t => Math.Round(t, 9)).ToList());
         }
 
         [Fact]
