@@ -21,13 +21,13 @@ namespace SolmeLix.Transforms
         private int _inputChannelsCount;
         private int _outputChannelsCount;
         /// <summary>
-        /// These three flags are static, so every Windowed instance shares them; calling
-        /// SetDownSampling on one transform changes the behaviour of all of them.
+        /// The real-time and no-delay flags are static, so every Windowed instance shares them;
+        /// the down-sampling flag belongs to each transform.
         /// </summary>
         private static bool _realTime = true;
         private static bool _noDelay = true;
         public WindowType WindowType { get; protected set; }
-        private static bool _isDownSampled = true;
+        private bool _isDownSampled = true;
 
         /// <summary>
         /// Keyed by input channel Id; Data holds samples carried into the next call, LeftoverDataId
@@ -514,14 +514,14 @@ namespace SolmeLix.Transforms
             // CreateWindow is cleared for good and normal sliding starts.
             if(windowSettings.CreateWindow)
             {
-                // Input at least one window long starts sliding at once without using the buffer.
-                if (windowSettings.NumberOfSamples < inputSignal.Length)
+                // With nothing buffered, input at least one window long starts sliding at once.
+                if (windowSettings.NumberOfSamples < inputSignal.Length && (chanData == null || chanData.Data.Length == 0))
                 {
                     windowSettings.CreateWindow = false;
                     return inputSignal;
                 }
 
-                if (windowSettings.NumberOfSamples == inputSignal.Length)
+                if (windowSettings.NumberOfSamples == inputSignal.Length && (chanData == null || chanData.Data.Length == 0))
                 {
                     windowSettings.CreateWindow = false;
                     return inputSignal;

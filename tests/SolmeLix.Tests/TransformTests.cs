@@ -166,10 +166,21 @@ namespace SolmeLix.Tests
         public async System.Threading.Tasks.Task WindowedRawCutsAFrameIntoWindows()
         {
             var input = Input(100, 8);
+            // Down-sampling belongs to each windowed transform: another one's setting changes nothing here.
+            new WindowedRMS().SetDownSampling(false);
             var raw = new WindowedRaw(new Signals.Filters.MovingRaw(new WindowSettings(4, 4)), 1, 2);
             var chain = new StaticTransform();
             chain.ConfigureStaticTransforms(new TransformSet(input, raw));
             var windows = await chain.ProcessStaticTransforms(new Dictionary<Guid, List<double>> { { input.Id, new List<double> { 0, 1, 2, 3, 4, 5, 6, 7 } } });
+            Assert.Equal(new List<double> { 0, 1, 2, 3 }, windows[0].Data);
+            Assert.Equal(new List<double> { 4, 5, 6, 7 }, windows[1].Data);
+
+            // A frame of a window or more after a shorter one: the buffered samples come first.
+            var fill = new WindowedRaw(new Signals.Filters.MovingRaw(new WindowSettings(4, 4)), 1, 2);
+            var filling = new StaticTransform();
+            filling.ConfigureStaticTransforms(new TransformSet(input, fill));
+            await filling.ProcessStaticTransforms(new Dictionary<Guid, List<double>> { { input.Id, new List<double> { 0, 1 } } });
+            windows = await filling.ProcessStaticTransforms(new Dictionary<Guid, List<double>> { { input.Id, new List<double> { 2, 3, 4, 5, 6, 7, 8, 9 } } });
             Assert.Equal(new List<double> { 0, 1, 2, 3 }, windows[0].Data);
             Assert.Equal(new List<double> { 4, 5, 6, 7 }, windows[1].Data);
         }
