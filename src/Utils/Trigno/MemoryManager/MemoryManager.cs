@@ -263,8 +263,7 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
         internal void ReadDeviceInfoDataSegment(BaseComms device)
         {
             // Segment 0 is only read for non-Centro devices in Hybrid mode. Other devices get no
-            // device info entry, and ConstructDataToBeEdited and the link mode methods index it
-            // directly.
+            // device info entry, and the link mode methods index it directly.
             if (this.mMemoryOp == MEMORY_OPERATIONS.Hybrid && !device.IsType(TRIGNO_TYPE.CENTRO))
             {
                 var data = this.ReadMemory(device, 0);
@@ -728,12 +727,6 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
                 this.MarkedForUpdate = false;
                 return memoryRead;
             }
-            else
-            {
-                // The snapshot is refreshed before the write is attempted. A failed erase or write
-                // below therefore still leaves the snapshot matching the live data.
-                this.LoadComparisonDictionary();
-            }
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
@@ -767,6 +760,13 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
             }
 
             ApiTrace.Message("Finished writing memory, it took {0} seconds", (sw.ElapsedMilliseconds / 1000));
+
+            // The snapshot is refreshed only after every write succeeded, so a failed write still
+            // counts as a change next time.
+            if (memoryRead)
+            {
+                this.LoadComparisonDictionary();
+            }
 
             this.MarkedForUpdate = false;
 
@@ -934,7 +934,10 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
             }
 
             Dictionary<int, byte[]> constructedMemory = new Dictionary<int, byte[]>();
-            constructedMemory.Add(0, DeviceInfoSegmentData[device.GetHashCode()]);
+            if (DeviceInfoSegmentData.ContainsKey(device.GetHashCode()))
+            {
+                constructedMemory.Add(0, DeviceInfoSegmentData[device.GetHashCode()]);
+            }
             var twoBytes = new byte[32];
             // The count is written back big-endian in bytes 0 and 1, matching
             // ReadMemoryCountSegment. Only the low 16 bits survive.
@@ -1065,6 +1068,11 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
         {
             this.PairingOrderMemory_forComparisonOnly.Clear();
 
+            foreach (int aKey in this.DeviceInfoSegmentData.Keys)
+            {
+                this.DeviceInfoSegmentData_forComparisonOnly[aKey] = (byte[])this.DeviceInfoSegmentData[aKey].Clone();
+            }
+
             var PairingOrderMemory_cloned = new Dictionary<int, Dictionary<int, MemoryEntry>>();
 
             foreach (int aKey in this.PairingOrderMemory.Keys)
@@ -1193,14 +1201,14 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
                         if (this.DeviceType[aComm] == SourceType.TRIGNO_LINK)
                         {
                             // When a link device's entry differs, its device info snapshot is
-                            // pointed at the live device info array before returning.
-                            this.DeviceInfoSegmentData_forComparisonOnly[aComm] = this.DeviceInfoSegmentData[aComm];
+                            // set to a copy of the live device info array before returning.
+                            this.DeviceInfoSegmentData_forComparisonOnly[aComm] = (byte[])this.DeviceInfoSegmentData[aComm].Clone();
                         }
                         return true;
                     }
                 }
             }
-            return false;
+            return !returnValue;
         }
     }
 }
