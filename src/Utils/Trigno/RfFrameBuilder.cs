@@ -165,6 +165,10 @@ namespace SolmeLix.Utils.Trigno
 
             foreach (byte[] mBuf in mBuffer)
             {
+                if (mBuf == null)
+                {
+                    continue;
+                }
                 if (mTotalDataSize == 0)
                 {
                     data = new byte[mBuf.Length];
