@@ -53,7 +53,7 @@ namespace SolmeLix.Utils.Trigno
         /// The entry point name must match an export in the library exactly, or the first call
         /// throws EntryPointNotFoundException.
         /// </summary>
-        [DllImport("libSiUSBXp.so", EntryPoint = "SI_Cancello")]
+        [DllImport("libSiUSBXp.so", EntryPoint = "SI_CancelIo")]
         public static extern int SI_Cancello(ulong cyHandle);
 
         [DllImport("libSiUSBXp.so", EntryPoint = "SI_FlushBuffers")]
