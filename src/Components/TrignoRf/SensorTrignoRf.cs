@@ -636,7 +636,7 @@ namespace SolmeLix.Components.TrignoRf
                         startSample = (int)((1E-6) * tFrame.StartTime * (samplesPerFrame / interval));
 
                         // Send to log file
-                        sendToFile = TrignoChannels[currentBoundary.ChannelIndex].Samples.Count >= startSample;
+                        sendToFile = j >= startSample;
                     }
                     // Else start trigger is enabled
                     else if (TimeAlignmentUtility.Instance.START_TRIGGER_ENABLE && TimeAlignmentUtility.Instance.AWAIT_START_TRIGGER)
@@ -662,7 +662,7 @@ namespace SolmeLix.Components.TrignoRf
                         stopSample = (int)((1E-6) * tFrame.StopTime * (samplesPerFrame / interval));
 
                         // Send to log file
-                        sendToFile = TrignoChannels[currentBoundary.ChannelIndex].Samples.Count < stopSample;
+                        sendToFile = j < stopSample;
                     }
                     // Else stop trigger is enabled
                     else if (TimeAlignmentUtility.Instance.STOP_TRIGGER_ENABLE && TimeAlignmentUtility.Instance.AWAIT_STOP_TRIGGER && (tFrame.FrameNumber > tFrame.StopFrame))
