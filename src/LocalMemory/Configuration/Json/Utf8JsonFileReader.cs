@@ -35,7 +35,7 @@ namespace SolmeLix.LocalMemory.Configuration.Json {
                     return jsonSerializer.Deserialize<T>(jr) ?? new T();
                 }
             } catch (Exception ex) {
-                ApiTrace.Message($"Could not read JSON file '{_filePath}'\n{ex}");
+                ApiTrace.Message("Could not read JSON file '{0}'\n{1}", _filePath, ex);
                 return new T();
             }
         }
