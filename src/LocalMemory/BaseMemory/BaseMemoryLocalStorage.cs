@@ -32,7 +32,7 @@ namespace SolmeLix.LocalMemory.BaseMemory
             }
             catch(Exception e)
             {
-                ApiTrace.Message($"Could not load Centro system state from file.\n{e}");
+                ApiTrace.Message("Could not load Centro system state from file.\n{0}", e);
             }
         }
 
@@ -46,7 +46,7 @@ namespace SolmeLix.LocalMemory.BaseMemory
             }
             catch (Exception e)
             {
-                ApiTrace.Message($"Could not save Centro system state to file.\n{e}");
+                ApiTrace.Message("Could not save Centro system state to file.\n{0}", e);
             }
         }
     }
