@@ -38,7 +38,7 @@ namespace SolmeLix.Utils.Trigno
         public const int SI_RETURN_VID = 0x03;
         public const int SI_RETURN_PID = 0x04;
 
-        // Enumeration of RX Queue Status in SI_CheckRXQueueu()
+        // Enumeration of RX Queue Status in SI_CheckRXQueue()
         public const int SI_RX_NO_OVERRUN = 0x00;
         /// <summary>
         /// Same value as SI_RX_NO_OVERRUN. The queue status is a set of bits, so 0 means both empty
@@ -400,7 +400,7 @@ namespace SolmeLix.Utils.Trigno
             return retVal;
         }
 
-        public static int SI_Cancello(uint cyHandle)
+        public static int SI_CancelIo(uint cyHandle)
         {
             return 0;
         }

@@ -54,7 +54,7 @@ namespace SolmeLix.Utils.Trigno
         /// throws EntryPointNotFoundException.
         /// </summary>
         [DllImport("libSiUSBXp.so", EntryPoint = "SI_CancelIo")]
-        public static extern int SI_Cancello(ulong cyHandle);
+        public static extern int SI_CancelIo(ulong cyHandle);
 
         [DllImport("libSiUSBXp.so", EntryPoint = "SI_FlushBuffers")]
         public static extern int SI_FlushBuffers(ulong cyHandle, byte FlushTransmit, byte FlushReceive);
