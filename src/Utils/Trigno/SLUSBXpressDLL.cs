@@ -105,11 +105,11 @@ namespace SolmeLix.Utils.Trigno
                 uint num = (uint)lpdwNumDevices;
                 if (System.Environment.Is64BitProcess)
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN64.SI_GetNumDevices(ref num);
+                    retVal = SLUSBXpressDLL_WIN64.SI_GetNumDevices(ref num);
                 }
                 else
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN32.SI_GetNumDevices(ref num);
+                    retVal = SLUSBXpressDLL_WIN32.SI_GetNumDevices(ref num);
                 }
                 lpdwNumDevices = (int)num;
                 return retVal;
@@ -125,11 +125,11 @@ namespace SolmeLix.Utils.Trigno
             {
                 if (System.Environment.Is64BitProcess)
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN64.SI_GetProductString((uint)dwDeviceNum, lpvDeviceString, (uint)dwFlags);
+                    retVal = SLUSBXpressDLL_WIN64.SI_GetProductString((uint)dwDeviceNum, lpvDeviceString, (uint)dwFlags);
                 }
                 else
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN32.SI_GetProductString((uint)dwDeviceNum, lpvDeviceString, (uint)dwFlags);
+                    retVal = SLUSBXpressDLL_WIN32.SI_GetProductString((uint)dwDeviceNum, lpvDeviceString, (uint)dwFlags);
                 }
             }
             else
@@ -149,16 +149,16 @@ namespace SolmeLix.Utils.Trigno
                 IntPtr handle = (IntPtr)cyHandle;
                 if (System.Environment.Is64BitProcess)
                 {
-                    retVal = (int) SLUSBXpressDLL_WIN64.SI_Open((uint)dwDevice, ref handle);
+                    retVal = SLUSBXpressDLL_WIN64.SI_Open((uint)dwDevice, ref handle);
                 }
                 else
                 {
-                    retVal = (int) SLUSBXpressDLL_WIN32.SI_Open((uint)dwDevice, ref handle);
+                    retVal = SLUSBXpressDLL_WIN32.SI_Open((uint)dwDevice, ref handle);
                 }
                 // The handle is stored both in the static field and in the caller's ref so either
                 // can be passed to later calls.
                 hUSBDevice = handle;
-                cyHandle = (ulong)((IntPtr)handle);
+                cyHandle = (ulong)handle;
             }
             else
             {
@@ -175,11 +175,11 @@ namespace SolmeLix.Utils.Trigno
                 IntPtr handle = (IntPtr)cyHandle;
                 if (System.Environment.Is64BitProcess)
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN64.SI_Close(handle);
+                    retVal = SLUSBXpressDLL_WIN64.SI_Close(handle);
                 }
                 else
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN32.SI_Close(handle);
+                    retVal = SLUSBXpressDLL_WIN32.SI_Close(handle);
                 }
             }
             else
@@ -206,11 +206,11 @@ namespace SolmeLix.Utils.Trigno
                 IntPtr ipOverlapped = IntPtr.Zero;
                 if (System.Environment.Is64BitProcess)
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN64.SI_Read(handle, buffer, bytesToRead, ref bytesReturned, ipOverlapped);
+                    retVal = SLUSBXpressDLL_WIN64.SI_Read(handle, buffer, bytesToRead, ref bytesReturned, ipOverlapped);
                 }
                 else
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN32.SI_Read(handle, buffer, bytesToRead, ref bytesReturned, ipOverlapped);
+                    retVal = SLUSBXpressDLL_WIN32.SI_Read(handle, buffer, bytesToRead, ref bytesReturned, ipOverlapped);
                 }
                 lpdwBytesReturned = (int)bytesReturned;
 
@@ -238,11 +238,11 @@ namespace SolmeLix.Utils.Trigno
                 IntPtr overlapped = (IntPtr)lpOverlapped;
                 if (System.Environment.Is64BitProcess)
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN64.SI_Write(handle, lpBuffer, dwBytesToWrite, ref bytesWritten, overlapped);
+                    retVal = SLUSBXpressDLL_WIN64.SI_Write(handle, lpBuffer, dwBytesToWrite, ref bytesWritten, overlapped);
                 }
                 else
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN32.SI_Write(handle, lpBuffer, dwBytesToWrite, ref bytesWritten, overlapped);
+                    retVal = SLUSBXpressDLL_WIN32.SI_Write(handle, lpBuffer, dwBytesToWrite, ref bytesWritten, overlapped);
                 }
                 lpdwBytesWritten = bytesWritten;
             }
@@ -267,11 +267,11 @@ namespace SolmeLix.Utils.Trigno
                 IntPtr overlapped = (IntPtr)lpOverlapped;
                 if (System.Environment.Is64BitProcess)
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN64.SI_Write(handle, buffer, (uint)dwBytesToWrite, ref bytesWritten, overlapped);
+                    retVal = SLUSBXpressDLL_WIN64.SI_Write(handle, buffer, (uint)dwBytesToWrite, ref bytesWritten, overlapped);
                 }
                 else
                 {
-                    retVal = (int)SLUSBXpressDLL_WIN32.SI_Write(handle, buffer, (uint)dwBytesToWrite, ref bytesWritten, overlapped);
+                    retVal = SLUSBXpressDLL_WIN32.SI_Write(handle, buffer, (uint)dwBytesToWrite, ref bytesWritten, overlapped);
                 }
                 lpdwBytesWritten = (int)bytesWritten;
             }
