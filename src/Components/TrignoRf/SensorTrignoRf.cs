@@ -480,10 +480,10 @@ namespace SolmeLix.Components.TrignoRf
                         // 16 bits with an offset of 32768.
                         if (bRms)
                             mBoundary.Add(new ByteBoundary(beginIndex, beginOffset, endIndex, endOffset,
-                                (int) chan.SampleSize, 32, 0, chanIndex));
+                                chan.SampleSize, 32, 0, chanIndex));
                         else
                             mBoundary.Add(new ByteBoundary(beginIndex, beginOffset, endIndex, endOffset,
-                                (int) chan.SampleSize, 16, 32768, chanIndex));
+                                chan.SampleSize, 16, 32768, chanIndex));
                     }
                 }
 
@@ -503,7 +503,7 @@ namespace SolmeLix.Components.TrignoRf
                         int endOffset = (totalSampleIndex - 1) % 8;
 
                         mBoundary.Add(new ByteBoundary(beginIndex, beginOffset, endIndex, endOffset,
-                            (int) chan.SampleSize, 16, 0, (accIndex % 3) + aStartIndex));
+                            chan.SampleSize, 16, 0, (accIndex % 3) + aStartIndex));
                         accIndex++;
                     }
                 }
@@ -524,7 +524,7 @@ namespace SolmeLix.Components.TrignoRf
                         int endOffset = (totalSampleIndex - 1) % 8;
 
                         mBoundary.Add(new ByteBoundary(beginIndex, beginOffset, endIndex, endOffset,
-                            (int) chan.SampleSize, 16, 0, (gyroIndex % 3) + gStartIndex));
+                            chan.SampleSize, 16, 0, (gyroIndex % 3) + gStartIndex));
                         gyroIndex++;
                     }
                 }
@@ -541,7 +541,7 @@ namespace SolmeLix.Components.TrignoRf
                         int endIndex = (totalSampleIndex - 1) / 8;
                         int endOffset = (totalSampleIndex - 1) % 8;
                         mBoundary.Add(new ByteBoundary(beginIndex, beginOffset, endIndex, endOffset,
-                            (int) chan.SampleSize, 16, 0, chanIndex));
+                            chan.SampleSize, 16, 0, chanIndex));
                     }
                 }
 
@@ -571,7 +571,7 @@ namespace SolmeLix.Components.TrignoRf
                             endOffset = (totalSampleIndex - 1) % 8;
 
                             mBoundary.Add(new ByteBoundary(beginIndex, beginOffset, endIndex, endOffset,
-                                (int) chan.SampleSize, 32, 0, index + oStartIndex));
+                                chan.SampleSize, 32, 0, index + oStartIndex));
                             index++;
                         }
 
@@ -587,7 +587,7 @@ namespace SolmeLix.Components.TrignoRf
                         endOffset = (totalSampleIndex - 1) % 8;
 
                         mBoundary.Add(new ByteBoundary(beginIndex, beginOffset, endIndex, endOffset,
-                            (int) chan.SampleSize, 32, 0, index + oStartIndex));
+                            chan.SampleSize, 32, 0, index + oStartIndex));
                     }
                 }
 
