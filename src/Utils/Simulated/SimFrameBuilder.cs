@@ -24,7 +24,7 @@ namespace SolmeLix.Utils.Simulated
         public void ProcessFrame(List<double> data, ushort offset)
         {
             var frame = new SimFrame(Id, FrameNumber, data, offset);
-            OutputQueue.Add((FwFrame)frame);
+            OutputQueue.Add(frame);
             ++FrameNumber;
         }
 

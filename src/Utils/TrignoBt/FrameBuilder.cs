@@ -82,7 +82,7 @@ namespace SolmeLix.Utils.TrignoBt
                             for (uint j = mPrevFrameNumber + 1; j < mFrameNumber; j++)
                             {
                                 var lostFrame = new BtFrame(0, j, mId, mFlags, null, null, 0, true);
-                                mOutputQueue.Add((FwFrame)lostFrame);
+                                mOutputQueue.Add(lostFrame);
                             }
                         }
                         break;
@@ -99,7 +99,7 @@ namespace SolmeLix.Utils.TrignoBt
                         {
                             mChecksum = chunk[i];
                             var framePublish = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum);
-                            mOutputQueue.Add((FwFrame)framePublish);
+                            mOutputQueue.Add(framePublish);
 
                         }
                         else
@@ -155,7 +155,7 @@ namespace SolmeLix.Utils.TrignoBt
                             for (uint j = mPrevFrameNumber + 1; j < mFrameNumber; j++)
                             {
                                 var lostFrame = new BtFrame(0, j, mId, mFlags, null, null, 0, true);
-                                mOutputQueue.Add((FwFrame)lostFrame);
+                                mOutputQueue.Add(lostFrame);
                             }
                         }
                         break;
@@ -173,7 +173,7 @@ namespace SolmeLix.Utils.TrignoBt
                             mChecksum = chunk[i];
 
                             var framePublish = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum);
-                            mOutputQueue.Add((FwFrame)framePublish);
+                            mOutputQueue.Add(framePublish);
 
                         }
                         else
@@ -225,7 +225,7 @@ namespace SolmeLix.Utils.TrignoBt
                             for (uint j = mPrevFrameNumber + 1; j < mFrameNumber; j++)
                             {
                                 var lostFrame = new BtFrame(0, j, mId, mFlags, null, null, 0, true);
-                                mOutputQueue.Add((FwFrame)lostFrame);
+                                mOutputQueue.Add(lostFrame);
                             }
                         }
                         break;
@@ -241,7 +241,7 @@ namespace SolmeLix.Utils.TrignoBt
                             mChecksum = chunk[i];
 
                             var framePublish = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum);
-                            mOutputQueue.Add((FwFrame)framePublish);
+                            mOutputQueue.Add(framePublish);
 
                         }
                         else
