@@ -193,14 +193,11 @@ namespace SolmeLix.Utils {
                     return uint.MaxValue;
                 } else {
                     if (Instance.StartTrigger.TriggerInitialized) {
-                        var triggerTime = Instance.StopTrigger.TriggerFrame - Instance.StartTrigger.TriggerFrame;
-                        return (uint)triggerTime;
+                        return Instance.StopTrigger.TriggerFrame - Instance.StartTrigger.TriggerFrame;
                     } else if (Instance.StartTrigger.RegistryContains(SourceType.TRIGNO_RF)) {
-                        var triggerTime = Instance.StopTrigger.TriggerFrame - Instance.StartTrigger.Frame(SourceType.TRIGNO_RF);
-                        return (uint)triggerTime;
+                        return Instance.StopTrigger.TriggerFrame - Instance.StartTrigger.Frame(SourceType.TRIGNO_RF);
                     } else {
-                        var triggerTime = Instance.StopTrigger.TriggerFrame;
-                        return (uint)triggerTime;
+                        return Instance.StopTrigger.TriggerFrame;
                     }
                 }
             }
