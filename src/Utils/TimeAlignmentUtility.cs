@@ -269,7 +269,7 @@ namespace SolmeLix.Utils {
                 }
                 // The first frame records the current rollover count and the raw offset, without
                 // sensor skew.
-                var firstframe = new TimeAlignmentUtility.EvrelixTimestamp((isAnalog ? Instance.AnalogRollovers : Instance.Rollovers)[sourceType], (uint)FrameNumber, (ushort)FrameOffset);
+                var firstframe = new TimeAlignmentUtility.EvrelixTimestamp((isAnalog ? Instance.AnalogRollovers : Instance.Rollovers)[sourceType], (uint)FrameNumber, FrameOffset);
                 Instance.StartTrigger.AddFirstFrame(sourceType, firstframe);
             }
 
@@ -292,10 +292,10 @@ namespace SolmeLix.Utils {
                 // The RF counter spans 65536 and the LINK counter 4096; other sources get no
                 // correction. For example, LINK frame 10 after 2 rollovers becomes 8202.
                 case SourceType.TRIGNO_RF:
-                    adjustFrameNumber += isAnalog ? (uint)(65536 * Instance.AnalogRollovers[sourceType]) : (uint)(65536 * Instance.Rollovers[sourceType]);
+                    adjustFrameNumber += isAnalog ? 65536 * Instance.AnalogRollovers[sourceType] : 65536 * Instance.Rollovers[sourceType];
                     break;
                 case SourceType.TRIGNO_LINK:
-                    adjustFrameNumber += isAnalog ? (uint)(4096 * Instance.AnalogRollovers[sourceType]) : (uint)(4096 * Instance.Rollovers[sourceType]);
+                    adjustFrameNumber += isAnalog ? 4096 * Instance.AnalogRollovers[sourceType] : 4096 * Instance.Rollovers[sourceType];
                     break;
                 default:
                     break;
@@ -378,7 +378,7 @@ namespace SolmeLix.Utils {
             }
             if (!Instance.StartTrigger.RegistryContains(SourceType.TRIGNO_LINK)) {
                 Instance.StartTrigger.AddFirstFrame(SourceType.TRIGNO_LINK,
-                    new TimeAlignmentUtility.EvrelixTimestamp(Instance.Rollovers[SourceType.TRIGNO_LINK], (uint)TrignoFrameNumber, (ushort)TrignoFrameOffset));
+                    new TimeAlignmentUtility.EvrelixTimestamp(Instance.Rollovers[SourceType.TRIGNO_LINK], (uint)TrignoFrameNumber, TrignoFrameOffset));
             }
 
             if (!Instance.FirstMoticonTimestamp.ContainsKey(id)) {
@@ -398,7 +398,7 @@ namespace SolmeLix.Utils {
             // 13500 = 2 frames and remainder 3000.
             int diff = MoticonTimestamp - Instance.FirstMoticonTimestamp[id];
             uint adjFrameNumber = (uint)((diff * 1000) / 13500);
-            Int32 adjFrameOffset = (ushort)(((Int32)diff * 1000) % 13500);
+            Int32 adjFrameOffset = (ushort)((diff * 1000) % 13500);
             adjFrameOffset += sensorSkew;
 
             // If we've had a recognized Start Trigger, we're going to subtract the current Trigno node's frame number from the start trigger... 
@@ -460,7 +460,7 @@ namespace SolmeLix.Utils {
             }
             if (!Instance.StartTrigger.RegistryContains(sourceType)) {
                 Instance.StartTrigger.AddFirstFrame(sourceType,
-                    new TimeAlignmentUtility.EvrelixTimestamp(Instance.Rollovers[sourceType], (uint)FrameNumber, (ushort)FrameOffset));
+                    new TimeAlignmentUtility.EvrelixTimestamp(Instance.Rollovers[sourceType], (uint)FrameNumber, FrameOffset));
             }
 
             // Only within this 'start trigger enabled' bracket.
@@ -473,7 +473,7 @@ namespace SolmeLix.Utils {
             LinkRolloverCheck(adjustFrameNumber, sourceType);
             // if we have had any rollovers, our frame number needs to reflect,
             // so we'll add 4096 for every rollover we've had
-            adjustFrameNumber += (uint)(4096 * Instance.Rollovers[sourceType]);
+            adjustFrameNumber += 4096 * Instance.Rollovers[sourceType];
 
             if (Instance.StartTrigger.RegistryContains(SourceType.TRIGNO_RF)) {
                 adjustFrameNumber -= Instance.StartTrigger.Frame(sourceType);
