@@ -110,7 +110,7 @@ namespace SolmeLix.Utils.Trigno
 
             var success = TrignoLiteSerialComm.Write((int)cyHandle, lpBuffer, ref bytes);
 
-            bytesWritten = (Int32)lpBuffer.Length;
+            bytesWritten = lpBuffer.Length;
 
             return success ? 0 : 1;
         }

@@ -206,7 +206,7 @@ namespace SolmeLix.Utils.Trigno
                 {
                     sensorInfo[0] |= 1;
                 }
-                sensorInfo[0] |= (byte)(sensorBrightness);
+                sensorInfo[0] |= sensorBrightness;
 
             }
             else if (trignoComms.IsType(TRIGNO_TYPE.BASESTATION))
@@ -243,7 +243,7 @@ namespace SolmeLix.Utils.Trigno
                 {
                     baseInfo[1] |= 1;
                 }
-                baseInfo[1] |= (byte)(sensorBrightness);
+                baseInfo[1] |= sensorBrightness;
             }
             else if (trignoComms.IsType(TRIGNO_TYPE.CENTRO))
             {
@@ -275,7 +275,7 @@ namespace SolmeLix.Utils.Trigno
                 {
                     sensorInfo[0] |= 1;
                 }
-                sensorInfo[0] |= (byte)(sensorBrightness);
+                sensorInfo[0] |= sensorBrightness;
 
             }
 
@@ -375,8 +375,8 @@ namespace SolmeLix.Utils.Trigno
                 else   //we don't know the current configured sensors (call came from GetDataGathererConfig)
                     samplingreg = 0;
 
-                int hi = (int)(samplingreg >> 8);
-                int lo = (int)((samplingreg % 256) & 0xff);
+                int hi = samplingreg >> 8;
+                int lo = (samplingreg % 256) & 0xff;
 
                 // hi is OR-ed into the flag byte, so only register values below 4096 leave bits 4
                 // to 7 intact.
@@ -391,7 +391,7 @@ namespace SolmeLix.Utils.Trigno
             // buffered here. The other models send each block separately.
             if (trignoComms.IsType(TRIGNO_TYPE.CENTRO))
             {
-                System.Buffer.BlockCopy(baseInfo, 0, (Array)sensorTuningData, 0, 32);
+                System.Buffer.BlockCopy(baseInfo, 0, sensorTuningData, 0, 32);
             }
             else
             {
@@ -439,8 +439,8 @@ namespace SolmeLix.Utils.Trigno
                 else   //we don't know the current configured sensors (call came from GetDataGathererConfig)
                     samplingreg = 0;
 
-                int hi2 = (int)(samplingreg >> 8);
-                int lo2 = (int)((samplingreg % 256) & 0xff);
+                int hi2 = samplingreg >> 8;
+                int lo2 = (samplingreg % 256) & 0xff;
 
                 baseInfo[counter0] |= (byte)hi2;
                 baseInfo[counter1] = (byte)lo2;

@@ -265,7 +265,7 @@ namespace SolmeLix.Utils.TrignoLink {
             else if (sensor is SensorTrignoLinkBT)
             {
                 body = new byte[8];
-                body[0] = (byte)sensor.Configuration.BT_ConnectionInterval;
+                body[0] = sensor.Configuration.BT_ConnectionInterval;
                 // Keeps the low six bytes of the MAC address, reversed so the most significant
                 // byte goes first after the interval byte.
                 Byte[] addr = BitConverter.GetBytes((sensor as SensorTrignoLinkBT).MACAddress);
