@@ -925,7 +925,7 @@ namespace SolmeLix.DataSources
             // multiplied by 1000 to turn milliseconds into seconds. For example, 500 packets in
             // 5000 ms give 16 * 10 * 500 * 1000 / 5000 = 16000. An elapsed time of zero yields
             // infinity or NaN rather than an exception, because the division is in double.
-            double rate = ((double)numChanInFrame * 10 * ThroughputCounts[component.Id] * 1000) / (double)watch.ElapsedMilliseconds;
+            double rate = (numChanInFrame * 10 * ThroughputCounts[component.Id] * 1000) / (double)watch.ElapsedMilliseconds;
             ApiTrace.Message("Rate for component {0} is {1}", component.Id, rate);
             return rate;
         }

@@ -79,7 +79,7 @@ namespace SolmeLix.Transforms
                         Name = transformInputChans[i].Name + "_" + Name,
                         InternalName = transformInputChans[i].Name + "_" + Name,
                         Id = sameIds ? outputChannelIds[i] : Guid.NewGuid(),
-                        InitialOffset = WindowSettings[i].NumberOfSamples / (double)transformInputChans[i].SampleRate
+                        InitialOffset = WindowSettings[i].NumberOfSamples / transformInputChans[i].SampleRate
                     };
                     AddOChan(chanTemp);
                     ChannelParentMap.Add(chanTemp.Id, new[] { transformInputChans[i].Id });

@@ -77,7 +77,7 @@ namespace SolmeLix.Transforms
                         Name = transformInputChans[i].Name + "_" + Name,
                         InternalName = transformInputChans[i].Name + "_" + Name,
                         Id = useSetOutputIds ? outputChannelIds[i] : Guid.NewGuid(),
-                        InitialOffset = WindowSettings[i].NumberOfSamples / (double)transformInputChans[i].SampleRate
+                        InitialOffset = WindowSettings[i].NumberOfSamples / transformInputChans[i].SampleRate
                     };
 
                     AddOChan(outChan);
