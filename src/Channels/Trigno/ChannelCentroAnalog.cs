@@ -38,8 +38,7 @@ namespace SolmeLix.Channels.Trigno
             if (sample >= Math.Pow(2, SampleSize))
                 sample = sample - Math.Pow(2, SampleSize + 1);
 
-            double temp = 4.096 * (sample / (Math.Pow(2, SampleSize) * InputGain * OutputGain));
-            return temp;
+            return 4.096 * (sample / (Math.Pow(2, SampleSize) * InputGain * OutputGain));
         }
 
     }
