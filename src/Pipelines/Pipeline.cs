@@ -94,7 +94,7 @@ namespace SolmeLix.Pipelines
         internal IFileThing mFileThing;
         private bool mIsStopFromOutside;
         private readonly IEvrelixDevice mDeviceType;
-        private IFileThing stuff;
+        private IFileThing mFileInterface;
         /// <summary>
         /// A Dictionary containing key value pairs of SourceType and a list of key value pairs containing Evrelix device information.
         /// Applications and services should use this information to determine the types and quantity of active sensors for the pipeline.
@@ -299,7 +299,7 @@ namespace SolmeLix.Pipelines
         }
         public void SetFileInterface(IFileThing thing)
         {
-            stuff = thing;
+            mFileInterface = thing;
         }
 
         /// <summary>
