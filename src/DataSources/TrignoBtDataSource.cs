@@ -652,16 +652,16 @@ namespace SolmeLix.DataSources
              */
             foreach (var component in ComponentRegistry.Where(x => x.Value.State == SelectionState.Allocated))
             {
-                BTCompConfig somecofig = (component.Value as SensorTrignoBt).SensorConfiguration;
-                if (somecofig.IsComponentAvailable())
+                BTCompConfig config = (component.Value as SensorTrignoBt).SensorConfiguration;
+                if (config.IsComponentAvailable())
                 {
                     // Channels 0 to 3 map to the four analog-config characteristics 05 to 08. Any
                     // channel number above 3 falls through the switch without a write.
-                    for (int chanNum = 0; chanNum < somecofig.NumChannels; chanNum++)
+                    for (int chanNum = 0; chanNum < config.NumChannels; chanNum++)
                     {
                         //Notifications must be set AFTER frame intervals are set, and we should be sure the above is successful because 
                         //it is above
-                        somecofig.GetAnanlogChannelByteArray(chanNum, out byte[] analogByteArray);
+                        config.GetAnanlogChannelByteArray(chanNum, out byte[] analogByteArray);
                         switch (chanNum)
                         {
                             case 0:
@@ -683,21 +683,21 @@ namespace SolmeLix.DataSources
                                 break;
                         }
                     }
-                    somecofig.GetAccCharacteristicByteArray(out byte[] accelByteArray);
+                    config.GetAccCharacteristicByteArray(out byte[] accelByteArray);
                     var accelRes = await WriteCharacteristicAsync(component.Value, "13e1de00-662d-4219-be0c-7b1b71c12082", "13e1de09-662d-4219-be0c-7b1b71c12082", accelByteArray);
                     ApiTrace.Message("Accelerometer setting: {0}  -- Result: {1}", BitConverter.ToString(accelByteArray), accelRes);
 
 
-                    somecofig.GetGyroCharacteristicByteArray(out byte[] gyroByteArray);
+                    config.GetGyroCharacteristicByteArray(out byte[] gyroByteArray);
                     var gyroRes1 = await WriteCharacteristicAsync(component.Value, "13e1de00-662d-4219-be0c-7b1b71c12082", "13e1de0F-662d-4219-be0c-7b1b71c12082", gyroByteArray);
                     ApiTrace.Message("Gyroscope setting: {0}  --  Result: {1}", BitConverter.ToString(gyroByteArray), gyroRes1);
 
-                    somecofig.GetMagCharacteristicByteArray(out byte[] magByteArray);
+                    config.GetMagCharacteristicByteArray(out byte[] magByteArray);
                     var magResult = await WriteCharacteristicAsync(component.Value, "13e1de00-662d-4219-be0c-7b1b71c12082", "13e1de10-662d-4219-be0c-7b1b71c12082", magByteArray);
                     ApiTrace.Message("Magnetometer setting:{0}  --  Result: {1}", BitConverter.ToString(magByteArray), magResult);
 
                     // orientation mapping
-                    somecofig.GetOrientationCharacteristicByteArray(out byte[] orientationByteArray);
+                    config.GetOrientationCharacteristicByteArray(out byte[] orientationByteArray);
                     var orientResult = await WriteCharacteristicAsync(component.Value, "13e1de00-662d-4219-be0c-7b1b71c12082", "13e1de15-662d-4219-be0c-7b1b71c12082", orientationByteArray);
                     ApiTrace.Message("Orientation setting:{0}  --  Result: {1}", BitConverter.ToString(orientationByteArray), orientResult);
                 }
@@ -1047,8 +1047,8 @@ namespace SolmeLix.DataSources
         {
             try
             {
-                var stuff = await mAdapter.ConnectedDevices.FirstOrDefault(x => x.Id == component.Id).GetServiceAsync(Guid.Parse(sn));
-                var chara = await stuff.GetCharacteristicAsync(Guid.Parse(cn));
+                var service = await mAdapter.ConnectedDevices.FirstOrDefault(x => x.Id == component.Id).GetServiceAsync(Guid.Parse(sn));
+                var chara = await service.GetCharacteristicAsync(Guid.Parse(cn));
                 // One handler per sensor, so hooking up again for the next collection adds no second one.
                 if (!mNotifyHandlers.ContainsKey(component.Id))
                 {
