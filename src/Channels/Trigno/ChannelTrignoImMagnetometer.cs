@@ -17,7 +17,10 @@ namespace SolmeLix.Channels.Trigno
         /// </summary>
         public override double GetScaledSample(double sample)
         {
-            if (Unsigned) sample -= 32768;
+            if (Unsigned)
+            {
+                sample = sample - 32768;
+            }
             return SelfTest ? (short)(sample) : (short)(sample) * 9800 / 65535.0;
         }
     }

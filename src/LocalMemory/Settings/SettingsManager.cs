@@ -17,8 +17,8 @@ namespace SolmeLix.LocalMemory.Settings {
                 fileStorage.TryInitialize();
                 Settings = fileStorage.ReadSettings();
             } catch (Exception ex) {
-                // Opening and closing braces in the exception text are doubled before it is passed to the
-                // trace message.
+                // Opening and closing braces in the exception text are doubled before it is passed
+                // to the trace message.
                 ApiTrace.Message(ex.ToString().Replace("{", "{{").Replace("}", "}}") + $"\r\nCould not read settings");
                 Settings = SettingsJsonModel.Default;
             }
