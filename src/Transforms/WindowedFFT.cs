@@ -224,13 +224,15 @@ namespace SolmeLix.Transforms
                         output.TriggeredSampleFlags.AddRange(Enumerable.Repeat(true, AA.Length));
                     }
 
-                    // After emitting, only the leftover samples count toward the next spectrum.
-                    samplesAdded = leftoverId;
+                    // After emitting, only the leftover samples count toward the next spectrum; one
+                    // spectrum is emitted a pass, so whole increments beyond it are skipped.
+                    samplesAdded = leftoverId % WindowSettings[i].SampleIncrement;
                 }
 
                 // Rebuilds the buffer by sliding out leftoverId old samples and appending the last
-                // leftoverId input samples.
+                // leftoverId input samples, at most a window of them.
                 signalToWindow = new double[WindowSettings[i].NumberOfSamples];
+                leftoverId = Math.Min(leftoverId, signalToWindow.Length);
 
                 Array.Copy(InputBufferedWindowFrames[inId].Data,
                            leftoverId,

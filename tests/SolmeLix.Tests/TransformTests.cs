@@ -102,6 +102,21 @@ namespace SolmeLix.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task WindowedFftGivesASpectrumForEveryLongChunk()
+        {
+            // Chunks longer than the 1000-sample increment, one of them longer than the 2000-sample window.
+            var input = Input(1000);
+            var chain = new StaticTransform();
+            chain.ConfigureStaticTransforms(new TransformSet(input, new WindowedFFT()));
+            foreach (int count in new[] { 2000, 1500, 1500, 1500, 1500, 3500, 1500 })
+            {
+                var spectrum = await chain.ProcessStaticTransforms(new Dictionary<Guid, List<double>> { { input.Id, Sine(50, 1000, count) } });
+                Assert.Equal(1001, spectrum[0].Data.Count);
+                Assert.Equal(1.0, spectrum[0].Data.Max(), 6);
+            }
+        }
+
+        [Fact]
         public void FrameStatisticsOfAKnownFrame()
         {
             var frame = new List<double> { 1, -3, 2, 0 };
