@@ -104,6 +104,8 @@ namespace SolmeLix.Channels
                     return "oz";
                 case Units.Milligrams:
                     return "mg";
+                case Units.Seconds:
+                    return "s";
                 case Units.UNKNOWN:
                 default:
                     return "";

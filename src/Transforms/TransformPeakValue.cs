@@ -3,6 +3,7 @@ using System;
 using SolmeLix.Exceptions;
 using SolmeLix.Channels;
 using SolmeLix.Channels.Transform;
+using SolmeLix.Utils;
 using static SolmeLix.Utils.ChannelTypes;
 
 
@@ -51,7 +52,7 @@ namespace SolmeLix.Transforms
                         Id = doOutputGUIDsExist ? outputGUIDs[i * 2] : Guid.NewGuid()
                     };
 
-                    var PeakTimeOChan = new ChannelTransform(transformInputChans[i], transformInputChans[i].Name + "_" + Name, transformInputChans[i].Unit)
+                    var PeakTimeOChan = new ChannelTransform(transformInputChans[i], transformInputChans[i].Name + "_" + Name + "_Time", Units.Seconds)
                     {
                         Id = doOutputGUIDsExist ? outputGUIDs[(i * 2) + 1] : Guid.NewGuid()
                     };

@@ -43,5 +43,6 @@ namespace SolmeLix.Utils
         Milligrams,
         Milliseconds,
         UNKNOWN,
+        Seconds,
     }
 }

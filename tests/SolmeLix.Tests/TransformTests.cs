@@ -125,6 +125,11 @@ namespace SolmeLix.Tests
             var peak = StaticTransform.RunStaticTransforms(new List<Transform> { new TransformPeakValue() }, 10, frame);
             Assert.Equal(2.0, peak[0].Single(), 6);
             Assert.Equal(0.2, peak[1].Single(), 9);
+            // The time output is in seconds, under its own name.
+            var peakValue = new TransformPeakValue();
+            peakValue.ConfigureTransform(new List<Channel> { Input(10) }, new List<Guid>());
+            Assert.Equal(Units.Seconds, peakValue.OutputChannels[1].Unit);
+            Assert.NotEqual(peakValue.OutputChannels[0].Name, peakValue.OutputChannels[1].Name);
         }
 
         [Fact]
