@@ -24,6 +24,7 @@ namespace SolmeLix.Channels.Transform
             FrameInterval = frameInterval;
             SamplesPerFrame = samplesPerFrame;
             Unit = unit;
+            SampleRate = samplesPerFrame / frameInterval;
         }
 
         /// <summary>
