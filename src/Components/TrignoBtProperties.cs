@@ -11,7 +11,7 @@ namespace SolmeLix.Components
     public class TrignoBtProperties : ComponentProperties
     {
         internal string mManufacturerName;
-        private string mModelName;
+        internal string mModelName;
         internal string mSerialNumber;
         internal string mSensorType;
         internal string mFirmwareRevision;

@@ -507,6 +507,7 @@ namespace SolmeLix.DataSources
                 SensorTrignoBt tmpSensor = selectedComponent.Value as SensorTrignoBt;
                 TrignoBtProperties tmpProperty = tmpSensor.Properties;
                 tmpProperty.mManufacturerName = await ReadBTCharacteristicString(tmpSensor, "GET_MF_STR");
+                tmpProperty.mModelName = await ReadBTCharacteristicString(tmpSensor, "GET_MODEL_NUMBER_STRING");
                 tmpProperty.mSerialNumber = await ReadBTCharacteristicString(tmpSensor, "GET_SERIAL_NUMBER_STRING");
                 tmpProperty.mSensorType = await ReadBTCharacteristicString(tmpSensor, "GET_HARDWARE_REVISION_STRING");
                 tmpProperty.mFirmwareRevision = await ReadBTCharacteristicString(tmpSensor, "GET_FIRMWARE_REVISION_STRING");

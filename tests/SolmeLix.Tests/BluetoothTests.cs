@@ -51,6 +51,7 @@ namespace SolmeLix.Tests
             Assert.Equal(new[] { "14", "29" }, sensors.Select(s => s.Properties.SensorType));
             Assert.Equal(new[] { "SI00001", "SI00002" }, sensors.Select(s => s.Properties.SerialNumber));
             Assert.All(sensors, s => Assert.Equal("Stand-in", s.Properties.ManufacturerName));
+            Assert.All(sensors, s => Assert.Equal("Trigno stand-in", s.Properties.ModelName));
             Assert.All(sensors, s => Assert.Equal(3900, s.Properties.Vbatt));
             Assert.All(sensors, s => Assert.Equal(1, s.DefaultMode));
         }
