@@ -339,6 +339,7 @@ namespace SolmeLix.DataSources
                             success = m_cent.Start();
                         }
                     }
+                    mRun = true;
                     break;
             }
             // A failed start leaves the base flushed and closed and stops this reader.
