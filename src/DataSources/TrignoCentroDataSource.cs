@@ -446,7 +446,7 @@ namespace SolmeLix.DataSources
                                 {
                                     ProcessFrame(baseOffset, false, packet, slot);
                                 }
-                                else if ((mode == RunMode.Information) || (mode == RunMode.ScanOnly) || (mode == RunMode.MonitorDual) || (mode == RunMode.SensorAssignment))
+                                else if ((mode == RunMode.Information) || (mode == RunMode.ScanOnly) || (mode == RunMode.MonitorSingle) || (mode == RunMode.MonitorDual) || (mode == RunMode.SensorAssignment))
                                 {
                                     byte mode2 = buf[(i * 62) + 10];
                                     // The sensor ID is a 24-bit big-endian value in packet[4..6].

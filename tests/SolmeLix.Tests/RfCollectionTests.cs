@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using SolmeLix.Components.TrignoRf;
 using SolmeLix.Configurations.DataSource;
+using SolmeLix.DataSources;
 using SolmeLix.EvrelixDevices;
+using SolmeLix.Frames;
 using SolmeLix.Pipelines;
 using SolmeLix.Transforms;
 using SolmeLix.Utils;
@@ -120,6 +124,34 @@ namespace SolmeLix.Tests
                 Assert.Equal(BaseStationStandIn.EmgSample(20 + n / EmgPerFrame, n % EmgPerFrame), emg[n], 9);
             if (kind == "centro")
                 Assert.True(emg.Count <= 41 * EmgPerFrame, emg.Count.ToString());
+        }
+
+        [Fact]
+        public async Task ACentroAfterARunStreamsInDualBaseModeAndMonitorsASingleBase()
+        {
+            // Base 0 of a dual-base run starts on the start input trigger.
+            var config = new TrignoDsConfig();
+            config.SetCentroTrigger(new InputTrigger(InputTrigger.InputTriggerType.A_START_STOP_FALLING, new TriggerChannelSettings(true, 1), null),
+                new OutputTrigger(), new OutputTrigger(), false, false, new BeaconSync());
+            var (pipeline, sensor, emg, complete) = await StartCollection("centro", config, 30);
+            Assert.True(await Task.WhenAny(complete.Task, Task.Delay(10000)) == complete.Task);
+            var centro = (TrignoCentroDataSource)pipeline.mDataSources[SourceType.TRIGNO_RF];
+
+            // The run left the run flag cleared; a dual-base read of base 0 still streams its frames.
+            var frames = new BlockingCollection<FwFrame>();
+            var reader = Task.Run(() => centro.ReadTrignoFrames(frames, new Dictionary<string, (string, string)>(), TrignoRfDataSource.RunMode.RunDualBase, 0));
+            Assert.True(await TestPipelines.WaitFor(() => frames.Count > 0));
+            centro.mRun = false;
+            await reader;
+
+            // Monitoring the single base in information mode finds its sensors again.
+            foreach (var component in centro.Components.ToList())
+                centro.RemovePhysicalComponent(component);
+            typeof(TrignoRfDataSource).GetMethod("SetDataGathering", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(centro, new object[] { 0, true });
+            reader = Task.Run(() => centro.ReadTrignoFrames(null, null, TrignoRfDataSource.RunMode.MonitorSingle, 0));
+            Assert.True(await TestPipelines.WaitFor(() => centro.Components.Count == 2));
+            centro.mRun = false;
+            await reader;
         }
 
         [Fact]
