@@ -88,9 +88,8 @@ namespace SolmeLix.Utils.Trigno
             var success = TrignoLiteSerialComm.Read((int)cyHandle, ref data, bytesToRead, ref bytesReturned, stream);
 
             // The inner Read may replace data with a shorter array when fewer bytes were
-            // available. The copy back still reads bytesToRead bytes from data, so data must be at
-            // least that long.
-            SetBuffer(ref rxBuffer, bytesToRead, data);
+            // available. Only the bytes data holds, at most bytesToRead, are copied back.
+            SetBuffer(ref rxBuffer, Math.Min(bytesToRead, data.Length), data);
 
             return success ? 0 : 1;
         }
