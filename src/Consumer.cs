@@ -130,8 +130,8 @@ namespace SolmeLix {
                                         IdleFlag[state.Key] = sourceType.GetComponent(state.Key).State;
                                     }
                                     // Any sensor that is no longer Allocated has its counter
-                                    // pinned to idleLimit. The filler frames built below then
-                                    // start their numbers relative to the current window.
+                                    // pinned to idleLimit. The filler frames built below number
+                                    // from the current window.
                                     if (IdleFlag[state.Key] != SelectionState.Allocated)
                                     {
                                         IdleCounter[state.Key] = idleLimit;
@@ -163,15 +163,14 @@ namespace SolmeLix {
 
                         if (frame.DSType == SourceType.TRIGNO_BT)
                         {
-                            // For each idle sensor, idleLimit placeholder BtFrames are added so
-                            // the BT data stays aligned in time. Example: with idleLimit 10 and a
-                            // counter of 10, the frame numbers are 0, then wrap around for i of 1
-                            // to 9 because of the uint cast.
+                            // For each idle sensor, one placeholder BtFrame is added to each
+                            // slot of the window about to be sent, numbered FN_Min plus i, so the
+                            // BT data stays aligned in time.
                             foreach (var status in IdleFlag.Where(status => status.Value != SelectionState.Allocated))
                             {
-                                for (int i = 0; i < idleLimit; i++)
+                                for (int i = 0; i < mFrameThroughput; i++)
                                 {
-                                    FrameQ.Add(new BtFrame(0, (uint)(IdleCounter[status.Key] - idleLimit - i), status.Key,
+                                    FrameQ.Add(new BtFrame(0, FrameQ.FN_Min + (uint)i, status.Key,
                                         0, null, null,0, true));
                                 }
                             }
