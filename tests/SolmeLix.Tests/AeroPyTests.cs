@@ -105,6 +105,17 @@ namespace SolmeLix.Tests
             Assert.True(rf.RemoveTrignoComponent(rf.Components.Single(x => x.PairNumber == 5)));
         }
 
+        /// <summary>Polls in a loop for two seconds, adding each poll's samples of one channel to the first ones.</summary>
+        private static List<T> PollFor<T>(Func<Dictionary<Guid, List<T>>> poll, Guid id, List<T> first)
+        {
+            var all = new List<T>(first);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < 2000)
+                if (poll().TryGetValue(id, out var more))
+                    all.AddRange(more);
+            return all;
+        }
+
         [Fact]
         public async Task ConfigureStartPollStopReset()
         {
@@ -121,6 +132,10 @@ namespace SolmeLix.Tests
             for (int n = 0; n < data[emg.Id].Count; n++)
                 Assert.Equal(BaseStationStandIn.EmgSample(1 + n / 24, n % 24), data[emg.Id][n], 9);
             Assert.True(mAero.GetTotalPackets() > 0);
+            // Polling while samples arrive loses none of them.
+            var all = PollFor(() => mAero.PollData(), emg.Id, data[emg.Id]);
+            for (int n = 0; n < all.Count; n++)
+                Assert.Equal(BaseStationStandIn.EmgSample(1 + n / 24, n % 24), all[n], 9);
             mAero.Stop();
             await WaitFor(() => mAero.GetPipelineState() == "Armed");
             mAero.ResetPipeline();
@@ -142,6 +157,9 @@ namespace SolmeLix.Tests
                 Assert.Equal(n / emg.SampleRate, data[n].Item1, 1e-8);
                 Assert.Equal(BaseStationStandIn.EmgSample(1 + n / 24, n % 24), data[n].Item2, 9);
             }
+            var all = PollFor(() => mAero.PollYTData(), emg.Id, data);
+            for (int n = 0; n < all.Count; n++)
+                Assert.Equal(n / emg.SampleRate, all[n].Item1, 1e-8);
             mAero.Stop();
             await WaitFor(() => mAero.GetPipelineState() == "Armed");
         }

@@ -52,6 +52,8 @@ namespace Aero.TrignoComms
         private List<int> dataCount = new List<int>();
         private Dictionary<Guid, List<double>> _sensorData = new Dictionary<Guid, List<double>>();
         private Dictionary<Guid, List<(double time, double value)>> _sensorYTData = new Dictionary<Guid, List<(double time, double value)>>();
+        // Guards both buffers: the event handlers fill them on the pipeline's threads while the caller polls.
+        private readonly object dataLock = new object();
         private Dictionary<Guid, List<(double time, double value)>>.KeyCollection keys;
 
         public SemaphoreSlim PipelineMutex { get; private set; }
@@ -192,39 +194,42 @@ namespace Aero.TrignoComms
         {
             DataArrived();
 
-            for (var j = 0; j < e.Data.Count(); j++)
+            lock (dataLock)
             {
-                for (var x = 0; x < e.Data[j].SensorData.Count(); x++)
+                for (var j = 0; j < e.Data.Count(); j++)
                 {
-                    //this loop goes through the channels on the sensor.
-                    for (var i = 0; i < e.Data[j].SensorData[x].ChannelData.Count(); i++)
+                    for (var x = 0; x < e.Data[j].SensorData.Count(); x++)
                     {
-                        if (!_sensorData.ContainsKey(e.Data[j].SensorData[x].ChannelData[i].Id))
+                        //this loop goes through the channels on the sensor.
+                        for (var i = 0; i < e.Data[j].SensorData[x].ChannelData.Count(); i++)
                         {
-                            _sensorData.Add(e.Data[j].SensorData[x].ChannelData[i].Id, new List<double>());
-                        }
-
-                        for (var k = 0; k < e.Data[j].SensorData[x].ChannelData[i].Data.Count(); k++)
-                        {
-                            // With either trigger on, only samples whose triggering flag is set
-                            // are kept; the flag list must be as long as Data.
-                            if (startTriggerEnabled | stopTriggerEnabled)
+                            if (!_sensorData.ContainsKey(e.Data[j].SensorData[x].ChannelData[i].Id))
                             {
-                                if (e.Data[j].SensorData[x].ChannelData[i].TriggeringFlagsBySample[k])
+                                _sensorData.Add(e.Data[j].SensorData[x].ChannelData[i].Id, new List<double>());
+                            }
+
+                            for (var k = 0; k < e.Data[j].SensorData[x].ChannelData[i].Data.Count(); k++)
+                            {
+                                // With either trigger on, only samples whose triggering flag is set
+                                // are kept; the flag list must be as long as Data.
+                                if (startTriggerEnabled | stopTriggerEnabled)
+                                {
+                                    if (e.Data[j].SensorData[x].ChannelData[i].TriggeringFlagsBySample[k])
+                                    {
+                                        _sensorData[e.Data[j].SensorData[x].ChannelData[i].Id].Add(e.Data[j].SensorData[x].ChannelData[i].Data[k]);
+                                    }
+                                }
+                                else
                                 {
                                     _sensorData[e.Data[j].SensorData[x].ChannelData[i].Id].Add(e.Data[j].SensorData[x].ChannelData[i].Data[k]);
                                 }
                             }
-                            else
-                            {
-                                _sensorData[e.Data[j].SensorData[x].ChannelData[i].Id].Add(e.Data[j].SensorData[x].ChannelData[i].Data[k]);
-                            }
-                        }
    
+                        }
                     }
                 }
+                DataReady = true;
             }
-            DataReady = true;
             totPackets ++;
         }
 
@@ -253,47 +258,50 @@ namespace Aero.TrignoComms
         internal void CollectionDataReadyYT(object sender, YTDataReadyEventArgs e)
         {
             DataArrived();
-            for (var j = 0; j < e.YTData.Count(); j++)
+            lock (dataLock)
             {
-                var ytChannels = e.YTData[j].Keys;
-
-                foreach (Guid id in ytChannels)
+                for (var j = 0; j < e.YTData.Count(); j++)
                 {
-                    if(getytdata && !(_sensorYTData.ContainsKey(id)))
-                    {
-                        _sensorYTData.Add(id, new List<(double time, double value)>());
-                    }
+                    var ytChannels = e.YTData[j].Keys;
 
-                    if(!getytdata && !(_sensorData.ContainsKey(id)))
+                    foreach (Guid id in ytChannels)
                     {
-                        _sensorData.Add(id, new List<double>());
-                    }
-
-                    for (var i = 0; i < (e.YTData[j][id].Count()); i++)
-                    {
-                        // pass data as yt data
-                        if(getytdata)
+                        if(getytdata && !(_sensorYTData.ContainsKey(id)))
                         {
-                            _sensorYTData[id].Add(e.YTData[j][id][i]);
+                            _sensorYTData.Add(id, new List<(double time, double value)>());
                         }
-                        // pass data as double
-                        else
+
+                        if(!getytdata && !(_sensorData.ContainsKey(id)))
                         {
-                            _sensorData[id].Add(e.YTData[j][id][i].data);
-                        }    
+                            _sensorData.Add(id, new List<double>());
+                        }
+
+                        for (var i = 0; i < (e.YTData[j][id].Count()); i++)
+                        {
+                            // pass data as yt data
+                            if(getytdata)
+                            {
+                                _sensorYTData[id].Add(e.YTData[j][id][i]);
+                            }
+                            // pass data as double
+                            else
+                            {
+                                _sensorData[id].Add(e.YTData[j][id][i].data);
+                            }    
+                        }
                     }
+
                 }
 
-            }
-
-            // Only the ready flag of the buffer actually filled is raised.
-            if(getytdata)
-            {
-                YTDataReady = true;
-            }
-            else
-            {
-                DataReady = true;
+                // Only the ready flag of the buffer actually filled is raised.
+                if(getytdata)
+                {
+                    YTDataReady = true;
+                }
+                else
+                {
+                    DataReady = true;
+                }
             }
             totPackets ++;
         }
@@ -318,8 +326,11 @@ namespace Aero.TrignoComms
             }
             
             //clear y data
-            _sensorData = new Dictionary<Guid, List<double>>();
-            _sensorYTData = new Dictionary<Guid, List<(double time, double value)>>();
+            lock (dataLock)
+            {
+                _sensorData = new Dictionary<Guid, List<double>>();
+                _sensorYTData = new Dictionary<Guid, List<(double time, double value)>>();
+            }
 
         }
         public int GetTotalPackets()
@@ -354,28 +365,31 @@ namespace Aero.TrignoComms
             {
                 return;
             }
-            for (var j = 0; j < e.Data.Count(); j++)
+            lock (dataLock)
             {
-                for (var x = 0; x < e.Data[j].SensorData.Count(); x++)
+                for (var j = 0; j < e.Data.Count(); j++)
                 {
-                    //this loop goes through the channels on the sensor.
-                    for (var i = 0; i < e.Data[j].SensorData[x].ChannelData.Count(); i++)
+                    for (var x = 0; x < e.Data[j].SensorData.Count(); x++)
                     {
-                        if (!_sensorData.ContainsKey(e.Data[j].SensorData[x].ChannelData[i].Id))
+                        //this loop goes through the channels on the sensor.
+                        for (var i = 0; i < e.Data[j].SensorData[x].ChannelData.Count(); i++)
                         {
-                            _sensorData.Add(e.Data[j].SensorData[x].ChannelData[i].Id, new List<double>());
-                            _sensorData[e.Data[j].SensorData[x].ChannelData[i].Id].AddRange(e.Data[j].SensorData[x].ChannelData[i].Data);
-                        }
-                        else
-                        {
-                            _sensorData[e.Data[j].SensorData[x].ChannelData[i].Id].AddRange(e.Data[j].SensorData[x].ChannelData[i].Data);
-                        }
+                            if (!_sensorData.ContainsKey(e.Data[j].SensorData[x].ChannelData[i].Id))
+                            {
+                                _sensorData.Add(e.Data[j].SensorData[x].ChannelData[i].Id, new List<double>());
+                                _sensorData[e.Data[j].SensorData[x].ChannelData[i].Id].AddRange(e.Data[j].SensorData[x].ChannelData[i].Data);
+                            }
+                            else
+                            {
+                                _sensorData[e.Data[j].SensorData[x].ChannelData[i].Id].AddRange(e.Data[j].SensorData[x].ChannelData[i].Data);
+                            }
                         
+                        }
                     }
                 }
-            }
 
-            DataReady = true;
+                DataReady = true;
+            }
             TotalLostPackets += lostPackets;
             TotalDataPoints += dataPoints;
 
@@ -589,8 +603,11 @@ namespace Aero.TrignoComms
             
             
             //clear y data
-            _sensorData = new Dictionary<Guid, List<double>>();
-            _sensorYTData = new Dictionary<Guid, List<(double time, double value)>>();
+            lock (dataLock)
+            {
+                _sensorData = new Dictionary<Guid, List<double>>();
+                _sensorYTData = new Dictionary<Guid, List<(double time, double value)>>();
+            }
 
         }
 
@@ -612,28 +629,31 @@ namespace Aero.TrignoComms
 
         /// <summary>
         /// Copies and then clears each channel list, keeping the keys so later samples append to
-        /// the same entries. The same dictionary is also written by event handlers with no lock.
+        /// the same entries. The event handlers write the same dictionary, under the same lock.
         /// </summary>
         public Dictionary<Guid, List<double>> PollData()
         {
             Dictionary<Guid, List<double>> dataDict = new Dictionary<Guid, List<double>>();
 
-            try
+            lock (dataLock)
             {
-                foreach (var key in _sensorData.Keys.ToList())
+                try
                 {
-                    dataDict.Add(key, _sensorData[key].ToList());
-                    _sensorData[key].Clear();
+                    foreach (var key in _sensorData.Keys.ToList())
+                    {
+                        dataDict.Add(key, _sensorData[key].ToList());
+                        _sensorData[key].Clear();
+                    }
                 }
-            }
-            catch (ArgumentException arg)
-            {
-                Console.WriteLine("Aero Error: Argument Exception at PollData()");
-            }
+                catch (ArgumentException arg)
+                {
+                    Console.WriteLine("Aero Error: Argument Exception at PollData()");
+                }
 
-            // Cleared even when the copy failed, so a caller may miss that samples were left
-            // behind.
-            DataReady = false;
+                // Cleared even when the copy failed, so a caller may miss that samples were left
+                // behind.
+                DataReady = false;
+            }
             return dataDict;
         }
 
@@ -641,20 +661,23 @@ namespace Aero.TrignoComms
         {
             Dictionary<Guid, List<(double time, double value)>> dataDict = new Dictionary<Guid, List<(double time, double value)>>();
             
-            try 
-            {          
-                foreach (var key in _sensorYTData.Keys.ToList())
-                {
-                    dataDict.Add(key, _sensorYTData[key].ToList());
-                    _sensorYTData[key].Clear();
-                }
-            }
-            catch (ArgumentException arg)
+            lock (dataLock)
             {
-                Console.WriteLine("Aero Error: Argument Exception at PollYTData()");
-            }
+                try 
+                {          
+                    foreach (var key in _sensorYTData.Keys.ToList())
+                    {
+                        dataDict.Add(key, _sensorYTData[key].ToList());
+                        _sensorYTData[key].Clear();
+                    }
+                }
+                catch (ArgumentException arg)
+                {
+                    Console.WriteLine("Aero Error: Argument Exception at PollYTData()");
+                }
 
-            YTDataReady = false;
+                YTDataReady = false;
+            }
 
             return dataDict;
         }
