@@ -442,14 +442,14 @@ namespace Aero.TrignoComms
             }
             catch (PipelineException pe)
             {
-                // Only the overlapping-bandwidth error is handled, by disarming; any other
-                // PipelineException is swallowed and pipelineConfigured keeps its previous value.
+                // Any PipelineException leaves the pipeline unconfigured and disarmed; only the
+                // overlapping-bandwidth error has its own message.
                 if (pe.ToString().Contains("overlapping bandwidths"))
                 {
                     Console.WriteLine("Aero Error: System Capacity Exceeded - Cannot Configure Pipeline");
-                    this.pipelineConfigured = false;
-                    ResetPipeline();
                 }
+                this.pipelineConfigured = false;
+                ResetPipeline();
             }
 
             // Logging with no directory chosen falls back to the working directory.
