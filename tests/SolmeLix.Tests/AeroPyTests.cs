@@ -194,12 +194,15 @@ namespace SolmeLix.Tests
                 mAero.Start();
                 mAero.Stop();
                 mAero.ResetPipeline();
+                // With no sensor selected the pipeline cannot be configured.
+                mAero.Configure(new List<int> { 0, 1 }, mAero.CreateTransform("raw"), 2);
             }
             finally
             {
                 Console.SetOut(console);
             }
             Assert.Equal("Connected", mAero.GetPipelineState());
+            Assert.False(mAero.IsPipelineConfigured());
             Assert.Contains("cannot run start command from Connected", output.ToString());
             Assert.Contains("cannot run stop command from Connected", output.ToString());
             Assert.Contains("cannot reset pipeline from Connected", output.ToString());

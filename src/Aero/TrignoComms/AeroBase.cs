@@ -438,7 +438,8 @@ namespace Aero.TrignoComms
             try
             {
                 dataPipeline.ConfigurePipeline(selectedTransforms, starttrigger, stoptrigger, frameThroughput);
-                this.pipelineConfigured = true;
+                // A refused input or output configuration throws nothing; it leaves the pipeline short of Armed.
+                this.pipelineConfigured = RFPipeline.CurrentState == Pipeline.ProcessState.Armed;
             }
             catch (PipelineException pe)
             {
