@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Aero.PipeLine;
+using Aero.TrignoComms;
 using SolmeLix.Channels.Simulated;
 using SolmeLix.Components.Simulated;
 using SolmeLix.Configurations.Component;
@@ -202,6 +204,20 @@ namespace SolmeLix.Tests
 
             var frames = Run(p);
             Assert.Equal(20 * 27, frames.Sum(f => f.SensorData.Single().ChannelData.Single().Data.Count));
+        }
+
+        [Fact]
+        public void AeroGetSimDataArmsTheSimulatedPipeline()
+        {
+            var p = TestPipelines.Create("sim-aero", SourceType.SIMULATED);
+            // What LoadDataSource gives AeroBase once AddPipeline's licence check has passed.
+            var aero = new AeroBase();
+            typeof(AeroBase).GetField("SimPipeline", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(aero, p);
+            typeof(AeroBase).GetField("TransformManager", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(aero, p.TransformManager);
+            aero.AddSimComponent(Recording(20));
+
+            Assert.Single(aero.getSimData());
+            Assert.Equal(Pipeline.ProcessState.Armed, p.CurrentState);
         }
     }
 }

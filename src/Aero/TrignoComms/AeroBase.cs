@@ -512,14 +512,13 @@ namespace Aero.TrignoComms
         }
 
         /// <summary>
-        /// In the Off state Scan is started without waiting before configuring, so the component
-        /// list read below may not yet reflect the scan.
+        /// In the Off state the scan is waited for before configuring.
         /// </summary>
         public List<List<double>> getSimData()
         {
             if (SimPipeline.CurrentState.ToString() == "Off")
             {
-                SimPipeline.Scan();
+                SimPipeline.Scan().Wait();
                 var simPipeline = new Aero.PipeLine.SimLine(TransformManager, SimPipeline, SimPipeIdx);
                 simPipeline.ConfigurePipeline();
             }
