@@ -1101,24 +1101,27 @@ namespace SolmeLix.Pipelines
         public bool ChangeFrequencySet(FREQUENCY_SETS freqSet, int overrideIndex = -1)
         {
             var foundRF = true;
-            foreach (var ds in mDataSources.Values)
+            // Without an index every RF and Link device is set.
+            if (overrideIndex == -1)
             {
-                if (ds is TrignoRfDataSource)
+                foreach (var ds in mDataSources.Values)
                 {
-                    for (int i = 0; i < (ds as TrignoRfDataSource).DeviceCount; i++)
+                    if (ds is TrignoRfDataSource)
                     {
-                        // foundRF starts true and is ANDed with every result, so it is true only
-                        // if every device succeeded. With no RF or Link source it stays true.
-                        foundRF &= (ds as TrignoRfDataSource).ChangeFrequencySet(i, freqSet);
+                        for (int i = 0; i < (ds as TrignoRfDataSource).DeviceCount; i++)
+                        {
+                            // foundRF starts true and is ANDed with every result, so it is true only
+                            // if every device succeeded. With no RF or Link source it stays true.
+                            foundRF &= (ds as TrignoRfDataSource).ChangeFrequencySet(i, freqSet);
+                        }
+                    }
+                    else if (ds is TrignoLinkDataSource)
+                    {
+                        foundRF &= (ds as TrignoLinkDataSource).SetBLEfrequencySet(freqSet);
                     }
                 }
-                else if (ds is TrignoLinkDataSource)
-                {
-                    foundRF &= (ds as TrignoLinkDataSource).SetBLEfrequencySet(freqSet);
-                }
             }
-            // When an index is given, that device is set a second time after the full pass. Every
-            // RF device is still changed.
+            // When an index is given, only that device is set.
             if (overrideIndex != -1)
             {
                 foreach (var ds in mDataSources.Values)

@@ -107,6 +107,19 @@ namespace SolmeLix.Tests
         }
 
         [Fact]
+        public void FrequencySetOfOneBaseIsChangedAlone()
+        {
+            BaseStationStandIn.Set(2, 0);
+            var pipeline = TestPipelines.Create("rfsettings-frequency", SourceType.TRIGNO_RF);
+            Assert.True(pipeline.ChangeFrequencySet(FREQUENCY_SETS.A));
+
+            Assert.True(pipeline.ChangeFrequencySet(FREQUENCY_SETS.C, 1));
+            Assert.True(pipeline.TrignoRfManager.GetFrequencySet(0, out var first));
+            Assert.True(pipeline.TrignoRfManager.GetFrequencySet(1, out var second));
+            Assert.Equal((FREQUENCY_SETS.A, FREQUENCY_SETS.C), (first, second));
+        }
+
+        [Fact]
         public async Task SensorIdentificationHoldsTheBaseUntilStopped()
         {
             var (pipeline, rf, _) = await Scan("usb");
