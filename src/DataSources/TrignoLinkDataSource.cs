@@ -337,6 +337,10 @@ namespace SolmeLix.DataSources
                 {
                     err = LinkUtils.SelectSensor(component as SensorTrignoLink, ref mLinkComms[component.DeviceIdx]);
                 }
+                if (err != 0)
+                {
+                    return false;
+                }
                 component.State = SelectionState.Allocated;
                 return true;
             }

@@ -234,7 +234,7 @@ namespace SolmeLix.Utils.TrignoLink {
         }
 
         /// <summary>
-        /// Returns 0 on ANT success, 2 on any local or send failure, and for BLE the result code
+        /// Returns 0 on ANT success, 2 on any local, send or read failure, and for BLE the result code
         /// the dongle reports.
         /// </summary>
         internal static int SelectSensor(SensorTrignoLink sensor, ref BaseComms linkComm)
@@ -287,12 +287,11 @@ namespace SolmeLix.Utils.TrignoLink {
                 // skipped.
                 while (loopConnectionAttempt)
                 {
-                    // A read error stops looping, but the frame type from that read is still
-                    // checked below.
+                    // A read error ends the wait as a failure: no connection result came.
                     if (linkComm.ReadFrame(out PACKET_TYPE type, out int size, buff, false) != 0)
                     {
                         ApiTrace.Message("Error reading frame, data collection stopping for Trigno Link unit.");
-                        loopConnectionAttempt = false;
+                        return 2;
                     }
 
                     if (type == PACKET_TYPE.BLE_CONNECTION_RESULT)
