@@ -441,6 +441,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     if (linkComm.ReadFrame(out PACKET_TYPE type, out int size, buff, false) != 0)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
+                        return false;
                     }
                     if (type == PACKET_TYPE.BLE_COMMAND_RESULT)
                     {
@@ -479,6 +480,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     if (linkComm.ReadFrame(out PACKET_TYPE type, out int size, buff, false) != 0)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
+                        return false;
                     }
                     if (type == PACKET_TYPE.BLE_COMMAND_RESULT)
                     {
@@ -516,6 +518,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     if (linkComm.ReadFrame(out PACKET_TYPE type, out int size, buff, false) != 0)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
+                        return false;
                     }
                     if (type == PACKET_TYPE.BLE_COMMAND_RESULT)
                     {
@@ -553,6 +556,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     if (linkComm.ReadFrame(out PACKET_TYPE type, out int size, buff, false) != 0)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
+                        return false;
                     }
                     if (type == PACKET_TYPE.BLE_COMMAND_RESULT)
                     {
@@ -603,6 +607,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     if (linkComm.ReadFrame(out PACKET_TYPE type, out int size, buff, false) != 0)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
+                        return false;
                     }
                     if (type == PACKET_TYPE.BLE_COMMAND_RESULT)
                     {
@@ -651,6 +656,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     if (linkComm.ReadFrame(out PACKET_TYPE type, out int size, buff, false) != 0)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
+                        return false;
                     }
                     if (type == PACKET_TYPE.BLE_COMMAND_RESULT)
                     {
@@ -697,6 +703,7 @@ namespace SolmeLix.Utils.TrignoLink {
                     if (linkComm.ReadFrame(out PACKET_TYPE type, out int size, buff, false) != 0)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
+                        return false;
                     }
                     if (type == PACKET_TYPE.BLE_COMMAND_RESULT)
                     {
