@@ -439,7 +439,12 @@ namespace SolmeLix.DataSources
                 return;
             }
 
-            IncompletePackets.Clear();
+            // The cache is shared with the other links' readers: only this link's sensors are cleared.
+            lock (IncompletePackets)
+            {
+                foreach (var id in Components.Where(x => x.DeviceIdx == linkIndex).Select(x => x.Id))
+                    IncompletePackets.Remove(id);
+            }
 
             DatasourceState = EXCLUSIVE_STATE.STREAMING;
 
