@@ -503,7 +503,7 @@ namespace SolmeLix.DataSources
 
                             SensorTrignoLink comp = CreateComponent(linkIndex, macAddress, rdata[6], rdata[7], stickerNumber);
 
-                            if (Components.Where(x => x.State == SelectionState.Allocated).Count() < SupportedNumberOfSlots(linkIndex) && !mBLE_BlacklistedSensors.Contains(macAddress))
+                            if (Components.Where(x => x.State == SelectionState.Allocated && x.DeviceIdx == linkIndex).Count() < SupportedNumberOfSlots(linkIndex) && !mBLE_BlacklistedSensors.Contains(macAddress))
                             {
                                 sw.Stop();
                                 bs.StopLinkScan(true);
