@@ -572,6 +572,15 @@ namespace SolmeLix.DataSources
                         if (DroppedBLESensors.Contains(sensorGuid))
                             DroppedBLESensors.Remove(sensorGuid);
 
+                        // A Moticon frame whose length prefix ended the last packet goes in front of this one.
+                        if (rdata[10] != 12 && IncompletePackets.TryGetValue(sensorGuid, out var prefix) && prefix.Item2 == 0)
+                        {
+                            Array.Copy(rdata, 11, rdata, 11 + prefix.Item1.Length, dataLength - 11);
+                            Array.Copy(prefix.Item1, 0, rdata, 11, prefix.Item1.Length);
+                            dataLength += prefix.Item1.Length;
+                            IncompletePackets.Remove(sensorGuid);
+                        }
+
                         if(rdata[10] != 12 && IncompletePackets.ContainsKey(sensorGuid))
                         {
                             byte[] cachedData = IncompletePackets[sensorGuid].Item1;

@@ -429,9 +429,14 @@ namespace SolmeLix.Components.TrignoLink
             // stored partition leaves out the prefix.
             while (pn < count)
             {
-                // A lone trailing length byte is dropped, not returned as overhang.
-                if (pn + 1 >= count)
+                // A length prefix that ends the buffer is returned as overhang as it is, with no
+                // missing count, to go in front of the next buffer.
+                if (pn + 2 >= count)
+                {
+                    overhang = new byte[count - pn];
+                    Array.Copy(buffer, pn, overhang, 0, overhang.Length);
                     break;
+                }
                 int protolen = (buffer[pn] << 8) | buffer[pn + 1];
                 // pn now points past the frame. If it lands past count, the frame is incomplete.
                 pn = pn + protolen + 2;
