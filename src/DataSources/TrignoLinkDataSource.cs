@@ -905,7 +905,7 @@ namespace SolmeLix.DataSources
                     {
                         foreach (var comp in Components)
                         {
-                            if(comp is SensorTrignoLinkBT)
+                            if(comp is SensorTrignoLinkBT && comp.DeviceIdx == index)
                                 RemoveLinkComponent(comp);
                         }
                         DatasourceState = EXCLUSIVE_STATE.INFORMATION;
@@ -915,7 +915,7 @@ namespace SolmeLix.DataSources
                     {
                         foreach (var comp in Components)
                         {
-                            if(comp is SensorTrignoLinkANT)
+                            if(comp is SensorTrignoLinkANT && comp.DeviceIdx == index)
                                 RemoveLinkComponent(comp);
                         }
                         DatasourceState = EXCLUSIVE_STATE.INFORMATION;
