@@ -928,11 +928,15 @@ namespace SolmeLix.DataSources
             var optInList = new List<int>();
             foreach (var comp in Components)
             {
+                // A link with an insole keeps the high data rate, whether set now or before.
+                if (comp is SensorTrignoLinkMoticon)
+                {
+                    optInList.Add(comp.DeviceIdx);
+                }
                 if (comp is SensorTrignoLinkMoticon && mLinkModes[comp.DeviceIdx] != LINK_TRANSMISSION_MODE.BLE_High_Data_Rate)
                 {
                     mLinkModes[comp.DeviceIdx] = LINK_TRANSMISSION_MODE.BLE_High_Data_Rate;
                     LinkUtils.SetTrignoLinkConfiguration(mLinkModes[comp.DeviceIdx], AllowUnsynchronizedData, ref mLinkComms[comp.DeviceIdx]);
-                    optInList.Add(comp.DeviceIdx);
                 }
             }
 
