@@ -1099,26 +1099,31 @@ namespace SolmeLix.DataSources
 
         public bool SetBLEfrequencySet(int a, int b, int c, int d)
         {
+            bool res = mLinkComms.Length > 0;
             for (int j = 0; j < mLinkComms.Length; j++)
             {
                 if (a == 2 && b == 15 && c == 52 && d == 74)
                 {
-                    return LinkUtils.SetBLEFrequencySet(ref mLinkComms[j], FREQUENCY_SETS.A);
+                    res &= LinkUtils.SetBLEFrequencySet(ref mLinkComms[j], FREQUENCY_SETS.A);
                 }
                 else if (a == 2 && b == 14 && c == 20 && d == 42)
                 {
-                    return LinkUtils.SetBLEFrequencySet(ref mLinkComms[j], FREQUENCY_SETS.B);
+                    res &= LinkUtils.SetBLEFrequencySet(ref mLinkComms[j], FREQUENCY_SETS.B);
                 }
                 else if (a == 47 && b == 56 && c == 69 && d == 74)
                 {
-                    return LinkUtils.SetBLEFrequencySet(ref mLinkComms[j], FREQUENCY_SETS.C);
+                    res &= LinkUtils.SetBLEFrequencySet(ref mLinkComms[j], FREQUENCY_SETS.C);
                 }
                 else if (a == 2 && b == 8 && c == 62 && d == 74)
                 {
-                    return LinkUtils.SetBLEFrequencySet(ref mLinkComms[j], FREQUENCY_SETS.D);
+                    res &= LinkUtils.SetBLEFrequencySet(ref mLinkComms[j], FREQUENCY_SETS.D);
+                }
+                else
+                {
+                    return false;
                 }
             }
-            return false;
+            return res;
         }
 
         public bool SetBLEfrequencySet(FREQUENCY_SETS freqSet)
