@@ -17,7 +17,8 @@ while bit 0 of the global sensor configuration (0x86) is set, otherwise 30 big-e
 being 32768 + 100 * (((fn * 30 + k) % 200) - 100).
 
 Link: while a search is on it reports its sensors of the searched types every 100 ms (ANT: heart-rate strap 0x1234,
-bike power 0x3456 reported as type 17; BLE: speed and cadence and a left insole). After a start (0xC0) it counts frames of 13.5 ms from 0 and sends, every 4th
+bike power 0x3456 reported as type 17; BLE: speed and cadence, a left insole, a heart-rate strap that never sends
+its connection result, and a right insole that never sends a command result). After a start (0xC0) it counts frames of 13.5 ms from 0 and sends, every 4th
 frame, one data packet per selected sensor, the n-th (n from 0) holding:
 - ANT heart rate: page [0x04, 0, 0, 0, 0, 0, 0, 60 + n % 100];
 - ANT bike power: page [0x12, events n, n, 120, crank period 1024n (16-bit LE), torque 320n (16-bit LE)], so from the
@@ -25,7 +26,7 @@ frame, one data packet per selected sensor, the n-th (n from 0) holding:
 - BLE speed and cadence: [0x03][wheel revolutions n, 32-bit LE][0, 0][crank revolutions 2n, 16-bit LE][0, 0];
 - BLE insole: one frame [length, 16-bit BE][0x62 0 0 0 0x10 timestamp 1000 + 54n (ms)][0x22 16 pressures n + i (varints)]
   [0x2A three floats ACC n + i][0x32 three floats GYRO -n - i][0x40 GRF 500 + n][0x4A floats COP X n / 2, Y -n / 4],
-  each frame split in two halves over two consecutive packets.
+  each frame split over two consecutive packets, in turn in halves, after its first byte and after its length.
 """
 import os
 import select
@@ -37,7 +38,8 @@ import tty
 FRAME = 0.0135
 # ANT: (type searched for, number, type reported); BLE: (type, address)
 ANT_SENSORS = [(120, 0x1234, 120), (11, 0x3456, 17)]
-BLE_SENSORS = [(8, bytes([0x00, 0x11, 0x22, 0x33, 0x44, 0x55])), (10, bytes([0x00, 0x11, 0x22, 0x33, 0x44, 0x66]))]
+BLE_SENSORS = [(8, bytes([0x00, 0x11, 0x22, 0x33, 0x44, 0x55])), (10, bytes([0x00, 0x11, 0x22, 0x33, 0x44, 0x66])),
+               (5, bytes([0x00, 0x11, 0x22, 0x33, 0x44, 0x77])), (11, bytes([0x00, 0x11, 0x22, 0x33, 0x44, 0x88]))]
 
 
 def crc16(data):
@@ -168,15 +170,17 @@ class SerialBase:
             self.search = None
             self.send(reply)
         elif code == 0x94:
-            self.ble.add(bytes(p[1:7]))
             self.send(reply, p)
-            self.send(0x9B, bytes([0]) + bytes(p[1:7]))
+            if p[7] != 5:
+                self.ble.add(bytes(p[1:7]))
+                self.send(0x9B, bytes([0]) + bytes(p[1:7]))
         elif code == 0x96:
             self.ble.discard(bytes(p[:6]))
             self.send(reply, p)
         elif code == 0x9C:
             self.send(reply, p)
-            self.send(0x9F, bytes([0]) + bytes(p[1:7]))
+            if bytes(p[1:7]) != BLE_SENSORS[3][1]:
+                self.send(0x9F, bytes([0]) + bytes(p[1:7]))
         else:
             self.handle_flash(code, p)
 
@@ -251,8 +255,9 @@ class SerialBase:
                 payload = bytes([0x03]) + struct.pack("<IHHH", n, 0, (2 * n) & 0xFFFF, 0)
             else:
                 frame = insole_frame(n)
-                payload = self.held.get(mac, b"") + frame[:len(frame) // 2]
-                self.held[mac] = frame[len(frame) // 2:]
+                cut = (len(frame) // 2, 1, 2)[n % 3]
+                payload = self.held.get(mac, b"") + frame[:cut]
+                self.held[mac] = frame[cut:]
             self.send(0x03, head + mac + bytes([t]) + payload)
 
 

@@ -6,6 +6,7 @@ using SolmeLix.Components.TrignoLink;
 using SolmeLix.Configurations.DataSource;
 using SolmeLix.DataSources;
 using SolmeLix.EvrelixDevices;
+using SolmeLix.Events;
 using SolmeLix.Frames;
 using SolmeLix.Pipelines;
 using SolmeLix.Utils;
@@ -140,6 +141,60 @@ namespace SolmeLix.Tests
             Sent(insole, "Ground Reaction Force", n => 500 + n);
             Sent(insole, "COP X", n => n / 2.0);
             Sent(insole, "COP Y", n => -n / 4.0);
+        }
+
+        [Fact]
+        public async Task ASecondScanKeepsEachLinksSensorsAndSlotsAndLeavesOutWhatDoesNotConnect()
+        {
+            var pipeline = LinkPipeline("link-rescan", 2);
+            var manager = pipeline.TrignoLinkManager;
+            var source = (TrignoLinkDataSource)manager;
+            async Task Scan()
+            {
+                var scanned = new TaskCompletionSource<bool>();
+                EventHandler<ComponentScanCompletedEventArgs> done = (s, e) => scanned.TrySetResult(true);
+                manager.ComponentScanComplete += done;
+                source.AdaptiveScanTime = 1;
+                Assert.True(await pipeline.Scan());
+                Assert.Same(scanned.Task, await Task.WhenAny(scanned.Task, Task.Delay(60000)));
+                manager.ComponentScanComplete -= done;
+                Assert.True(await TestPipelines.WaitFor(() => source.DatasourceState == EXCLUSIVE_STATE.NONE));
+            }
+            Assert.True(manager.SetANTDevices(0, new[] { SensorTrignoLinkANT.ANT_DEVICE_TYPE.HEART_RATE_STRAP, SensorTrignoLinkANT.ANT_DEVICE_TYPE.BIKE_POWER }));
+            Assert.True(manager.SetBTDevices(1, new[] { SensorTrignoLinkBT.BT_DEVICE_TYPE.SPEED_AND_CADENCE_SENSOR, SensorTrignoLinkBT.BT_DEVICE_TYPE.INSOLE_LEFT_SENSOR }));
+            await Scan();
+            foreach (var ant in manager.Components.OfType<SensorTrignoLinkANT>())
+            {
+                Assert.True(await manager.SelectComponentAsync(ant));
+            }
+            Assert.True(manager.RemoveLinkComponent(manager.Components.Single(c => c is SensorTrignoLinkBT bt && bt.DeviceType == SensorTrignoLinkBT.BT_DEVICE_TYPE.SPEED_AND_CADENCE_SENSOR)));
+            // The insole takes one of link 1's 3 slots; link 0 holds the two ANT sensors.
+            Assert.Equal(3, manager.SupportedNumberOfSlots(1));
+
+            // The stand-in's BLE heart-rate strap is found but never connects; its right insole
+            // connects but never answers a command.
+            Assert.True(manager.SetBTDevices(1, new[] { SensorTrignoLinkBT.BT_DEVICE_TYPE.SPEED_AND_CADENCE_SENSOR, SensorTrignoLinkBT.BT_DEVICE_TYPE.HEART_RATE_STRAP, SensorTrignoLinkBT.BT_DEVICE_TYPE.INSOLE_RIGHT_SENSOR }));
+            await Scan();
+            Assert.Equal(6, manager.Components.Count);
+            var strap = manager.Components.Single(c => c is SensorTrignoLinkBT bt && bt.DeviceType == SensorTrignoLinkBT.BT_DEVICE_TYPE.HEART_RATE_STRAP);
+            Assert.Equal(SelectionState.Available, strap.State);
+            Assert.All(manager.Components.Where(c => c != strap), c => Assert.Equal(SelectionState.Allocated, c.State));
+
+            pipeline.SetActiveDataSources(SourceType.TRIGNO_LINK);
+            var applied = Task.Run(() => pipeline.ApplyInputConfigurations(new LinkDsConfig()));
+            Assert.Same(applied, await Task.WhenAny(applied, Task.Delay(20000)));
+        }
+
+        [Fact]
+        public void TheBleFrequencySetReachesEveryLink()
+        {
+            var pipeline = LinkPipeline("link-frequencies", 2);
+            var manager = pipeline.TrignoLinkManager;
+            var before = manager.GetBLEchannelMap(1);
+
+            Assert.True(((TrignoLinkDataSource)manager).SetBLEfrequencySet(2, 14, 20, 42));
+            Assert.NotEqual(before, manager.GetBLEchannelMap(0));
+            Assert.Equal(manager.GetBLEchannelMap(0), manager.GetBLEchannelMap(1));
         }
 
         [Fact]
